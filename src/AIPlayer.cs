@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using veltatia;
-using veltatia.Map;
+using static veltatia.Map;
 
 /// <summary>
 /// Rule-based opponent: it picks units at random and target hexes by distance to objectives or

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System;
 
 using veltatia;
-using ExtensionMethods;
+using static ExtensionMethods;
 
 // =========================================================
 // - MonoBehaviour

@@ -207,11 +207,11 @@ public class AsyncHydra : UIHook {
 
     private static string CopyToCache(string aFileName, string aCacheName) {
         string myID = Client.Instance.MyAccount.Id;
-        Utilities.MakeDirectory(myID);
+        zaldatro.Utilities.MakeDirectory(myID);
         aCacheName = System.IO.Path.Combine(myID, aCacheName);
-        Utilities.MakeDirectory(aCacheName);
+        zaldatro.Utilities.MakeDirectory(aCacheName);
         string newName = System.IO.Path.Combine(aCacheName, aFileName);
-        Utilities.CopyFile(aFileName, newName);
+        zaldatro.Utilities.CopyFile(aFileName, newName);
         return newName;
     }
 
@@ -405,7 +405,7 @@ public class AsyncHydra : UIHook {
     private IEnumerator SendCachedPosts() {
         // ResumeGame reads through FileIO, so the read method has to be set before any cached file
         // is loaded.
-        FileIO.Instance.ReadFileMethod = new FileIO.ReadFileCallback(Utilities.ReadFileText);
+        FileIO.Instance.ReadFileMethod = new FileIO.ReadFileCallback(zaldatro.Utilities.ReadFileText);
         string dirName;
         System.IO.DirectoryInfo dirInfo;
         dirName = System.IO.Path.Combine(LocalPlayerPath, TurnFolder);

@@ -12,7 +12,7 @@ public class BattleChoice : MonoBehaviour
 		// The file reader must be set before BattleMeta reads BattleFile.
 		try
 		{
-		FileIO.Instance.ReadFileMethod = Utilities.ReadFileText;
+		FileIO.Instance.ReadFileMethod = zaldatro.Utilities.ReadFileText;
 
 		Debug.LogError( "Load meta file: " + BattleFile );
 		Meta = new BattleMeta( BattleFile );

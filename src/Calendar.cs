@@ -21,7 +21,7 @@ public class Calendar : MonoBehaviour
         table = gameObject.GetComponentInChildren<UITable>();
 
         // make calendar fill the whole panel
-        Utilities.JustifyInPanel(table.gameObject,table.GetComponentInParent<UIPanel>(), AxisType.Y_Only);
+        zaldatro.Utilities.JustifyInPanel(table.gameObject,table.GetComponentInParent<UIPanel>(), AxisType.Y_Only);
     }
 
     /// <summary>
@@ -54,7 +54,7 @@ public class Calendar : MonoBehaviour
         UIPanel panel = table.GetComponentInParent<UIPanel>();
         foreach (Transform go in table.transform)
         {
-            Utilities.ResizeToPanel(go.gameObject, panel, AxisType.Y_Only);           
+            zaldatro.Utilities.ResizeToPanel(go.gameObject, panel, AxisType.Y_Only);           
         }
         table.repositionNow = true;
         lastHeight = panel.height;

@@ -24,7 +24,7 @@ public class ChooseBattle : MonoBehaviour {
 		gameSetup.BattleName = choice.Meta.Name;
 		// The config file is assumed to sit beside the battle file, e.g. "x.btl" becomes "x.cfg".
 		gameSetup.ConfigFile = choice.BattleFile.Replace(".btl",".cfg");
-		if (choice.Meta.BattleStatus == BattleMeta.BattleStatusType.Unlocked) {
+		if (choice.Meta.BattleStatus == BattleMeta.BattleStatusType.Playable) {
 			if(gameSetup.IsLocalGame()) {
 				ScreenIndex.ActivateObjectsForScreen("LB.0"); // player choose faction
 			} else {

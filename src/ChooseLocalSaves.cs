@@ -40,7 +40,7 @@ public class ChooseLocalSaves : MonoBehaviour
 	{
 		grid = GetComponentInChildren<UIGrid>();
 		scrollView = GetComponentInChildren<UIScrollView>();
-		Utilities.JustifyInPanel(grid.gameObject, grid.gameObject.GetComponentInParent<UIPanel>(), AxisType.X_Only);
+		zaldatro.Utilities.JustifyInPanel(grid.gameObject, grid.gameObject.GetComponentInParent<UIPanel>(), AxisType.X_Only);
 		
 		if (dirty)
 		{
@@ -73,7 +73,7 @@ public class ChooseLocalSaves : MonoBehaviour
 		dirty = false;
 		scrollView.ResetPosition();
 		
-		dirName = Utilities.dataPath;
+		dirName = zaldatro.Utilities.dataPath;
 		dirInfo = new DirectoryInfo(dirName);
 		
 		// Empties the grid before reloading so entries are not listed twice.
@@ -106,8 +106,8 @@ public class ChooseLocalSaves : MonoBehaviour
 	public IEnumerator LoadSavedGames()
 	{		
 		FileIO fo = FileIO.Instance;
-		fo.ReadFileMethod = Utilities.ReadFileText;
-		fo.WriteFileMethod = Utilities.WriteFileText;
+		fo.ReadFileMethod = zaldatro.Utilities.ReadFileText;
+		fo.WriteFileMethod = zaldatro.Utilities.WriteFileText;
 		
 		UIPanel container = grid.gameObject.GetComponentInParent<UIPanel>();
 		
@@ -132,7 +132,7 @@ public class ChooseLocalSaves : MonoBehaviour
 					continue;
 
 				// Finished games are deleted from disk rather than listed.
-				if(tempGame.State.WinnerFaction != Formation.FactionType.None)
+				if(tempGame.State.WinnerFaction != Formation.FactionType.Neutral)
 				{
 					// the game is over, blow up the save
 					DeleteSavedGame(saveFile.Name);
@@ -149,7 +149,7 @@ public class ChooseLocalSaves : MonoBehaviour
 				template.transform.localPosition = Vector3.zero;
 				
 				// justify the markers after we've loaded this game so far
-				Utilities.ResizeToPanel(template, container, AxisType.X_Only);
+				zaldatro.Utilities.ResizeToPanel(template, container, AxisType.X_Only);
 				
 				grid.repositionNow = true;
 				scrollView.ResetPosition();
@@ -172,7 +172,7 @@ public class ChooseLocalSaves : MonoBehaviour
 		{
 			UserPrefs.SetString("Game Type","Single Player");
 			
-			FileIO.Instance.ReadFileMethod = Utilities.ReadFileText;
+			FileIO.Instance.ReadFileMethod = zaldatro.Utilities.ReadFileText;
 
 			GameSetup gameSetup = GameSetup.Instance ();
 			gameSetup.BattleFile = "gettysburg.btl";

@@ -85,7 +85,7 @@ public class ChooseOnlineGame : MonoBehaviour
         pbem = new PBEM("YOUR_PBEM_APPLICATION_ID");
 		table = GetComponentInChildren<UITable>();
 		scrollView = GetComponentInChildren<UIScrollView>();
-		Utilities.JustifyInPanel(table.gameObject, table.GetComponentInParent<UIPanel>(), AxisType.X_Only);
+		zaldatro.Utilities.JustifyInPanel(table.gameObject, table.GetComponentInParent<UIPanel>(), AxisType.X_Only);
 
 		GameSetup setup = GameObject.Find("GameSetup").GetComponent<GameSetup>();		
 		setup.MatchSetup = MatchSetupType.LoadRemoteMatch;
@@ -133,7 +133,7 @@ public class ChooseOnlineGame : MonoBehaviour
 	void PostListMyChallenges(int errorCode, List<PBEMChallenge> aMatches)
 	{
         MultiplayerEvents.RequestCallback(errorCode);
-		if (errorCode == (int)ErrorCode.NoError)
+		if (errorCode == (int)PBEMError.NoError)
 		{
 			StartCoroutine(this.LoadMyChallenges(aMatches));
 		}
@@ -146,7 +146,7 @@ public class ChooseOnlineGame : MonoBehaviour
 	void PostListOtherChallenges(int errorCode, List<PBEMChallenge> aMatches)
 	{
         MultiplayerEvents.RequestCallback(errorCode);
-		if (errorCode == (int)ErrorCode.NoError)
+		if (errorCode == (int)PBEMError.NoError)
 		{
 			StartCoroutine(this.LoadOtherChallenges(aMatches));
 		}
@@ -159,7 +159,7 @@ public class ChooseOnlineGame : MonoBehaviour
 	void PostListGames(int errorCode, List<PBEMGame> aMatches)
 	{
         MultiplayerEvents.RequestCallback(errorCode);
-		if (errorCode == (int)ErrorCode.NoError)
+		if (errorCode == (int)PBEMError.NoError)
 		{
 			// Unity cannot start a coroutine on an inactive object, so a reply that arrives after
 			// the screen was hidden is dropped.
@@ -183,7 +183,7 @@ public class ChooseOnlineGame : MonoBehaviour
 		newMarkerObject.GetComponentInChildren<UILabel>().text = name;
 
 
-		Utilities.ResizeToPanel(newMarkerObject, container, AxisType.X_Only);
+		zaldatro.Utilities.ResizeToPanel(newMarkerObject, container, AxisType.X_Only);
 	}
 
     /// <summary>
@@ -217,7 +217,7 @@ public class ChooseOnlineGame : MonoBehaviour
                 newMarkerObject.transform.localScale = Vector3.one;
                 newMarkerObject.transform.localPosition = Vector3.zero;
 
-                Utilities.ResizeToPanel(newMarkerObject, container, AxisType.X_Only);
+                zaldatro.Utilities.ResizeToPanel(newMarkerObject, container, AxisType.X_Only);
 
                 // Yields one frame per row so a long list does not stall a single frame.
                 yield return new WaitForSeconds(0);
@@ -382,7 +382,7 @@ public class ChooseOnlineGame : MonoBehaviour
                 newMarkerObject.transform.parent = this.table.transform;
                 newMarkerObject.transform.localScale = Vector3.one;
                 newMarkerObject.transform.localPosition = Vector3.zero;
-				Utilities.ResizeToPanel(newMarkerObject, container, AxisType.X_Only);
+				zaldatro.Utilities.ResizeToPanel(newMarkerObject, container, AxisType.X_Only);
 
                 yield return new WaitForSeconds(0);
             }
@@ -482,7 +482,7 @@ public class ChooseOnlineGame : MonoBehaviour
             newMarkerObject.transform.localPosition = Vector3.zero;
 
 
-            Utilities.ResizeToPanel(newMarkerObject, container, AxisType.X_Only);
+            zaldatro.Utilities.ResizeToPanel(newMarkerObject, container, AxisType.X_Only);
 
             yield return new WaitForSeconds(0);
         }
@@ -578,7 +578,7 @@ public class ChooseOnlineGame : MonoBehaviour
     void PostJoin(int errorCode)
     {
         MultiplayerEvents.RequestCallback(errorCode);
-        if (errorCode == (int)ErrorCode.NoError)
+        if (errorCode == (int)PBEMError.NoError)
         {
             // refresh list
             this.RefreshOtherChallenges();

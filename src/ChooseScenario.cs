@@ -28,7 +28,7 @@ public class ChooseScenario : MonoBehaviour
 	{
 		this.grid = GetComponentInChildren<UIGrid>();
         this.scrollView = GetComponentInChildren<UIScrollView>();
-		Utilities.JustifyInPanel(this.grid.gameObject, this.grid.gameObject.GetComponentInParent<UIPanel>(), AxisType.X_Only);
+		zaldatro.Utilities.JustifyInPanel(this.grid.gameObject, this.grid.gameObject.GetComponentInParent<UIPanel>(), AxisType.X_Only);
 
         // some labels that need settings to be hooked up
         Dictionary<string, GameObject> uiHooks = UIHook.FindUIHooksAll();
@@ -111,7 +111,7 @@ public class ChooseScenario : MonoBehaviour
 			string desc = scenario.ScenarioDescription;
 			ScenarioChoice choice = newMarkerObject.GetComponent<ScenarioChoice>();
 			choice.SetScenarioData(scenario.ScenarioName, scenario.ScenarioFile, desc);
-			Utilities.ResizeToPanel(newMarkerObject, container, AxisType.X_Only);
+			zaldatro.Utilities.ResizeToPanel(newMarkerObject, container, AxisType.X_Only);
 
 			UIButton button = newMarkerObject.GetComponentInChildren<UIButton>();
 			// Each row's button reports to ScenarioSelected. The rows are destroyed on every

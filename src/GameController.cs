@@ -297,12 +297,12 @@ public class GameController : ScriptableObject, veltatia.IGameController, veltat
 	
 	public string ReadFileText(string filename)
 	{
-		return Utilities.ReadFileText(filename);
+		return zaldatro.Utilities.ReadFileText(filename);
 	}
 	
 	public void WriteFileText(string filename, string contents)
 	{
-		Utilities.WriteFileText(filename, contents);
+		zaldatro.Utilities.WriteFileText(filename, contents);
 	}
 	
 	/// <summary>

@@ -120,7 +120,7 @@ public class GameSetup : Singleton {
     /// </summary>
     internal GameController CreateGameController()
     {
-        Utilities.DebugAssert(this.ScenarioFile != string.Empty, "No scenario specified");
+        zaldatro.Utilities.DebugAssert(this.ScenarioFile != string.Empty, "No scenario specified");
         GameController gameController = ScriptableObject.CreateInstance<GameController>();
         switch (this.GameType)
         {

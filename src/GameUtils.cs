@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using veltatia;
-using MapHex = veltatia.Map.Hex;
 
 public static class GameUtils {
     

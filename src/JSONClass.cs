@@ -56,7 +56,7 @@ public static class JSONClass
 		
 		// If the winner is not the active faction, the side opposite SideNext won; otherwise
 		// SideNext won.
-		if (gameState.WinnerFaction != veltatia.WargameFaction.None)
+		if (gameState.WinnerFaction != Formation.FactionType.Neutral)
 		{
 			gameFile.GameOver = true;
 			// set the winning side here

@@ -5,12 +5,8 @@ using System.Linq;
 using System.IO;
 using UnityEngine;
 using veltatia;
-using veltatia.Cards;
-using veltatia.Conditions;
-using veltatia.Hexgrid;
-using veltatia.Historical;
-using veltatia.Map;
-using veltatia.SuddenDeath;
+using static veltatia.Hexgrid;
+using static veltatia.Map;
 using Vectrosity;
 using Object = UnityEngine.Object;
 using Awesomium.Core;
@@ -270,7 +266,7 @@ public class Mapper : MonoBehaviour {
                     }
                     // hightlight on what path we will take
 
-                    Path path = null;
+                    Hexgrid.Path path = null;
                     if (Game.endSpaceToPath.ContainsKey(overHexIndex))
                     {
                         path = Game.endSpaceToPath[overHexIndex];

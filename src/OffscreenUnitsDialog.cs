@@ -147,7 +147,7 @@ public class OffscreenUnitsDialog : MonoBehaviour
 			unitGO.transform.localScale = new Vector3( 1f, 1f );
 			unitGO.transform.localPosition = Vector3.zero;
 
-			UIEventListener.Get( unitGO ).onClick += controller.UnitSelected;
+			UIEventListener.Get( unitGO ).onClick += go => controller.UnitSelected(go);
 
 			GameObject pipset = CreatePipSet( unit );
 			pipset.transform.parent = unitGO.transform.FindChild( "Pips" );

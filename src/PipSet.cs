@@ -5,7 +5,6 @@ using System;
 using TMPro;
 using veltatia;
 using zaldatro;
-using veltatia.Unity;
 
 public class PipSet : MonoBehaviour {
 
@@ -680,7 +679,7 @@ public class PipSet : MonoBehaviour {
 			}
 		}
 
-		Utilities.DebugAssert (results.Count == numPips, "Number of pip positions does not equal the number of pips");
+		zaldatro.Utilities.DebugAssert (results.Count == numPips, "Number of pip positions does not equal the number of pips");
 		return results;
 	}
 
@@ -752,7 +751,7 @@ public class PipSet : MonoBehaviour {
 			}
 		}
 
-		Utilities.DebugAssert (results.Count == numPips, "Number of pip positions does not equal the number of pips");
+		zaldatro.Utilities.DebugAssert (results.Count == numPips, "Number of pip positions does not equal the number of pips");
 		return results;
 	}
 
@@ -822,7 +821,7 @@ public class PipSet : MonoBehaviour {
 			}
 		}
 
-		Utilities.DebugAssert (results.Count == numPips, "Number of pip positions does not equal the number of pips");
+		zaldatro.Utilities.DebugAssert (results.Count == numPips, "Number of pip positions does not equal the number of pips");
 		return results;
 	}
 }

@@ -28,7 +28,7 @@ public class RootGUIController: VeltatiaGUIController {
 		}
 	}
 	
-	public void ChangeLevel(string levelName, string screenName, bool showLoading) {
+	public void ChangeLevel(string levelName, string screenName, bool showLoading = false) {
 		PerformTransition (levelName, screenName, showLoading);
 	}
 	

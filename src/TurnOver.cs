@@ -120,7 +120,7 @@ public class TurnOver : MonoBehaviour
         tweener.ResetToBeginning();
         tweener.PlayForward();
 
-        if (pulledMarker.CombatFaction == Formation.FactionType.MOVEMENT)
+        if (pulledMarker.CombatFaction == Formation.FactionType.Neutral)
         {
             ZALVINIAAudio.instance.Play_MovementChit();
         }

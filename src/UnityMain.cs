@@ -227,7 +227,7 @@ public class UnityMain : MonoBehaviour
     {
         if (null != gameThread)
         {
-            gameThread.Abort();
+            gameThread.Interrupt();
             gameThread = null;
         }
     }
@@ -236,7 +236,7 @@ public class UnityMain : MonoBehaviour
     {
         if (null != gameThread)
         {
-            gameThread.Abort();
+            gameThread.Interrupt();
             gameThread = null;
         }
     }
@@ -614,7 +614,7 @@ public class UnityMain : MonoBehaviour
 			game.SetEventListener(game);
 			game.RunGame();
         }
-       catch (ThreadAbortException) {
+       catch (ThreadInterruptedException) {
 		} catch (Exception e) {
             Debug.LogException(e);
         }
@@ -808,7 +808,7 @@ public class UnityMain : MonoBehaviour
 		
 		if (GameIsRunning()) {
 			Quit();
-			gameThread.Abort();
+			gameThread.Interrupt();
 			gameThread.Join();
 		}
 	}

@@ -1,4 +1,4 @@
-using Hexgrid;
+using static veltatia.Hexgrid;
 using System;
 using System.Collections.Generic;
 
@@ -16,7 +16,7 @@ namespace veltatia
 		/// Runs the base checks first; the terrain, zone-of-control and escarpment rules below only
 		/// add restrictions.
 		/// </summary>
-		public override bool IsMoveStepLegal (GameState aState, Map map, Hexgrid.Hexgrid hexgrid, Hexside step, int startHex, bool isAdvance)
+		public override bool IsMoveStepLegal (GameState aState, Map map, Hexgrid hexgrid, Hexside step, int startHex, bool isAdvance)
 		{
 			if (!base.IsMoveStepLegal (aState, map, hexgrid, step, startHex, isAdvance)) {
 				return false;

@@ -1,4 +1,4 @@
-using Hexgrid;
+using static veltatia.Hexgrid;
 using System;
 using System.Collections.Generic;
 
@@ -12,7 +12,7 @@ namespace veltatia
 		{
 		}
 		
-		public override bool IsMoveStepLegal (GameState aState, Map map, Hexgrid.Hexgrid hexgrid, Hexside step, int startHex, bool isAdvance)
+		public override bool IsMoveStepLegal (GameState aState, Map map, Hexgrid hexgrid, Hexside step, int startHex, bool isAdvance)
 		{
 			if (!base.IsMoveStepLegal (aState, map, hexgrid, step, startHex, isAdvance)) {
 				return false;

@@ -530,7 +530,7 @@ namespace veltatia
             }
 			else if(type == typeof(ExitAction))
 			{
-                state.Map.DoAction((ExitAction)action);
+                state.DoAction(action);
 			}
             else if (type == typeof(HitAction))
             {
@@ -840,7 +840,7 @@ namespace veltatia
             }
             else if (type == typeof(ExitAction))
             {
-                state.Map.UndoAction(action);
+                state.UndoExitAction((ExitAction)action);
             }
             else if (type == typeof(HitAction))
             {

@@ -943,9 +943,8 @@ namespace veltatia {
 		public int SelectedSpace() {
 			object selectedSpace = Phase["selectedSpace"];
 			if (selectedSpace != null) { 
-				// A non-int value in "selectedSpace" makes the cast throw; -1 means no space is
-				// selected.
-				return (int) selectedSpace;
+				// -1 means no space is selected.
+				return ((SerializableObject) selectedSpace).myInt;
 			}
 			return -1;
 		}

@@ -43,7 +43,8 @@ namespace veltatia
             RiverFord,
             Bridge,
             Breastworks,
-            Obstacle
+            Obstacle,
+            None
         }
 
         /// <summary>

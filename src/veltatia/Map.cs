@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using FullSerializer;
 using UnityEngine;
+using WBAB;
 using veltatia;
 using System.Linq;
 using System.Text;
@@ -3119,7 +3120,7 @@ namespace veltatia
 
             [fsProperty]
             private int activeTurn;
-
+            [fsProperty]
             private string groupName;
 
             public Objective()

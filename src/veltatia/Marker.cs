@@ -1,6 +1,6 @@
 using System;
 using veltatia;
-using Utilities;
+using static veltatia.Utilities;
 
 namespace veltatia
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using veltatia;
-using Utilities;
+using static veltatia.Utilities;
 
 namespace veltatia
 {

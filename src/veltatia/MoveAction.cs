@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Hexgrid;
+using static veltatia.Hexgrid;
 
 namespace veltatia
 {

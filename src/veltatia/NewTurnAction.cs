@@ -39,6 +39,11 @@ namespace veltatia
 			}
 		}
 		
+		public NewTurnAction (int aTurn, bool aDay, Formation.FactionType initiative, Formation.FactionType initiatingFaction)
+			: this (aTurn, aDay, null, initiative, initiatingFaction)
+		{
+		}
+
 		public int Turn { 
 			get { 
 				return turn;

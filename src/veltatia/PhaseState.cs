@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System;
 using FullSerializer;
 using veltatia;
-using Utilities;
+using static veltatia.Utilities;
 
 namespace veltatia
 {

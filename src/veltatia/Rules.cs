@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Xml.Linq;
-using Utilities;
+using static veltatia.Utilities;
 
 namespace veltatia
 {
@@ -140,36 +140,36 @@ namespace veltatia
 			// Duplicate Range values throw on Add.
 			foreach (XElement modifier in modifiers)
 			{
-				int range = (int)Utilities.Utilities.GetElementOrThrow(modifier, "Range");
-				int mod = (int)Utilities.Utilities.GetElementOrThrow(modifier, "Modifier");
+				int range = (int)Utilities.GetElementOrThrow(modifier, "Range");
+				int mod = (int)Utilities.GetElementOrThrow(modifier, "Modifier");
 				this.bombardmentModifiers.Add(range, mod);
 			}
 			
-			this.approachingFireModifier = (int)Utilities.Utilities.GetElementOrThrow(root,"ApproachingFireModifier");
+			this.approachingFireModifier = (int)Utilities.GetElementOrThrow(root,"ApproachingFireModifier");
 			
-			attackFromHigherElevationModifier = (int)Utilities.Utilities.GetElementOrThrow(root, "AttackFromHigherElevationModifier");
+			attackFromHigherElevationModifier = (int)Utilities.GetElementOrThrow(root, "AttackFromHigherElevationModifier");
 			
-			attackFromLowerElevationModifier = (int)Utilities.Utilities.GetElementOrThrow(root, "AttackFromLowerElevationModifier");
+			attackFromLowerElevationModifier = (int)Utilities.GetElementOrThrow(root, "AttackFromLowerElevationModifier");
 			
-			baseMorale = (int)Utilities.Utilities.GetElementOrThrow(root,"BaseMorale");
+			baseMorale = (int)Utilities.GetElementOrThrow(root,"BaseMorale");
 			
-			rallyToFactionDistance = (int)Utilities.Utilities.GetElementOrThrow(root, "RallyToFactionDistance");
+			rallyToFactionDistance = (int)Utilities.GetElementOrThrow(root, "RallyToFactionDistance");
 			
-			rallyToFormationDistance = (int)Utilities.Utilities.GetElementOrThrow(root, "RallyToFormationDistance");
+			rallyToFormationDistance = (int)Utilities.GetElementOrThrow(root, "RallyToFormationDistance");
 			
-			retreatPathLength = (int)Utilities.Utilities.GetElementOrThrow(root, "RetreatPathLength");
+			retreatPathLength = (int)Utilities.GetElementOrThrow(root, "RetreatPathLength");
 
 			
 			this.terrainRules.Clear();
-			XElement terrainRulesElement = Utilities.Utilities.GetElementOrThrow(root, "TerrainModifiers");
+			XElement terrainRulesElement = Utilities.GetElementOrThrow(root, "TerrainModifiers");
 			// Each child element name is a terrain type; BlockLOS counts as true only when it
 			// equals 1.
 			foreach (XElement terrainRuleElement in terrainRulesElement.Elements())
 			{
 				string terrainType = terrainRuleElement.Name.ToString();
-				float movement = (float)Utilities.Utilities.GetElementOrThrow(terrainRuleElement, "MovementCost");
-				int combat = (int)Utilities.Utilities.GetElementOrThrow(terrainRuleElement, "CombatToHit");
-				int los = (int)Utilities.Utilities.GetElementOrThrow(terrainRuleElement, "BlockLOS");
+				float movement = (float)Utilities.GetElementOrThrow(terrainRuleElement, "MovementCost");
+				int combat = (int)Utilities.GetElementOrThrow(terrainRuleElement, "CombatToHit");
+				int los = (int)Utilities.GetElementOrThrow(terrainRuleElement, "BlockLOS");
 			    TerrainRule aRule = new TerrainRule(movement, combat, los == 1);
 				this.terrainRules.Add(terrainType, aRule);
 			}
@@ -177,14 +177,14 @@ namespace veltatia
 			this.shatterDMValue.Clear();
 			this.DMValue.Clear();
 			this.strengthLossValue.Clear();
-			XElement VPValues = Utilities.Utilities.GetElementOrThrow(root, "VPValues");
+			XElement VPValues = Utilities.GetElementOrThrow(root, "VPValues");
 			// Each child element name is a unit type giving three VP values for it.
 			foreach (XElement terrainRuleElement in VPValues.Elements())
 			{
 				string unitType = terrainRuleElement.Name.ToString();
-				int shatter = (int)Utilities.Utilities.GetElementOrThrow(terrainRuleElement,"ShatterDMValue");
-				int dm = (int)Utilities.Utilities.GetElementOrThrow(terrainRuleElement,"DMValue");
-				int strengthLoss = (int)Utilities.Utilities.GetElementOrThrow(terrainRuleElement, "StrengthValue");
+				int shatter = (int)Utilities.GetElementOrThrow(terrainRuleElement,"ShatterDMValue");
+				int dm = (int)Utilities.GetElementOrThrow(terrainRuleElement,"DMValue");
+				int strengthLoss = (int)Utilities.GetElementOrThrow(terrainRuleElement, "StrengthValue");
 				this.shatterDMValue.Add(unitType, shatter);
 				this.DMValue.Add(unitType, dm);
 				this.strengthLossValue.Add(unitType, strengthLoss);
@@ -192,12 +192,12 @@ namespace veltatia
 
 			
 			this.combatRules.Clear();
-			XElement combatRulesElement = Utilities.Utilities.GetElementOrThrow(root, "CombatRules");
+			XElement combatRulesElement = Utilities.GetElementOrThrow(root, "CombatRules");
 			// Each child element name is a combat rule name with its Value.
 			foreach (XElement rule in combatRulesElement.Elements())
 			{
 				string ruleName = rule.Name.ToString();
-				int val = (int)Utilities.Utilities.GetElementOrThrow(rule, "Value");
+				int val = (int)Utilities.GetElementOrThrow(rule, "Value");
 				this.combatRules.Add(ruleName, val);
 			}
 		}

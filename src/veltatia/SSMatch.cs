@@ -165,13 +165,13 @@ namespace veltatia
 				var		match		= new SSMatch( aModel );
 				string	localPath	= match.LocalPath;
 
-				if( Utilities.FileExists( localPath ) )
+				if( zaldatro.Utilities.FileExists( localPath ) )
 					{
 					try
 					{
 					Game	game	= new Game();
 
-					FileIO.Instance.ReadFileMethod = Utilities.ReadFileText;
+					FileIO.Instance.ReadFileMethod = zaldatro.Utilities.ReadFileText;
 					game.ResumeGame( localPath );
 
 					Match	m			= match.HydraMatch;
@@ -232,14 +232,14 @@ namespace veltatia
 
 				string	fileName	= aMatch.Name + "-server." + Game.FileExtension;
 
-					Utilities.MakeDirectory( WorkFolder );
+					zaldatro.Utilities.MakeDirectory( WorkFolder );
 
 				string	path		= System.IO.Path.Combine( WorkFolder, fileName );
 				// The server state is written to WorkFolder under "<name>-server.<ext>", so it
 				// never overwrites the local save at LocalPath.
 				string	value		= aMatch.Data[match.LatestMatchData] as string;
 
-					Utilities.WriteFileText( path, value );
+					zaldatro.Utilities.WriteFileText( path, value );
 
 					aCallback( true, aRequest.ErrorMessage, match, path );
 					});

@@ -5,6 +5,7 @@ using System.IO;
 using System.Xml.Linq;
 using System.Linq;
 using FullSerializer;
+using WBAB;
 
 namespace veltatia
 {

@@ -280,5 +280,13 @@ namespace wbtscli {
 
     public void PrepareTurn(GameState state) {
     }
+
+    public string PlayerID() {
+      return "random";
+    }
+
+    public string PlayerType() {
+      return "a";
+    }
   }
 }
