@@ -1756,14 +1756,12 @@ namespace veltatia
                     this.state.Map.SetHostileHexes(defender);
                     Utilities.DebugAssert(defender.HostileHexes.Count > 0, "Must have hostile hexes to retreat from");
                     retreatingUnits.Add(defender);
-                    var screenedText = new CombatView.CombatText((Vector3)UnityMain.mapper.PixelForHex(defender.CurrentHex, UnityMain.mapper.game.state.Map.Hexgrid), "SCREENED", 2f, 2f);
-                    CombatView.defenderCavalryRetreatTexts.Add(screenedText);
+                    if (UnityMain.mapper != null) CombatView.defenderCavalryRetreatTexts?.Add(new CombatView.CombatText((Vector3)UnityMain.mapper.PixelForHex(defender.CurrentHex, UnityMain.mapper.game.state.Map.Hexgrid), "SCREENED", 2f, 2f));
                 }
                 else
                 {
                     log = log + "\n" + defender + " fails to skirmish.";
-                    var engagedText = new CombatView.CombatText((Vector3)UnityMain.mapper.PixelForHex(defender.CurrentHex, UnityMain.mapper.game.state.Map.Hexgrid), "ENGAGED", 5f, 5f);
-                    CombatView.defenderCavalryRetreatTexts.Add(engagedText);
+                    if (UnityMain.mapper != null) CombatView.defenderCavalryRetreatTexts?.Add(new CombatView.CombatText((Vector3)UnityMain.mapper.PixelForHex(defender.CurrentHex, UnityMain.mapper.game.state.Map.Hexgrid), "ENGAGED", 5f, 5f));
                 }
                 DebugLogEvent(this, new DebugLogEventArgs(log));
             }
@@ -2181,7 +2179,7 @@ namespace veltatia
                 T attack = attackWithDieCount.Key;
 				int attackingStrength = attackWithDieCount.Value;
 
-                if (!checkSplitFireTip)
+                if (!checkSplitFireTip && UnityMain.mapper != null)
                 {
                     foreach (KeyValuePair<T, int> aw in distributedAttacks)
                     {
@@ -2190,7 +2188,7 @@ namespace veltatia
                             checkSplitFireTip = true;
                             var pos = UnityMain.mapper.PixelForHex(attack.Attacker.CurrentHex,
                                 state.Map.Hexgrid);
-                            UnityMain.tutorialController.ShowTip("Splitting Fire", new Vector3(pos.x, pos.y, 0), false);
+                            UnityMain.tutorialController?.ShowTip("Splitting Fire", new Vector3(pos.x, pos.y, 0), false);
                         }
                     }
                 }
@@ -2214,7 +2212,7 @@ namespace veltatia
                 var arrow = new CombatView.CombatFireArrow(attack.Attacker.Formation.Faction,
                     attack.Attacker.CurrentHex, attack.Defender.CurrentHex,
                     chanceT, isApproach);
-                CombatView.combatFireArrow.Add(arrow);
+                CombatView.combatFireArrow?.Add(arrow);
 
                 if (!isPrediction)
                 {
@@ -2294,7 +2292,7 @@ namespace veltatia
 				Unit damagedUnit = result.Key;
 				int hits = result.Value;
 
-				if (!checkHitTip)
+				if (!checkHitTip && UnityMain.mapper != null)
 				{
 				    checkHitTip = true;
                     Vector3 pos;
@@ -2302,7 +2300,7 @@ namespace veltatia
                         pos = (Vector3) UnityMain.mapper.PixelForHex(damagedUnit.CurrentHex, state.Map.Hexgrid);
                     else
                         pos = (Vector3)UnityMain.mapper.PixelForHex(damagedUnit.deathHex, state.Map.Hexgrid);
-                    UnityMain.tutorialController.ShowTip("Hit Resolution", new Vector3(pos.x, pos.y, 0), false);
+                    UnityMain.tutorialController?.ShowTip("Hit Resolution", new Vector3(pos.x, pos.y, 0), false);
 				}
 
 				HitAction hitAction = damagedUnit.AddHits(hits);
@@ -2393,7 +2391,7 @@ namespace veltatia
 
         public void RemoveAttacksForUnit(Unit u)
         {
-            CombatView.removeArrowForHex.Add(u.CurrentHex);
+            CombatView.removeArrowForHex?.Add(u.CurrentHex);
             List<KeyValuePair<Unit, Unit>> tobeRemoved, tobeRemovedAppr;
             tobeRemoved = tobeRemovedAppr = new List<KeyValuePair<Unit, Unit>>();
             foreach (var hits in attackHits)
@@ -2457,12 +2455,12 @@ namespace veltatia
                 {
                     foreach (var advance in arrSObj.myAdvances)
                     {
-                        if (!checkAdvanceAfterCombatTip)
+                        if (!checkAdvanceAfterCombatTip && UnityMain.mapper != null)
                         {
                             if (state.IsPlayerTurn())
                             {
                                 var pos = UnityMain.mapper.PixelForHex(advance.Attacker.CurrentHex, state.Map.Hexgrid);
-                                UnityMain.tutorialController.ShowTip("Advance After Combat", new Vector3(pos.x, pos.y, 0), false);
+                                UnityMain.tutorialController?.ShowTip("Advance After Combat", new Vector3(pos.x, pos.y, 0), false);
                             }
                                 
                             checkAdvanceAfterCombatTip = true;
@@ -3369,11 +3367,11 @@ namespace veltatia
 				}
 				if (demoralized > 0)
 				{
-					combatLog.bombardmentStrings.Add(GameController.PrintName(bombarder) + " has bombarded " + GameController.PrintName(target) + "(" + (chance + dist) + "0% hit chance): " + demoralized + " demoralized.");
+					combatLog?.bombardmentStrings.Add(GameController.PrintName(bombarder) + " has bombarded " + GameController.PrintName(target) + "(" + (chance + dist) + "0% hit chance): " + demoralized + " demoralized.");
 				}
 				else
 				{
-					combatLog.bombardmentStrings.Add(GameController.PrintName(bombarder) + " has bombarded " + GameController.PrintName(target) + "(" + (chance + dist) + "0% hit chance): no effect.");
+					combatLog?.bombardmentStrings.Add(GameController.PrintName(bombarder) + " has bombarded " + GameController.PrintName(target) + "(" + (chance + dist) + "0% hit chance): no effect.");
 				}
 				this.RecordAction(demoralizeAction);
 
@@ -3398,7 +3396,7 @@ namespace veltatia
 				BombardmentAction action1 = new BombardmentAction(bombarder, target, chance + dist, bombarder.Strength, shots, 0);
 				this.DoAction(action1);
 				this.RecordAction(action1);
-				combatLog.bombardmentStrings.Add(GameController.PrintName(bombarder) + " has bombarded " + GameController.PrintName(target) + "(" + (chance + dist) + "0% hit chance): no effect.");
+				combatLog?.bombardmentStrings.Add(GameController.PrintName(bombarder) + " has bombarded " + GameController.PrintName(target) + "(" + (chance + dist) + "0% hit chance): no effect.");
 
 			}
 		}

@@ -703,7 +703,7 @@ namespace veltatia {
 		internal NewTurnAction StartNewTurn() {
 			// The hours tip is skipped only on the first turn started by this state object.
 			if (!isFirstTurn) {
-                UnityMain.tutorialController.ShowHoursTip();
+                UnityMain.tutorialController?.ShowHoursTip();
             }
             isFirstTurn = false;
 			Utilities.DebugAssert(turn < Scenario.EndingTurn, "Game should never move past last turn in Scenario");
@@ -720,7 +720,7 @@ namespace veltatia {
 			// restore them after DoNewTurnAction clears them.
 			if (Scenario.NightTurns.Contains(nextTurn)) {
                 newTurnAction = new NewTurnAction(nextTurn, newDay, map.ApproachFires, markers.Initiative, activeFaction);
-                UnityMain.tutorialController.ShowNightTip();
+                UnityMain.tutorialController?.ShowNightTip();
 			} else {
 				newTurnAction = new NewTurnAction(nextTurn, newDay, initiative: markers.Initiative, initiatingFaction: activeFaction);
 			}

@@ -701,7 +701,7 @@ namespace veltatia
 
             // The combat preview is set when the end hex is next to a unit of the other faction
             // during the player's turn.
-            if (FactionIsAdjacent(activeFaction, path.LastOne()) && UnityMain.mapper.game.State.IsPlayerTurn())
+            if (FactionIsAdjacent(activeFaction, path.LastOne()) && UnityMain.mapper != null && UnityMain.mapper.game.State.IsPlayerTurn())
             {
                 CombatPredictions.previewUnit = unit;
                 CombatPredictions.DirtyPreviewUnit = true;
@@ -751,7 +751,7 @@ namespace veltatia
         {
             RemoveApproachFires(u);
             RemoveZOC(u);
-            CombatView.removeThornsForHex.Add(u.CurrentHex);
+            CombatView.removeThornsForHex?.Add(u.CurrentHex);
         }
 
         public void AddUnitToHex(Unit u)
@@ -1311,7 +1311,7 @@ namespace veltatia
                     // The attack constructor scales and clamps the total again to the range 1 to
                     // 10.
                     approachFires.Add(new ApproachFire(enemy, unit, chance + modifier));
-                    UnityMain.Instance.game.RemoveAttacksForUnit(enemy);
+                    Game.EventListener.RemoveAttacksForUnit(enemy);
                 }
             }
         }
@@ -1383,7 +1383,7 @@ namespace veltatia
             {
                 if (Equals(approachFire.Defender, unit))
                 {
-                    UnityMain.Instance.game.RemoveAttacksForUnit(approachFire.Attacker);
+                    Game.EventListener.RemoveAttacksForUnit(approachFire.Attacker);
                 }
             }
 
@@ -2533,7 +2533,7 @@ namespace veltatia
             {
                 if (FactionExertsZOC(unit.Formation.EnemyFaction, hiestMan) && hiestMan != startHex)
                 {
-                    UnityMain.tutorialController.ShowZOCRetreatLossesTip(hiestMan);
+                    UnityMain.tutorialController?.ShowZOCRetreatLossesTip(hiestMan);
                     ZOCLoss++;
                 }
             }

@@ -591,7 +591,7 @@ namespace veltatia
 		{
 			// The tutorial tip is shown only once per process, because the flag is static and is
 			// never reset here.
-			if (!checkDemoralizationTip) {
+			if (!checkDemoralizationTip && UnityMain.mapper != null) {
 				checkDemoralizationTip = true;
 				Vector3 hex;
 				// deathHex 0 means the unit has not died, so the tip is placed at the current hex.
@@ -602,7 +602,7 @@ namespace veltatia
 					hex = UnityMain.mapper.PixelForHex(this.deathHex, UnityMain.mapper.game.State.Map.Hexgrid);
 				}
 
-				UnityMain.tutorialController.ShowTip("Demoralization", new UnityEngine.Vector3(hex.x, hex.y, 0), false);
+				UnityMain.tutorialController?.ShowTip("Demoralization", new UnityEngine.Vector3(hex.x, hex.y, 0), false);
 			}
 
 			this.demoralizations += anAction.Pips;
@@ -1176,7 +1176,7 @@ namespace veltatia
 		public bool MoraleCheck(int aRoll0_9)
 		{
 			Utilities.DebugAssert( (aRoll0_9 >= 0) && (aRoll0_9 <= 9),  "Die face should be 0..9");
-			if (!moraleTipCheck) {
+			if (!moraleTipCheck && UnityMain.mapper != null) {
 				moraleTipCheck = true;
 				Vector3 hex;
 				if( this.deathHex == 0 ) {
@@ -1185,7 +1185,7 @@ namespace veltatia
 				else {
 					hex = UnityMain.mapper.PixelForHex(this.deathHex, UnityMain.mapper.game.State.Map.Hexgrid);
 				}
-				UnityMain.tutorialController.ShowTip("Morale", new UnityEngine.Vector3(hex.x, hex.y, 0), false);
+				UnityMain.tutorialController?.ShowTip("Morale", new UnityEngine.Vector3(hex.x, hex.y, 0), false);
 			}
 	
 			// A 0 always passes and a 9 always fails; otherwise the roll passes when it is below

@@ -11,14 +11,8 @@ namespace wbtscli {
 	/// </summary>
 	public class Program {
 
-		/// <summary>
-		/// The data folder shipped beside the assembly; bare file names that are not files are
-		/// looked up here.
-		/// </summary>
-		public static readonly string DataDir = Path.Combine(AppContext.BaseDirectory, "Resources", "Data");
-
 		public static int Main(string[] args) {
-			string scenario = args.Length > 0 ? args[0] : Path.Combine(DataDir, "gettysburg.scn");
+			string scenario = args.Length > 0 ? args[0] : "gettysburg.scn";
 			Game game = new Game { saveOnQuit = false };
 			CliController controller = new CliController();
 			game.AttachGameController(controller);
@@ -56,9 +50,13 @@ namespace wbtscli {
 			{ Formation.FactionType.CSA, new RandomAIPlayer() }
 		};
 
+		/// <summary>
+		/// A name that is not a file is looked up in Resources/Data beside the assembly, the way
+		/// the game reads its shipped data.
+		/// </summary>
 		public string ReadFileText(string filename) {
-			string data = Path.Combine(Program.DataDir, filename);
-			return File.ReadAllText(!File.Exists(filename) && File.Exists(data) ? data : filename);
+			UnityEngine.TextAsset data = File.Exists(filename) ? null : UnityEngine.Resources.Load<UnityEngine.TextAsset>("Data/" + filename);
+			return data != null ? data.text : File.ReadAllText(filename);
 		}
 
 		public void WriteFileText(string filename, string contents) {
