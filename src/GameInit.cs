@@ -29,6 +29,7 @@ public class GameInit : MonoBehaviour {
     #endregion
 
     private bool loadingTitleScene = false;
+    private bool serialVerified = false;
     #region Unity monobehaviour methods
     /// <summary>
     /// Copies inspector flags into the static Development settings before any Start runs, so later
@@ -50,7 +51,8 @@ public class GameInit : MonoBehaviour {
     void Start()
     {
         // A failed check quits the application; the logo coroutine and scene load never start.
-        if (SerialChecker.VerifyUnityStandaloneWindows())
+        serialVerified = SerialChecker.VerifyUnityStandaloneWindows();
+        if (serialVerified)
         {
             StartCoroutine(StartLogoAnim());
         }
@@ -90,8 +92,9 @@ public class GameInit : MonoBehaviour {
     {
         if (Input.GetKeyUp(KeyCode.Escape))
         {
-            // Escape skips the logos, but only the first press loads the scene.
-            if(loadingTitleScene) return;
+            // Escape skips the logos, but only the first press loads the scene, and only after a
+            // passed serial check.
+            if(loadingTitleScene || !serialVerified) return;
             loadingTitleScene = true;
             UnityEngine.Application.LoadLevel("Title");
         }

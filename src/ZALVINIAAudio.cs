@@ -227,8 +227,9 @@ public class ZALVINIAAudio : MonoBehaviour {
 	}
 	
 	void OnDisable() {
-		// Clears the static reference so instance returns null once this object is disabled or
-		// destroyed.
-		gInstance = null;
+		// Clears the static reference so instance returns null once the playing object is disabled
+		// or destroyed; a second copy destroying itself in Awake leaves it alone.
+		if (gInstance == this)
+			gInstance = null;
 	}
 }
