@@ -5,9 +5,12 @@ using UnityEngine;
 public class ApiUrl
 {
     /// <summary>
-    /// Shared, mutable root. Changing it affects only URLs built after the change.
+    /// Shared, mutable root, set by the environment variable PBEM_API_ROOT_URL when present. Changing it
+    /// affects only URLs built after the change. The ping and ServerMessages URLs take their host from it.
     /// </summary>
-    public static string API_ROOT_URL = "http://www.game-server.example/PBEM2/";
+    public static string API_ROOT_URL = Environment.GetEnvironmentVariable("PBEM_API_ROOT_URL") ?? "http://www.game-server.example/PBEM2/";
+    public const string GAME_ID = "gttt_pc";
+    public static string Host { get { return new Uri(API_ROOT_URL).GetLeftPart(UriPartial.Authority); } }
 
     private String url;
     private bool hasParams;

@@ -82,7 +82,7 @@ public class ChooseOnlineGame : MonoBehaviour
 	// Use this for initialization
 	void Start ()
 	{
-        pbem = new PBEM("YOUR_PBEM_APPLICATION_ID");
+        pbem = new PBEM(ApiUrl.GAME_ID);
 		table = GetComponentInChildren<UITable>();
 		scrollView = GetComponentInChildren<UIScrollView>();
 		zaldatro.Utilities.JustifyInPanel(table.gameObject, table.GetComponentInParent<UIPanel>(), AxisType.X_Only);

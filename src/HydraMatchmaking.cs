@@ -163,7 +163,7 @@ public class HydraMatchmaking : MonoBehaviour
 			gameSetup.ScenarioName = "Campaign";
 		}
 
-		PBEM pbem = new PBEM("gttt_pc");
+		PBEM pbem = new PBEM(ApiUrl.GAME_ID);
 
 		//new-pbem-configuration
 		bool isPaired = this.pairedCheckBox.checkMark.enabled;

@@ -38,7 +38,7 @@ public static class JSONClass
 	{
 		savedGameState = gameState;
 		savedGameFile = gameFile;
-		PBEM pbem = new PBEM("YOUR_GAME_ID");
+		PBEM pbem = new PBEM(ApiUrl.GAME_ID);
 		gameFile.Data = MySerializer.Serialize(typeof(GameState), gameState);
 
 		string nextPlayer = gameFile.PlayerNext;

@@ -28,7 +28,7 @@ public class Login : MonoBehaviour
 
 		LoginStarted = true;
         // Create a new PBEM class
-        PBEM pbem = new PBEM("gttt_pc");
+        PBEM pbem = new PBEM(ApiUrl.GAME_ID);
 
 		/* Gettting CDKEY */
 		string CDKEY = GameUtils.GetCDKey(username.GetComponent<UIInput>().value);

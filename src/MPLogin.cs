@@ -31,7 +31,7 @@ public class MPLogin : MonoBehaviour {
 
         _remember = _success = false;
 
-        _pbem = new PBEM("PBEM_GAME_ID");
+        _pbem = new PBEM(ApiUrl.GAME_ID);
 
         DontDestroyOnLoad(gameObject);
     }

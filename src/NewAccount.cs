@@ -92,7 +92,7 @@ public class NewAccount : MonoBehaviour {
 	}
 	public void OnSubmit()
 	{
-		PBEM pbem = new PBEM( "YOUR_PBEM_GAME_ID" );
+		PBEM pbem = new PBEM( ApiUrl.GAME_ID );
 		MultiplayerEvents.RequestSent( "Register" );
 		
 		pbem.Register( userInput.GetComponent<UIInput>().value, passInput.GetComponent<UIInput>().value,  GameUtils.GetCDKey( userInput.GetComponent<UIInput>().value ), emailInput.GetComponent<UIInput>().value, PostRegister );

@@ -26,7 +26,7 @@ public class NotificationSystem : MonoBehaviour {
             return;
         }
 
-        _pbem = new PBEM("PBEM_GAME_ID");
+        _pbem = new PBEM(ApiUrl.GAME_ID);
 
         _time           = 0.0f;
         _firstTime      = false;

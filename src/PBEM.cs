@@ -319,7 +319,7 @@ public class PBEM
 	public void PingServer(Action callback)
 	{
 		ApiUrl url = urlBuilder.NewApiUrl("list_challenges.php").AddParam("GameName", gameName);
-        string url2 = "http://pingpbem.example/v1/client/lastchangedate/gameurl/gttt_pc/userid/" + userID;
+        string url2 = ApiUrl.Host + "/v1/client/lastchangedate/gameurl/" + ApiUrl.GAME_ID + "/userid/" + userID;
         HTTP.Request request = new HTTP.Request("get", url2);
 		AddRequestHeaders(request, auth:true);
 		request.Send((completedRequest) => {

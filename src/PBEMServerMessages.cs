@@ -201,7 +201,7 @@ public class PBEMServerMessages
         if(login != string.Empty)
             url.AddParam("login", login);
 
-        HTTP.Request request = new HTTP.Request("get", "http://www.pbem-server.example/ServerMessages_test/battle_of_the_bulge_ios/messages_list_main.php");
+        HTTP.Request request = new HTTP.Request("get", ApiUrl.Host + "/ServerMessages_test/battle_of_the_bulge_ios/messages_list_main.php");
 
         AddRequestHeaders(request);
         request.Send((HTTP.Request completedRequest) =>

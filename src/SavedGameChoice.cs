@@ -91,7 +91,7 @@ public class SavedGameChoice : MonoBehaviour
 		if (pbemGame == null)
 			return;
 		MultiplayerEvents.RequestSent("Download");
-		new PBEM("PBEM_GAME_ID").DownloadGame(pbemGame, PostDownloadGame);
+		new PBEM(ApiUrl.GAME_ID).DownloadGame(pbemGame, PostDownloadGame);
 	}
 
 	private void PostDownloadGame(PBEMGameFile file)

@@ -137,7 +137,7 @@ public class UnityMain : MonoBehaviour
 	    MPWinner = veltatia.Formation.FactionType.Neutral;
         _instance = this;
 
-		pbem = new PBEM("PBEM_GAME_ID");
+		pbem = new PBEM(ApiUrl.GAME_ID);
 	    NoMoreUploadsWeHaveAWinner = false;
 
 		IsWaitingForMP = false;
@@ -211,7 +211,7 @@ public class UnityMain : MonoBehaviour
 			NoMoreUploadsWeHaveAWinner = true;
 			Debug.LogError("WE HAVE A WINNER ******"+game.State.WinnerFaction);
 			if (gameFile.GameOver) {
-	            PBEM pbem = new PBEM("PBEM_GAME_ID");
+	            PBEM pbem = new PBEM(ApiUrl.GAME_ID);
                 MultiplayerEvents.RequestSent("Mark");
 				pbem.MarkGameViewed(gameFile.InstanceID, this.PostMarkGameViewed, 1);
 			}
@@ -319,7 +319,7 @@ public class UnityMain : MonoBehaviour
                 NoMoreUploadsWeHaveAWinner = true;
                 Debug.LogError("WE HAVE A WINNER from load ****** : " + game.State.WinnerFaction);
                 if (gameSetup.pbemGameFile.GameOver) {
-                    PBEM pbem = new PBEM("PBEM_GAME_ID");
+                    PBEM pbem = new PBEM(ApiUrl.GAME_ID);
                     MultiplayerEvents.RequestSent("Mark");
                     pbem.MarkGameViewed(gameSetup.pbemGameFile.InstanceID, this.PostMarkGameViewed, 1);
                 }

@@ -7,7 +7,7 @@ public class Username : MonoBehaviour
 
     void OnEnable()
     {
-		PBEM pbem = new PBEM("PBEM_GAME_ID");
+		PBEM pbem = new PBEM(ApiUrl.GAME_ID);
 		user.GetComponent<UILabel>().text = pbem.CurrentUser;
 		Debug.Log("Current User: "+pbem.CurrentUser);
 	}
