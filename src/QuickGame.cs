@@ -88,6 +88,10 @@ public class QuickGame: MonoBehaviour {
 				aMatch.LocalPlayerNumber,
 				aMatch.RemotePlayer.Identity.UserName,
 				aMatch.RemotePlayerNumber));
+			// The FileIO callbacks are assigned before the scenario is read, so that reading it and
+			// saving have read and write methods set.
+			FileIO.Instance.ReadFileMethod = new FileIO.ReadFileCallback (zaldatro.Utilities.ReadFileText);
+			FileIO.Instance.WriteFileMethod = new FileIO.WriteFileCallback (zaldatro.Utilities.WriteFileText);
 			Game g = new Game ();
 			// With fac fixed to CSA, only the Beta branch runs. Alpha keeps an empty ID and the
 			// local user becomes BetaPlayerID.
@@ -109,11 +113,7 @@ public class QuickGame: MonoBehaviour {
 			g.State.Meta.MatchID = aMatch.ID;
 			g.State.Meta.MatchName = aMatch.Name;
 
-			// The FileIO callbacks are assigned before SaveGame so that saving has read and write
-			// methods set.
-			FileIO.Instance.ReadFileMethod = new FileIO.ReadFileCallback (zaldatro.Utilities.ReadFileText);
-			FileIO.Instance.WriteFileMethod = new FileIO.WriteFileCallback (zaldatro.Utilities.WriteFileText);
-			g.SaveGame ();
+			g.SaveGame (g.SaveName);
 
 			// PostStart runs only after SaveGame, so it receives the save name and state that were
 			// just saved.
