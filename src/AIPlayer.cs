@@ -197,7 +197,8 @@ public class AIPlayer : IPlayer
 				IList<int> targets = new List<int>();
 				// Example: on turn 3, with the nearest confederate 10 hexes from any open CSA
 				// objective, USA units head for the seminary area.
-				if (state.Turn < 6 && GetClosestDistanceToCSAObjectives(state, csaUnits, csaObjs) >= 8) {
+				// With every CSA-aspired objective CSA-owned there is none to guard: the seminary it is.
+				if ((state.Turn < 6 || csaObjs.Count == 0) && GetClosestDistanceToCSAObjectives(state, csaUnits, csaObjs) >= 8) {
 					targets = SelectSpaceNearSeminary();
 
 					if(targets.Contains(selectedUnit.CurrentHex)) {
@@ -206,8 +207,7 @@ public class AIPlayer : IPlayer
 						return ControllerReply.Different;
 					}
 				} else {
-					// Throws if every CSA-aspired objective is already CSA-owned, because csaObjs
-					// is then empty.
+					// csaObjs is not empty here (see above).
 					int bestTarget = SelectMostThreatenedCsaObjective(state, csaUnits, csaObjs);
 					targets = new int[]{ bestTarget };
 

@@ -5,8 +5,8 @@ using UnityEngine;
 using mcts;
 
 /// <summary>
-/// Tree-search opponent. It searches once per turn, then replays the stored decision sequence one
-/// step per query.
+/// Tree-search opponent. It searches, then replays the stored decision sequence one step per query
+/// while the stored answers fit the queries.
 /// </summary>
 public class AIPlayer_MCTS : IPlayer
 {
@@ -61,14 +61,14 @@ public class AIPlayer_MCTS : IPlayer
 		mcts.SetSearchPriority(System.Threading.ThreadPriority.Lowest);
 
 		
+		// Read after the sleep, so it reflects however many playouts finished in that window.
+		aiDecision = mcts.ReportBestMove();
+		decisionIndex = 0;
+
 		if (Parameters.DumpTrees)
 		{
 			mcts.DumpTree();
 		}
-		
-		// Read after the sleep, so it reflects however many playouts finished in that window.
-		aiDecision = mcts.ReportBestMove();
-		decisionIndex = 0;
 		
 		DateTime endTime = System.DateTime.Now;
 
@@ -81,7 +81,7 @@ public class AIPlayer_MCTS : IPlayer
 	
 	/// <summary>
 	/// Answers come from the stored decision list in order, one per query. Once the list runs out,
-	/// a random available option is used.
+	/// a new search is made; if it gives no fitting answer, a random available option is used.
 	/// </summary>
 	private ControllerReply SelectMove<T>(GameState state, List<T> available, out T selected)
 	{
@@ -91,14 +91,15 @@ public class AIPlayer_MCTS : IPlayer
 
 		if (available.Count > 0)
 		{
-			if (decisionIndex < aiDecision.Count)
+			// A stored answer that is not one of this query's options (a marker, the opponent or
+			// another query came between) calls for a new search from this state. A search cannot
+			// start at a hex query (int), as the unit picked before it is not in the saved state.
+			if (!StoredDecisionFits(available) && typeof(T) != typeof(int))
 			{
-				// Logs a warning on a type mismatch, but the cast on the next line still runs and
-				// would throw.
-				if (!(aiDecision[decisionIndex] is T))
-				{
-					UnityEngine.Debug.LogWarning("MCTS AI Decision Neutral!!");
-				}
+				PrepareTurn(state);
+			}
+			if (StoredDecisionFits(available))
+			{
 				selected = (T)aiDecision[decisionIndex++];
 
 			}
@@ -117,6 +118,11 @@ public class AIPlayer_MCTS : IPlayer
 		mcts.DescendTree(selected);
 
 		return ControllerReply.Selected;
+	}
+
+	private bool StoredDecisionFits<T>(List<T> available)
+	{
+		return aiDecision != null && decisionIndex < aiDecision.Count && aiDecision[decisionIndex] is T && available.Contains((T)aiDecision[decisionIndex]);
 	}
 
 	public ControllerReply SelectUnitForMove(GameState state, List<int> available, out Unit selected)

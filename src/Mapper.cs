@@ -267,9 +267,9 @@ public class Mapper : MonoBehaviour {
                     // hightlight on what path we will take
 
                     Hexgrid.Path path = null;
-                    if (Game.endSpaceToPath.ContainsKey(overHexIndex))
+                    if (game.endSpaceToPath.ContainsKey(overHexIndex))
                     {
-                        path = Game.endSpaceToPath[overHexIndex];
+                        path = game.endSpaceToPath[overHexIndex];
                     }
                     if (path != null && path.Count > 1)
                     {

@@ -84,8 +84,8 @@ namespace mcts
 
 	#region Public methods
 		/// <summary>
-		/// The first call creates and starts the threads. Later calls re-root the existing threads
-		/// at the new state and keep whatever of their DAGs can be reused.
+		/// The first call creates and starts the threads. Later calls re-root the stopped threads
+		/// at the new state, keep whatever of their DAGs can be reused, and start them again.
 		/// </summary>
 		public void SearchForBestMove(GameState state)
 		{
@@ -106,6 +106,7 @@ namespace mcts
 					// The count is reset so NumPlayouts reflects only the search for this state.
 					threads[i].NumPlayouts = 0;
 				}
+				this.ResumeSearch();
 			}
 		}
 
@@ -228,8 +229,7 @@ namespace mcts
 					}
 				}
 			}
-			// Search restarts after voting, so the threads keep working until the next StopSearch.
-			this.ResumeSearch();
+			// The threads stay stopped until the next SearchForBestMove, so none outlives the game.
 			return results;
 		}
 

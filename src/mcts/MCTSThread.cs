@@ -246,12 +246,14 @@ namespace mcts
             lock (this)
             {
                 DagNode node = this.root.Target;
-                for (int levelIndex = 0; levelIndex < this.lockLevel; levelIndex++)
+                for (int levelIndex = 0; levelIndex < this.lockLevel && node != null; levelIndex++)
                 {
-                    // This relies on each earlier lock leaving exactly one out-edge at its level,
-                    // which is then index 0.
-                    node = node.OutEdges[0].Target;
+                    // Each earlier lock leaves at most one out-edge at its level, which is then
+                    // index 0. A lock that matched no edge leaves nothing below it.
+                    node = node.OutEdges.Count > 0 ? node.OutEdges[0].Target : null;
                 }
+                if (node == null)
+                    return;
                 // Iterates over a copy because RemoveOutgoingEdge changes outEdges.
                 foreach (DagEdge edge in new List<DagEdge>(node.OutEdges))
                 {
@@ -514,6 +516,8 @@ namespace mcts
 				/* We were at an expanded node. Use UCT to select the move. */
 				bool flipValues = (state.ActiveFaction != this.myFaction);
 				DagEdge edge = currentPlayoutNode.SelectEdgeUCT(this.rand, flipValues);
+				if (this.LeavesTree(edge.Selection, moves))
+					return moves[this.rand.Next(moves.Count)];
 				this.currentPlayoutNode = edge.Target;
 				// The node is taken out of the queue while on the current path, so a recycle
 				// during this playout cannot reuse it. It is queued again in CompletePlayout.
@@ -528,7 +532,13 @@ namespace mcts
 			else if(this.expandedEdge == null)
 			{
 				/* We were at an un-expanded node.*/
-				this.expandedEdge = this.currentPlayoutNode.Expand(this.rand);
+				DagEdge expanded = this.currentPlayoutNode.Expand(this.rand);
+				if (this.LeavesTree(expanded.Selection, moves))
+				{
+					this.currentPlayoutNode.RemoveOutgoingEdge(expanded);
+					return moves[this.rand.Next(moves.Count)];
+				}
+				this.expandedEdge = expanded;
 				if (this.playoutEdges.Contains(this.expandedEdge))
 					throw new System.InvalidOperationException("Cycle detected");
 				this.playoutEdges.Add(this.expandedEdge);
@@ -556,6 +566,18 @@ namespace mcts
 			 */
 
 			return moves[this.rand.Next(moves.Count)];
+		}
+
+		/// <summary>
+		/// The dice can bring a node a query its moves were not made for (a marker, other units).
+		/// Then the playout leaves the tree at this node and goes on at random.
+		/// </summary>
+		private bool LeavesTree<T>(object selection, List<T> moves)
+		{
+			if (selection is T && moves.Contains((T)selection))
+				return false;
+			this.expandedEdge = this.playoutEdges[this.playoutEdges.Count - 1];
+			return true;
 		}
 
 		/// <summary>

@@ -18,7 +18,7 @@ namespace veltatia
 			SelectNumFromBeginning
 		}
 
-		public static bool useSyncRandom;
+		[ThreadStatic] public static bool useSyncRandom;
 		
 		internal Dice ()
 		{

@@ -17,16 +17,18 @@ namespace veltatia
        	
         #region Public Properties
         public static bool DEBUG_actions = false;
-        public static Game EventListener = null;
+        [ThreadStatic] public static Game EventListener;
 
         public static float DamagesModifier = .75f;
         public static float ApproachDamageModifier = 1f;
 
-        private static bool checkSplitFireTip = false;
-        private static bool checkHitTip = false;
-        private static bool checkAdvanceAfterCombatTip = false;
-        private static bool checkSecondRoundTip = false;
-        private static bool mustEndCombat = true;
+        [ThreadStatic] private static bool checkSplitFireTip;
+        [ThreadStatic] private static bool checkHitTip;
+        [ThreadStatic] private static bool checkAdvanceAfterCombatTip;
+        [ThreadStatic] private static bool checkSecondRoundTip;
+        // Per thread, as the MCTS playouts run games on their own threads; unset reads as true.
+        [ThreadStatic] private static bool? mustEndCombatOnThread;
+        private static bool mustEndCombat { get { return mustEndCombatOnThread ?? true; } set { mustEndCombatOnThread = value; } }
 
         public EventHandler<CombatEndedEventArgs> CombatEndedEvent;
 
@@ -138,7 +140,7 @@ namespace veltatia
         private Dictionary<KeyValuePair<Unit, Unit>, int> attackHitsAppr;
         private Formation.FactionType lastAttacker;
         private Dictionary<Map.Engagement, List<Map.Advance>> advanceOpportunities;
-        public static SerializableDictionari<int, Hexgrid.Path> endSpaceToPath = new SerializableDictionari<int, Hexgrid.Path>();
+        public SerializableDictionari<int, Hexgrid.Path> endSpaceToPath = new SerializableDictionari<int, Hexgrid.Path>();
         [fsIgnore]
         private CombatLog combatLog;
         private bool isWaitingForMP = false;
@@ -1152,6 +1154,7 @@ namespace veltatia
             if (!UnityMain.IsMPGame)
             {
                 state.Actions.Clear();
+                state.CommitActions();
             }
             
          }
@@ -3240,7 +3243,9 @@ namespace veltatia
                
 
 					((List<int>)state.Phase["unitsAvailable"]).Remove(selectedUnit.ID);
-					((List<int>)state.Phase["unitsSelected"]).Add(selectedUnit.ID);
+					// A unit with no move recorded has nothing for Undo to take back.
+					if (endSpaces.Count > 0)
+						((List<int>)state.Phase["unitsSelected"]).Add(selectedUnit.ID);
 
 					state.Phase["rallySpace"] = -1;
 				}

@@ -87,7 +87,7 @@ namespace veltatia {
 			meta = new GameMeta();
 			meta.ScenarioFile = scenarioFilename;
 			actions = new ActionList();
-			committedActionIndex = 0;
+			committedActionIndex = -1;
 			units = new List<Unit>();
 			Scenario = new Scenario(scenarioFilename, units);
 			Rules.Instance.Load(Scenario.RulesFile);
@@ -134,7 +134,7 @@ namespace veltatia {
 			meta = new GameMeta();
 			meta.ScenarioFile = scenarioFilename;
 			actions = new ActionList();
-			committedActionIndex = 0;
+			committedActionIndex = -1;
 			units = new List<Unit>();
 			Scenario = new Scenario(scenarioFilename, units);
 			Rules.Instance.Load(Scenario.RulesFile);
@@ -677,6 +677,9 @@ namespace veltatia {
 				// stack current phase state temporarily while we restore
 				RestorePhaseState = Phase;
 				Phase = new PhaseState();
+				// The unit picked before a hex query is not saved: restore at its unit query.
+				if (restorePhaseState.Query == QueryType.SelectHexForMove || restorePhaseState.Query == QueryType.SelectHexForBombardment || restorePhaseState.Query == QueryType.SelectHexForAdvance)
+					restorePhaseState.Query--;
 			}
 		}
 
@@ -762,9 +765,8 @@ namespace veltatia {
 		}
 
 		public bool UndoableActionExists() {
-			// With committedActionIndex = 4, undo needs at least 5 actions. At the initial index
-			// 0, a single action still counts as undoable.
-			return Actions.Count >= (committedActionIndex + 1);
+			// Only actions after committedActionIndex can be undone.
+			return Actions.Count > (committedActionIndex + 1);
 		}
 
 		public void ExecuteTransientAction(TransientAction anAction) {

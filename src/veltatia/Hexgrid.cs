@@ -909,7 +909,7 @@ namespace veltatia
         {
             int delta = 0;
 
-            lock (this)
+            lock (hexDistanceMemoization)
             {
                 // first order the hexes so that hex1 is always the lower spaced hex. For memoization purposes
                 if (hex2 < hex1)

@@ -74,7 +74,7 @@ namespace veltatia
 		[fsProperty]               public		 bool        predictedShatteredCSA	= false;			// for CSA when attacking
 		[fsProperty]               public		 bool		 predictedShatteredUSA	= false;			// for USA when attacking
 
-		private static bool moraleTipCheck;
+		[ThreadStatic] private static bool moraleTipCheck;
 
 		public Unit()
 		{
@@ -99,7 +99,7 @@ namespace veltatia
 			ResetDamages ();
 		}
 
-		static bool checkDemoralizationTip = false;
+		[ThreadStatic] static bool checkDemoralizationTip;
 
 		public string Badge
 		{
@@ -589,8 +589,8 @@ namespace veltatia
 
 		public void DoDemoralizeAction(DemoralizeAction anAction)
 		{
-			// The tutorial tip is shown only once per process, because the flag is static and is
-			// never reset here.
+			// The tutorial tip is shown only once per thread, because the flag is thread-static and
+			// is never reset here.
 			if (!checkDemoralizationTip && UnityMain.mapper != null) {
 				checkDemoralizationTip = true;
 				Vector3 hex;

@@ -45,10 +45,14 @@ namespace wbtscli {
 	/// </summary>
 	public class CliController : IGameController, IGameView {
 
-		private Dictionary<Formation.FactionType, IPlayer> players = new Dictionary<Formation.FactionType, IPlayer> {
-			{ Formation.FactionType.USA, new RandomAIPlayer() },
-			{ Formation.FactionType.CSA, new RandomAIPlayer() }
-		};
+		private Dictionary<Formation.FactionType, IPlayer> players;
+
+		public CliController(IPlayer usa = null, IPlayer csa = null) {
+			players = new Dictionary<Formation.FactionType, IPlayer> {
+				{ Formation.FactionType.USA, usa ?? new RandomAIPlayer() },
+				{ Formation.FactionType.CSA, csa ?? new RandomAIPlayer() }
+			};
+		}
 
 		/// <summary>
 		/// A name that is not a file is looked up in Resources/Data beside the assembly, the way

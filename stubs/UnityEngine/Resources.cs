@@ -15,8 +15,12 @@ namespace UnityEngine
 		public static Object Load(string path) { return Load(path, typeof(Object)); }
 		public static T Load<T>(string path) where T : Object { return Load(path, typeof(T)) as T; }
 
+		// host side: prefabs a host builds in memory (a test's scene), found before the files and the blank placeholders
+		public static readonly Dictionary<string, Object> Prefabs = new Dictionary<string, Object>();
+
 		static Object Load(string path, Type type)
 		{
+			if (Prefabs.TryGetValue(path, out var prefab) && prefab) return prefab;
 			var full = Path.Combine(AppContext.BaseDirectory, "Resources", path);
 			var dir = Path.GetDirectoryName(full);
 			var file = Directory.Exists(dir) ? Directory.GetFiles(dir, Path.GetFileName(full) + ".*")
