@@ -27,7 +27,7 @@ namespace UnityEngine
 				.FirstOrDefault(f => Path.GetFileNameWithoutExtension(f) == Path.GetFileName(full)) : null;
 			if (file != null) return file.EndsWith(".asset") ? LoadAsset(file) : new TextAsset(Path.GetFileName(full), File.ReadAllText(file));
 			if (type == typeof(Sprite)) return new Sprite { name = Path.GetFileName(path) };
-			if (type == typeof(Object) || type == typeof(GameObject)) return new GameObject(Path.GetFileName(path), false);
+			if (type == typeof(Object) || type == typeof(GameObject)) { var blank = new GameObject(Path.GetFileName(path), false); blank.AddComponent<SpriteRenderer>(); return blank; }
 			return null;
 		}
 
