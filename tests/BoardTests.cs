@@ -5,9 +5,21 @@ using veltatia;
 using Xunit;
 
 // A local battle on the board: the objects the Board and Map scenes hold, built by hand, and the player loop ticked.
-public class BoardTests
+public class BoardTests : IDisposable
 {
-	public BoardTests() { PlayerLoop.Reset(); }
+	static readonly System.Reflection.FieldInfo gameThread = typeof(UnityMain).GetField("gameThread", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+	public BoardTests()
+	{
+		PlayerLoop.Reset();
+		UserPrefs.SetString("Game Type", string.Empty); // an online game's pref would start the board online
+	}
+	// Reset destroys UnityMain, which interrupts the game thread
+	public void Dispose()
+	{
+		var thread = (System.Threading.Thread)gameThread.GetValue(null);
+		PlayerLoop.Reset();
+		Assert.True(thread == null || thread.Join(5000));
+	}
 
 	static GameObject Obj(string name, GameObject parent = null, bool active = true)
 	{
@@ -34,6 +46,7 @@ public class BoardTests
 		setup.GameType = gameType;
 		var prefabs = Obj("Prefabs", null, false);
 		var hud = Obj("Main NGUI UI");
+		hud.AddComponent<UIRoot>();
 		Hook("HistoryHtml", Screen("RU.0", hud)).AddComponent<HtmlViewer>();
 		foreach (var key in new[] { "Reinforcements Button", "Flyout Menu Button", "Show SubMenu", "Calendar Button",
 			"Turn Button", "Turn Progress Button", "Victory Button", "Formation Button", "GM Share Button", "GM.2 Mail", "GM.2 Facebook",
@@ -209,14 +222,27 @@ public class BoardTests
 		}
 	}
 
+	// As in a real frame's time, the game thread runs on to its next wait (0.5 ms parked) before a frame, so the
+	// frames a game needs do not depend on the machine's speed.
+	static void Settle()
+	{
+		var t = (System.Threading.Thread)gameThread.GetValue(null);
+		var clock = System.Diagnostics.Stopwatch.StartNew();
+		for (long calm = 0; t != null && t.IsAlive && clock.ElapsedMilliseconds < 5000; System.Threading.Thread.Yield())
+			if ((t.ThreadState & System.Threading.ThreadState.WaitSleepJoin) == 0) calm = clock.ElapsedTicks;
+			else if (clock.ElapsedTicks - calm > System.Diagnostics.Stopwatch.Frequency / 2000) break;
+	}
+
 	static bool TickUntil(Func<bool> done, int maxFrames, bool watch = true)
 	{
 		for (int i = 0; i < maxFrames; i++)
 		{
+			Settle();
 			if (done()) return true;
 			if (watch) Watch();
 			PlayerLoop.Tick(0.1f);
 		}
+		Settle();
 		return done();
 	}
 
@@ -258,11 +284,12 @@ public class BoardTests
 		Assert.True(TickUntil(() => Asked(main, QueryType.SelectUnitForMove) && main.game.State.Map.UnitLocation(unit) == from, 300));
 		Assert.True(TickUntil(() => pips.CurrentLoc == from, 100));
 
-		// the human ends each of its moves at once; the AI moves a CSA unit
+		// the human ends each of its moves at once and declines combat initiative; the AI moves a CSA unit
 		var csa = main.game.State.Map.UnitsInPlay.Where(u => u.Formation.Faction == Formation.FactionType.CSA).ToDictionary(u => u, u => u.CurrentHex);
 		Assert.True(TickUntil(() =>
 		{
 			if (Asked(main, QueryType.SelectUnitForMove)) UnityMain.SetInputSelection(null, UnityMain.InputSelectionType.Commit);
+			if (Asked(main, QueryType.PlayCombatInitiative)) UnityMain.SetInputSelection(false, UnityMain.InputSelectionType.Boolean);
 			return csa.Any(p => main.game.State.Map.UnitLocation(p.Key) != p.Value);
 		}, 3000));
 	}
@@ -283,7 +310,7 @@ public class BoardTests
 		Assert.True(TickUntil(() => !UnityMain.SetRequestSave, 10));
 		Assert.True(System.IO.File.Exists(System.IO.Path.Combine(zaldatro.Utilities.dataPath, file)));
 
-		var thread = (System.Threading.Thread)typeof(UnityMain).GetField("gameThread", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
+		var thread = (System.Threading.Thread)gameThread.GetValue(null);
 		UIHook.GetUIHook("GM.1 Main Menu").SendMessage("OnClick", null, SendMessageOptions.DontRequireReceiver);
 		Assert.True(TickUntil(() => Application.loadedLevelName == "Title", 10, false));
 		Assert.True(thread.Join(5000));

@@ -39,13 +39,13 @@ public class SaveAndUndoTests
 		return g;
 	}
 
-	// As Program.Main: the game runs on its own thread, whose events go to this game.
-	static void Run(Game g)
+	// As Program.Main: the game runs on its own thread, whose events go to this game; its dice are seeded (same game every run).
+	static void Run(Game g, int seed = 0)
 	{
 		g.State.Meta.AlphaPlayerType = "a";
 		g.State.Meta.BetaPlayerType = "a";
 		Exception error = null;
-		var t = new Thread(() => { try { g.SetEventListener(g); g.RunGame(); } catch (Exception e) { error = e; } });
+		var t = new Thread(() => { try { Dice.useSyncRandom = true; g.State.Dice.Seed = seed; g.SetEventListener(g); g.RunGame(); } catch (Exception e) { error = e; } });
 		t.Start();
 		Assert.True(t.Join(60000));
 		Assert.True(error == null, error?.ToString());
@@ -162,7 +162,7 @@ public class SaveAndUndoTests
 				stage = 1;
 				return ControllerReply.Selected;
 			};
-			Run(g);
+			Run(g, i);
 		}
 		Assert.True(done);
 	}

@@ -7,7 +7,11 @@ using Xunit;
 // The game's start on the stand-in engine, and the menus behind the serial check, built as a scene holds them.
 public class StartAndMenusTests
 {
-	public StartAndMenusTests() { PlayerLoop.Reset(); }
+	public StartAndMenusTests()
+	{
+		PlayerLoop.Reset();
+		TitleSceneController.LoadOnlineDirectly = false; // left set by an online turn's return to the online menu
+	}
 
 	static GameObject Obj(string name, GameObject parent = null, bool active = true)
 	{

@@ -15,6 +15,7 @@ namespace UnityEngine
 		internal static readonly List<(float time, MonoBehaviour target, string method)> invokes = new List<(float, MonoBehaviour, string)>();
 		internal static readonly List<Coroutine> coroutines = new List<Coroutine>();
 		static readonly List<Action> posted = new List<Action>();
+		internal static int world; // counts Resets: work begun in an earlier world posts nothing into this one
 
 		// runs the action on the loop's thread during the next Tick (callbacks from worker threads)
 		internal static void Post(Action action) { lock (posted) posted.Add(action); }
@@ -65,6 +66,7 @@ namespace UnityEngine
 			foreach (var o in all) if (!(o is GameObject go) || go.transform.parentT == null) Kill(o);
 			destroyQueue.Clear(); invokes.Clear(); coroutines.Clear();
 			lock (posted) posted.Clear();
+			world++;
 			frame = 0; quitSent = false;
 			Time.time = Time.realtimeSinceStartup = 0; Time.deltaTime = 1 / 60f; Time.timeScale = 1;
 			Application.isQuitting = false;

@@ -34,12 +34,13 @@ namespace HTTP
 		// The request runs on a worker thread; response stays null on a transport failure.
 		public void Send(Action<Request> callback)
 		{
+			int world = PlayerLoop.world;
 			Task.Run(() => {
 				try {
 					using (HttpResponseMessage r = client.Send(message)) response = new Response(r);
 				} catch (Exception) {
 				}
-				if (callback != null) PlayerLoop.Post(() => callback(this));
+				if (callback != null) PlayerLoop.Post(() => { if (world == PlayerLoop.world) callback(this); });
 			});
 		}
 	}
