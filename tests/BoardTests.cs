@@ -122,6 +122,17 @@ public class BoardTests : IDisposable
 		ps.PipPrefab = pip;
 		ps.unitNameMaterials = new[] { new Material(), new Material() };
 		mapper.PipSetPrefab = pipSet;
+		// the reinforcements dialog the human's move query shows when off-map units may enter
+		var re = Screen("RE.0", hud);
+		var offscreen = re.AddComponent<OffscreenUnitsDialog>();
+		re.AddComponent<UIPanel>();
+		re.AddComponent<UIScrollView>();
+		Add<UIGrid>("Grid", re);
+		Add<UISprite>("Panel", re);
+		Obj("RE Button Column", re);
+		offscreen.UnitPrefab = Add<UnitInfo>("RE Unit", prefabs).gameObject;
+		Obj("Pips", offscreen.UnitPrefab);
+		offscreen.PipSetPrefab = pipSet;
 		var rig = Obj("Camera Rig", map);
 		Obj("Main Camera", rig).AddComponent<Camera>().tag = "MainCamera";
 		var input = Obj("Input", map);

@@ -2456,6 +2456,7 @@ namespace veltatia
                 
                 if (arrSObj != null)
                 {
+                    arrSObj.myAdvances.RemoveAll(x => !x.IsPossible(state.Map)); // an approach-fire advance may outlive its shattered attacker or its unmoved defender
                     foreach (var advance in arrSObj.myAdvances)
                     {
                         if (!checkAdvanceAfterCombatTip && UnityMain.mapper != null)
