@@ -3,6 +3,7 @@ using System.Linq;
 using UnityEngine;
 using veltatia;
 using Xunit;
+using static Scene;
 
 // A local battle on the board: the objects the Board and Map scenes hold, built by hand, and the player loop ticked.
 public class BoardTests : IDisposable
@@ -21,15 +22,6 @@ public class BoardTests : IDisposable
 		Assert.True(thread == null || thread.Join(5000));
 	}
 
-	static GameObject Obj(string name, GameObject parent = null, bool active = true)
-	{
-		var go = new GameObject(name);
-		go.SetActive(active);
-		if (parent != null) go.transform.parent = parent.transform;
-		return go;
-	}
-	static T Add<T>(string name, GameObject parent = null) where T : Component { return Obj(name, parent).AddComponent<T>(); }
-	static GameObject Hook(string key, GameObject parent) { var go = Obj(key, parent); go.AddComponent<UIHook>(); return go; }
 	// a screen's root: a hook shown while its code is on the screen stack
 	static GameObject Screen(string key, GameObject parent) { var go = Hook(key, parent); go.SetActive(false); go.AddComponent<ScreenIndex>().ScreenNames = new[] { key }; return go; }
 	static void Set(object o, string field, object value) { o.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).SetValue(o, value); }

@@ -3,6 +3,7 @@ using System.Linq;
 using UnityEngine;
 using veltatia;
 using Xunit;
+using static Scene;
 
 // The game's start on the stand-in engine, and the menus behind the serial check, built as a scene holds them.
 public class StartAndMenusTests
@@ -13,17 +14,7 @@ public class StartAndMenusTests
 		TitleSceneController.LoadOnlineDirectly = false; // left set by an online turn's return to the online menu
 	}
 
-	static GameObject Obj(string name, GameObject parent = null, bool active = true)
-	{
-		var go = new GameObject(name);
-		go.SetActive(active);
-		if (parent != null) go.transform.parent = parent.transform;
-		return go;
-	}
-	static T Add<T>(string name, GameObject parent = null) where T : Component { return Obj(name, parent).AddComponent<T>(); }
-	static GameObject Hook(string key, GameObject parent = null) { var go = Obj(key, parent); go.AddComponent<UIHook>(); return go; }
 	static ScreenIndex Panel(string code, GameObject parent = null) { var s = Add<ScreenIndex>(code, parent); s.ScreenNames = new[] { code }; return s; }
-	static void Click(GameObject go) { go.SendMessage("OnClick", null, SendMessageOptions.DontRequireReceiver); }
 	static void Ticks(int n, float dt = 1 / 60f) { for (int i = 0; i < n; i++) PlayerLoop.Tick(dt); }
 	// a prefab: a child of an inactive holder, so only its copies wake
 	static GameObject Prefab(string name) { return Obj(name, Obj("Prefabs", null, false)); }
