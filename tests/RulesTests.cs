@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using veltatia;
 using Xunit;
 
@@ -15,9 +16,9 @@ public class RulesTests
 
 	public RulesTests() { game = NewGame("gettysburg.scn"); }
 
-	static Game NewGame(string scenario)
+	static Game NewGame(string scenario, IPlayer usa = null, IPlayer csa = null)
 	{
-		var c = new wbtscli.CliController();
+		var c = new wbtscli.CliController(usa, csa);
 		var g = new Game { saveOnQuit = false };
 		g.AttachGameController(c);
 		g.AttachGameView(c);
@@ -159,6 +160,35 @@ public class RulesTests
 		meredith.Morale = 1;
 		meredith.Demoralizations = 5;
 		Assert.Equal(2, meredith.PipsToRally());
+	}
+
+	// A side's player that notes each list of units it is asked to move, then quits the game.
+	public class MoveAsker : DispatchProxy
+	{
+		public List<List<int>> Asked = new List<List<int>>();
+		protected override object Invoke(MethodInfo method, object[] args)
+		{
+			Assert.Equal("SelectUnitForMove", method.Name);
+			Asked.Add(new List<int>((List<int>)args[1]));
+			return ControllerReply.Quit;
+		}
+	}
+
+	[Fact]
+	public void TheSideOfANightRalliedFormationMovesIt()
+	{
+		IPlayer usa = DispatchProxy.Create<IPlayer, MoveAsker>(), csa = DispatchProxy.Create<IPlayer, MoveAsker>();
+		Game g = NewGame("gettysburg.scn", usa, csa);
+		Unit ferguson = g.State.Units.First(u => u.Commander == "Ferguson");   // his formation's only unit
+		g.State.Map.ShatterFromReplay(ferguson);
+		g.State.Turn = 4;
+		Assert.Equal(HourType.Night, g.State.TurnType);
+		Assert.Equal(Formation.FactionType.USA, g.State.ActiveFaction);
+		g.State.Markers.UnpulledMarkers = new List<Marker> { new Marker(Formation.FactionType.Neutral, ferguson.Formation, false) };
+		g.RunGame();
+		Assert.False(ferguson.IsShattered);
+		Assert.Empty(((MoveAsker)usa).Asked);
+		Assert.Equal(new List<int> { ferguson.ID }, Assert.Single(((MoveAsker)csa).Asked));
 	}
 
 	[Fact]

@@ -1693,6 +1693,10 @@ namespace veltatia
             if (isMovementMarker && this.state.TurnType == HourType.Night)
             {
                 this.RallyShatteredUnits(pulledMarker.Formation);
+                if (this.state.FormationHasMovableUnits(pulledMarker.Formation))
+                {
+                    this.SetActiveFaction(pulledMarker.Formation.Faction);
+                }
             }
             return pulledMarker;
         }
