@@ -618,6 +618,7 @@ public class BoardSceneController : VeltatiaGUIController
         else
         {
             UnityMain.mapper.game.State.WinnerFaction = state.WinnerFaction;
+            TournamentScore.Resigned = true;
             UnityMain.UploadCheck = true;
         }
     }

@@ -203,7 +203,7 @@ public class UnityMain : MonoBehaviour
 				return;
 		}
 		 if (gameFile.GameOver) {
-				game.State.WinnerFaction = (veltatia.Formation.FactionType)(gameFile.WinningSide == 1 ? 2 : 1);
+				game.State.WinnerFaction = (veltatia.Formation.FactionType)gameFile.WinningSide;
 	        	MPWinner = game.State.WinnerFaction;
 		}
 
@@ -265,6 +265,7 @@ public class UnityMain : MonoBehaviour
 		}
         Debug.LogError("MODIFIER: " + veltatia.Game.DamagesModifier);
 		UploadCheck = false;
+		TournamentScore.Resigned = false;
 		mainThread = Thread.CurrentThread;
 		tutorialController = FindObjectOfType(typeof (TutorialController)) as TutorialController;
 		

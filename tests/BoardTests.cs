@@ -27,14 +27,14 @@ public class BoardTests : IDisposable
 	static void Set(object o, string field, object value) { o.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).SetValue(o, value); }
 
 	// Board scene: GameSetup, UnityMain, the HUD hooks BoardSceneController looks up; Map scene: Mapper and its prefabs
-	static UnityMain Build(string gameType)
+	internal static UnityMain Build(string gameType)
 	{
 		// kept from the Title level
 		var audio = Obj("ZALVINIA_AudioManager");
 		var emitter = audio.AddComponent<FMOD_StudioEventEmitter>();
 		var music = audio.AddComponent<ZALVINIAAudio>();
 		music.bgm = music.weather = emitter;
-		var setup = Add<GameSetup>("GameSetup");
+		var setup = GameSetup.Instance();
 		setup.GameType = gameType;
 		var prefabs = Obj("Prefabs", null, false);
 		var hud = Obj("Main NGUI UI");
@@ -236,7 +236,7 @@ public class BoardTests : IDisposable
 			else if (clock.ElapsedTicks - calm > System.Diagnostics.Stopwatch.Frequency / 2000) break;
 	}
 
-	static bool TickUntil(Func<bool> done, int maxFrames, bool watch = true)
+	internal static bool TickUntil(Func<bool> done, int maxFrames, bool watch = true)
 	{
 		for (int i = 0; i < maxFrames; i++)
 		{

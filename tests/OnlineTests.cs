@@ -33,6 +33,7 @@ public class OnlineTests : IDisposable
 		MultiplayerEvents.RequestCallbackEvent -= said.Add;
 		server.Stop();
 		PlayerLoop.Reset();
+		UnityMain.IsMPGame = false; // left set by an online board, where a local game's board would clear it
 	}
 
 	static void Until(Func<bool> done)
@@ -339,11 +340,32 @@ public class OnlineTests : IDisposable
 		OpponentUploads("alice", id, "bob", 2, Formation.FactionType.USA);
 		UseCookieOf("bob");
 		Assert.False(ListedGame(id).myself.Viewed);
+		Assert.Equal(1, ListedGame(id).WinningSide);
 		UnityMain main = WaitingBoard(id);
 		Until(() => said.Count == 2);
 		Assert.True(UnityMain.NoMoreUploadsWeHaveAWinner);
-		Assert.NotEqual(Formation.FactionType.Neutral, main.game.State.WinnerFaction);
+		Assert.Equal(Formation.FactionType.USA, main.game.State.WinnerFaction);
 		Assert.True(ListedGame(id).myself.Viewed);
+	}
+
+	[Fact]
+	public void ResignationOnTheBoardIsUploadedAsResigned()
+	{
+		SignIn("bob", 1);
+		int id = server.AddGame("bob", "alice", Map);
+		SavedGameChoice row = Add<SavedGameChoice>("Row");
+		row.SetGame(ListedGame(id), null);
+		row.ConfirmButtonPressed(null);
+		Until(() => Application.loadedLevelName == "Board");
+		BoardTests.Build(GameSetup.Instance().GameType);
+		Assert.True(BoardTests.TickUntil(() => UnityMain.InputRequested, 3000, false));
+		Scene.Click(UIHook.GetUIHook("GM.1 Resign"));
+		Formation.FactionType winner = UnityMain.Instance.game.State.WinnerFaction;
+		Until(() => Application.loadedLevelName == "Title");
+		Assert.True(server.Resigned(id));
+		PBEMGame game = ListedGame(id);
+		Assert.True(game.GameOver);
+		Assert.Equal((int)winner, game.WinningSide);
 	}
 
 	[Fact]

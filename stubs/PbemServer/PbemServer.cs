@@ -29,7 +29,7 @@ public sealed class PbemServer
 	{
 		public int ChallengeId, Id, TurnNum, TurnSide, LastTurnSide, WinningSide;
 		public string GameName, Status = "Active", TurnPlayer, LastMovePlayer = "", LastChangeDate, GameOverDate = "", CreatedBy, MiscData, Data = "{}";
-		public bool GameOver;
+		public bool GameOver, Resigned;
 		public DateTime TurnStart = DateTime.Now;
 		public List<Player> Players = new List<Player>();
 	}
@@ -103,6 +103,12 @@ public sealed class PbemServer
 			g.Players.ForEach(p => p.TimeLeft = secondsLeft);
 			return g.Id;
 		}
+	}
+
+	/// <summary>Whether the last turn uploaded to the game said that its player resigned.</summary>
+	public bool Resigned(int gameId)
+	{
+		lock (gate) return games.Find(g => g.Id == gameId).Resigned;
 	}
 
 	/// <summary>A message of the day; to "" is to every user.</summary>
@@ -205,6 +211,7 @@ public sealed class PbemServer
 				game.LastMovePlayer = user;
 				game.LastTurnSide = me.Side;
 				game.TurnStart = DateTime.Now;
+				game.Resigned = q["Resigned"] == "1";
 				if (q["GameOver"] == "1") {
 					game.GameOver = true;
 					game.WinningSide = Int(q["WinningSide"]);
