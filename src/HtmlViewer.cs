@@ -26,8 +26,8 @@ public class HtmlViewer : MonoBehaviour
             return;
         }	
 		string path = Application.streamingAssetsPath + "/HTML/" + _setURL;
-		// UriBuilder turns the local path into a file URI for the web component.
-		var uri = new UriBuilder(path).Uri;
+		// The rooted local path becomes a file URI for the web component.
+		var uri = new Uri(path);
 		_webComponent.GetComponent<HtmlTexture>().Show();
 		_webComponent.Source = uri;
     }

@@ -39,7 +39,13 @@ public class BoardTests : IDisposable
 		var prefabs = Obj("Prefabs", null, false);
 		var hud = Obj("Main NGUI UI");
 		hud.AddComponent<UIRoot>();
-		Hook("HistoryHtml", Screen("RU.0", hud)).AddComponent<HtmlViewer>();
+		var web = Obj("Web View", hud);
+		web.AddComponent<GUITexture>();
+		web.AddComponent<Awesomium.Unity.WebUIComponentHandler>();
+		Set(Hook("HistoryHtml", Screen("RU.0", hud)).AddComponent<HtmlViewer>(), "_webComponent", web.AddComponent<Awesomium.Unity.WebUIComponent>());
+		var html = web.AddComponent<HtmlTexture>();
+		html._lowerLeft = Obj("Lower Left", hud);
+		html._upperRight = Obj("Upper Right", hud);
 		foreach (var key in new[] { "Reinforcements Button", "Flyout Menu Button", "Show SubMenu", "Calendar Button",
 			"Turn Button", "Turn Progress Button", "Victory Button", "Formation Button", "GM Share Button", "GM.2 Mail", "GM.2 Facebook",
 			"GM.2 Twitter", "AlphaForms", "BravoForms", "GS.0 History", "RU.0 Back2", "GM.1 Main Menu",
@@ -135,7 +141,9 @@ public class BoardTests : IDisposable
 		predictions.unitPreview = Obj("Unit Preview", map).transform;
 
 		Add<CombatView>("Combat View", map);
-		Obj("UI Camera", hud).AddComponent<Camera>().tag = "UICamera";
+		var uiCamera = Obj("UI Camera", hud);
+		uiCamera.AddComponent<Camera>().tag = "UICamera";
+		uiCamera.AddComponent<UICamera>();
 		var tail = Obj("Tail", hud);
 		tail.AddComponent<MeshFilter>();
 		tail.AddComponent<MeshRenderer>();
@@ -265,6 +273,23 @@ public class BoardTests : IDisposable
 		var eg = UIHook.GetUIHook("EG.0");
 		Assert.True(TickUntil(() => eg.activeInHierarchy, 100));
 		Assert.Equal(main.game.State.WinnerFaction + " Victory", eg.GetComponentsInChildren<TMPro.TextMeshPro>().First(t => t.name == "Winner").text);
+	}
+
+	[Fact]
+	public void HistoryButtonsShowTheirShippedPages()
+	{
+		var main = Build("pva");
+		Assert.True(TickUntil(() => main.game != null, 10, false));
+		var web = UnityEngine.Object.FindObjectOfType<Awesomium.Unity.WebUIComponent>();
+		foreach (var (button, page) in new[] { ("GS.0 History", "index.htm"), ("CalHistory", "Calendar_Day.htm"), ("FormHistory", "Scenario_Day 1.htm") })
+		{
+			Click(UIHook.GetUIHook(button));
+			Assert.True(web.Source.IsFile);
+			Assert.Equal(page, System.IO.Path.GetFileName(web.Source.LocalPath));
+			Assert.True(System.IO.File.Exists(web.Source.LocalPath));
+			Click(UIHook.GetUIHook("RU.0 Back2"));
+			web.Source = null;
+		}
 	}
 
 	[Fact]

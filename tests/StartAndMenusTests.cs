@@ -253,6 +253,20 @@ public class StartAndMenusTests
 	}
 
 	[Fact]
+	public void IntroMoviePlaysAndJumpPausesIt()
+	{
+		var movie = new MovieTexture();
+		var screen = Obj("Movie");
+		screen.AddComponent<MeshRenderer>().material.mainTexture = movie;
+		screen.AddComponent<MoviePlayer>();
+		Ticks(1);
+		Assert.True(movie.isPlaying);
+		Input.SimulateButton("Jump");
+		Ticks(1);
+		Assert.False(movie.isPlaying);
+	}
+
+	[Fact]
 	public void UserSettingsPersistAndMusicFollowsThem()
 	{
 		UserPrefs.SetInt("MusicEnabled", 0);

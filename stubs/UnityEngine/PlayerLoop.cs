@@ -35,6 +35,7 @@ namespace UnityEngine
 			Time.time += Time.deltaTime;
 			Time.realtimeSinceStartup += deltaTime;
 			Input.NextFrame();
+			GUI.NextFrame();
 			var behaviours = Behaviours();
 			foreach (var b in behaviours) if (!b.started && Alive(b)) { b.started = true; b.Send("Start"); }
 			foreach (var b in behaviours) if (Alive(b)) b.Send("Update");
@@ -72,6 +73,7 @@ namespace UnityEngine
 			Application.isQuitting = false;
 			Application.loadedLevelName = null;
 			Input.NextFrame(); Input.NextFrame();
+			GUI.NextFrame(); GUI.NextFrame();
 		}
 
 		// deferred destroys at the end of the frame
@@ -136,7 +138,8 @@ namespace UnityEngine
 		static string Dir(string path) { Directory.CreateDirectory(path); return path; }
 		public static string persistentDataPath { get { return Dir(Environment.GetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH") ?? Path.Combine(Path.GetTempPath(), "UnityPlayer")); } }
 		public static string dataPath { get { return Dir(Path.Combine(persistentDataPath, "Data")); } }
-		public static string streamingAssetsPath { get { return Dir(Path.Combine(dataPath, "StreamingAssets")); } }
+		// StreamingAssets ships beside the program, as Resources does
+		public static string streamingAssetsPath { get { return Path.Combine(AppContext.BaseDirectory, "StreamingAssets"); } }
 		public static bool isPlaying { get { return true; } }
 		public static bool isEditor { get { return false; } }
 		public static int targetFrameRate { get; set; }
@@ -164,19 +167,23 @@ namespace UnityEngine
 	public static class Input
 	{
 		static HashSet<KeyCode> next = new HashSet<KeyCode>(), now = new HashSet<KeyCode>();
+		static HashSet<string> nextButtons = new HashSet<string>(), buttons = new HashSet<string>();
 		// host/test side: the key counts as down, held and released during the next frame only
 		public static void SimulateKey(KeyCode key) { next.Add(key); }
-		internal static void NextFrame() { now = next; next = new HashSet<KeyCode>(); }
+		// host/test side: the virtual button (e.g. "Jump") counts as pressed during the next frame only
+		public static void SimulateButton(string buttonName) { nextButtons.Add(buttonName); }
+		internal static void NextFrame() { now = next; next = new HashSet<KeyCode>(); buttons = nextButtons; nextButtons = new HashSet<string>(); }
 		public static bool GetKey(KeyCode key) { return now.Contains(key); }
 		public static bool GetKeyDown(KeyCode key) { return now.Contains(key); }
 		public static bool GetKeyUp(KeyCode key) { return now.Contains(key); }
 		public static bool GetMouseButton(int button) { return false; }
 		public static bool GetMouseButtonDown(int button) { return false; }
 		public static bool GetMouseButtonUp(int button) { return false; }
-		public static bool GetButtonDown(string buttonName) { return false; }
+		public static bool GetButtonDown(string buttonName) { return buttons.Contains(buttonName); }
 		public static float GetAxis(string axisName) { return 0; }
 		public static Vector3 mousePosition { get { return Vector3.zero; } }
-		public static string inputString { get { return ""; } }
+		// the characters of this frame's keys that type one (a KeyCode below 127 is its character)
+		public static string inputString { get { return new string(now.Where(k => k == KeyCode.Backspace || (k >= KeyCode.Space && (int)k < 127)).Select(k => (char)k).ToArray()); } }
 	}
 
 	// thread-safe: the rules run on worker threads and log from there

@@ -48,7 +48,7 @@ namespace UnityEngine
 	public class Material : Object
 	{
 		public Color color { get; set; } = Color.white;
-		public Texture mainTexture { get; internal set; }
+		public Texture mainTexture { get; set; }
 	}
 	public class Mesh : Object
 	{
@@ -81,7 +81,11 @@ namespace UnityEngine
 	public class GUITexture : GUIElement { public Rect pixelInset { get; set; } }
 	public static class GUI
 	{
-		public static bool Button(Rect position, string text) { return false; }
+		static HashSet<string> next = new HashSet<string>(), now = new HashSet<string>();
+		// host/test side: the button with this label counts as clicked during the next frame only
+		public static void SimulateClick(string text) { next.Add(text); }
+		internal static void NextFrame() { now = next; next = new HashSet<string>(); }
+		public static bool Button(Rect position, string text) { return now.Contains(text); }
 	}
 	public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
 
