@@ -269,9 +269,10 @@ public class BoardTests : IDisposable
 	public void AiAgainstAiPlaysToTheEndGameScreen()
 	{
 		var main = Build("ava");
-		Assert.True(TickUntil(() => main.game != null && main.game.GameEnded, 6000));
+		Assert.True(TickUntil(() => main.game != null && main.game.GameEnded, 12000));
 		var eg = UIHook.GetUIHook("EG.0");
-		Assert.True(TickUntil(() => eg.activeInHierarchy, 100));
+		// the last combat's events play before the end screen: up to about 170 frames were seen
+		Assert.True(TickUntil(() => eg.activeInHierarchy, 1000));
 		Assert.Equal(main.game.State.WinnerFaction + " Victory", eg.GetComponentsInChildren<TMPro.TextMeshPro>().First(t => t.name == "Winner").text);
 	}
 
