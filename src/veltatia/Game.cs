@@ -1763,12 +1763,20 @@ namespace veltatia
                     this.state.Map.SetHostileHexes(defender);
                     Utilities.DebugAssert(defender.HostileHexes.Count > 0, "Must have hostile hexes to retreat from");
                     retreatingUnits.Add(defender);
-                    if (UnityMain.mapper != null) CombatView.defenderCavalryRetreatTexts?.Add(new CombatView.CombatText((Vector3)UnityMain.mapper.PixelForHex(defender.CurrentHex, UnityMain.mapper.game.state.Map.Hexgrid), "SCREENED", 2f, 2f));
+                    if (UnityMain.mapper != null && CombatView.defenderCavalryRetreatTexts != null)
+                    {
+                        var screenedText = new CombatView.CombatText((Vector3)UnityMain.mapper.PixelForHex(defender.CurrentHex, UnityMain.mapper.game.state.Map.Hexgrid), "SCREENED", 2f, 2f);
+                        CombatView.defenderCavalryRetreatTexts.Add(screenedText);
+                    }
                 }
                 else
                 {
                     log = log + "\n" + defender + " fails to skirmish.";
-                    if (UnityMain.mapper != null) CombatView.defenderCavalryRetreatTexts?.Add(new CombatView.CombatText((Vector3)UnityMain.mapper.PixelForHex(defender.CurrentHex, UnityMain.mapper.game.state.Map.Hexgrid), "ENGAGED", 5f, 5f));
+                    if (UnityMain.mapper != null && CombatView.defenderCavalryRetreatTexts != null)
+                    {
+                        var engagedText = new CombatView.CombatText((Vector3)UnityMain.mapper.PixelForHex(defender.CurrentHex, UnityMain.mapper.game.state.Map.Hexgrid), "ENGAGED", 5f, 5f);
+                        CombatView.defenderCavalryRetreatTexts.Add(engagedText);
+                    }
                 }
                 DebugLogEvent(this, new DebugLogEventArgs(log));
             }
@@ -2195,7 +2203,10 @@ namespace veltatia
                             checkSplitFireTip = true;
                             var pos = UnityMain.mapper.PixelForHex(attack.Attacker.CurrentHex,
                                 state.Map.Hexgrid);
-                            UnityMain.tutorialController?.ShowTip("Splitting Fire", new Vector3(pos.x, pos.y, 0), false);
+                            if (UnityMain.tutorialController != null)
+                            {
+                                UnityMain.tutorialController.ShowTip("Splitting Fire", new Vector3(pos.x, pos.y, 0), false);
+                            }
                         }
                     }
                 }
@@ -2219,7 +2230,10 @@ namespace veltatia
                 var arrow = new CombatView.CombatFireArrow(attack.Attacker.Formation.Faction,
                     attack.Attacker.CurrentHex, attack.Defender.CurrentHex,
                     chanceT, isApproach);
-                CombatView.combatFireArrow?.Add(arrow);
+                if (CombatView.combatFireArrow != null)
+                {
+                    CombatView.combatFireArrow.Add(arrow);
+                }
 
                 if (!isPrediction)
                 {
@@ -2307,7 +2321,10 @@ namespace veltatia
                         pos = (Vector3) UnityMain.mapper.PixelForHex(damagedUnit.CurrentHex, state.Map.Hexgrid);
                     else
                         pos = (Vector3)UnityMain.mapper.PixelForHex(damagedUnit.deathHex, state.Map.Hexgrid);
-                    UnityMain.tutorialController?.ShowTip("Hit Resolution", new Vector3(pos.x, pos.y, 0), false);
+                    if (UnityMain.tutorialController != null)
+                    {
+                        UnityMain.tutorialController.ShowTip("Hit Resolution", new Vector3(pos.x, pos.y, 0), false);
+                    }
 				}
 
 				HitAction hitAction = damagedUnit.AddHits(hits);
@@ -2398,7 +2415,10 @@ namespace veltatia
 
         public void RemoveAttacksForUnit(Unit u)
         {
-            CombatView.removeArrowForHex?.Add(u.CurrentHex);
+            if (CombatView.removeArrowForHex != null)
+            {
+                CombatView.removeArrowForHex.Add(u.CurrentHex);
+            }
             List<KeyValuePair<Unit, Unit>> tobeRemoved, tobeRemovedAppr;
             tobeRemoved = tobeRemovedAppr = new List<KeyValuePair<Unit, Unit>>();
             foreach (var hits in attackHits)
@@ -2468,7 +2488,10 @@ namespace veltatia
                             if (state.IsPlayerTurn())
                             {
                                 var pos = UnityMain.mapper.PixelForHex(advance.Attacker.CurrentHex, state.Map.Hexgrid);
-                                UnityMain.tutorialController?.ShowTip("Advance After Combat", new Vector3(pos.x, pos.y, 0), false);
+                                if (UnityMain.tutorialController != null)
+                                {
+                                    UnityMain.tutorialController.ShowTip("Advance After Combat", new Vector3(pos.x, pos.y, 0), false);
+                                }
                             }
                                 
                             checkAdvanceAfterCombatTip = true;
@@ -3377,11 +3400,17 @@ namespace veltatia
 				}
 				if (demoralized > 0)
 				{
-					combatLog?.bombardmentStrings.Add(GameController.PrintName(bombarder) + " has bombarded " + GameController.PrintName(target) + "(" + (chance + dist) + "0% hit chance): " + demoralized + " demoralized.");
+					if (combatLog != null)
+					{
+						combatLog.bombardmentStrings.Add(GameController.PrintName(bombarder) + " has bombarded " + GameController.PrintName(target) + "(" + (chance + dist) + "0% hit chance): " + demoralized + " demoralized.");
+					}
 				}
 				else
 				{
-					combatLog?.bombardmentStrings.Add(GameController.PrintName(bombarder) + " has bombarded " + GameController.PrintName(target) + "(" + (chance + dist) + "0% hit chance): no effect.");
+					if (combatLog != null)
+					{
+						combatLog.bombardmentStrings.Add(GameController.PrintName(bombarder) + " has bombarded " + GameController.PrintName(target) + "(" + (chance + dist) + "0% hit chance): no effect.");
+					}
 				}
 				this.RecordAction(demoralizeAction);
 
@@ -3406,7 +3435,10 @@ namespace veltatia
 				BombardmentAction action1 = new BombardmentAction(bombarder, target, chance + dist, bombarder.Strength, shots, 0);
 				this.DoAction(action1);
 				this.RecordAction(action1);
-				combatLog?.bombardmentStrings.Add(GameController.PrintName(bombarder) + " has bombarded " + GameController.PrintName(target) + "(" + (chance + dist) + "0% hit chance): no effect.");
+				if (combatLog != null)
+				{
+					combatLog.bombardmentStrings.Add(GameController.PrintName(bombarder) + " has bombarded " + GameController.PrintName(target) + "(" + (chance + dist) + "0% hit chance): no effect.");
+				}
 
 			}
 		}

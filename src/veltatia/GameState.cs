@@ -706,7 +706,9 @@ namespace veltatia {
 		internal NewTurnAction StartNewTurn() {
 			// The hours tip is skipped only on the first turn started by this state object.
 			if (!isFirstTurn) {
-                UnityMain.tutorialController?.ShowHoursTip();
+                if (UnityMain.tutorialController != null) {
+                    UnityMain.tutorialController.ShowHoursTip();
+                }
             }
             isFirstTurn = false;
 			Utilities.DebugAssert(turn < Scenario.EndingTurn, "Game should never move past last turn in Scenario");
@@ -723,7 +725,9 @@ namespace veltatia {
 			// restore them after DoNewTurnAction clears them.
 			if (Scenario.NightTurns.Contains(nextTurn)) {
                 newTurnAction = new NewTurnAction(nextTurn, newDay, map.ApproachFires, markers.Initiative, activeFaction);
-                UnityMain.tutorialController?.ShowNightTip();
+                if (UnityMain.tutorialController != null) {
+                    UnityMain.tutorialController.ShowNightTip();
+                }
 			} else {
 				newTurnAction = new NewTurnAction(nextTurn, newDay, initiative: markers.Initiative, initiatingFaction: activeFaction);
 			}

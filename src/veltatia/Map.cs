@@ -751,7 +751,10 @@ namespace veltatia
         {
             RemoveApproachFires(u);
             RemoveZOC(u);
-            CombatView.removeThornsForHex?.Add(u.CurrentHex);
+            if (CombatView.removeThornsForHex != null)
+            {
+                CombatView.removeThornsForHex.Add(u.CurrentHex);
+            }
         }
 
         public void AddUnitToHex(Unit u)
@@ -2533,7 +2536,10 @@ namespace veltatia
             {
                 if (FactionExertsZOC(unit.Formation.EnemyFaction, hiestMan) && hiestMan != startHex)
                 {
-                    UnityMain.tutorialController?.ShowZOCRetreatLossesTip(hiestMan);
+                    if (UnityMain.tutorialController != null)
+                    {
+                        UnityMain.tutorialController.ShowZOCRetreatLossesTip(hiestMan);
+                    }
                     ZOCLoss++;
                 }
             }

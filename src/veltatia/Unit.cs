@@ -602,7 +602,9 @@ namespace veltatia
 					hex = UnityMain.mapper.PixelForHex(this.deathHex, UnityMain.mapper.game.State.Map.Hexgrid);
 				}
 
-				UnityMain.tutorialController?.ShowTip("Demoralization", new UnityEngine.Vector3(hex.x, hex.y, 0), false);
+				if (UnityMain.tutorialController != null) {
+					UnityMain.tutorialController.ShowTip("Demoralization", new UnityEngine.Vector3(hex.x, hex.y, 0), false);
+				}
 			}
 
 			this.demoralizations += anAction.Pips;
@@ -1185,7 +1187,9 @@ namespace veltatia
 				else {
 					hex = UnityMain.mapper.PixelForHex(this.deathHex, UnityMain.mapper.game.State.Map.Hexgrid);
 				}
-				UnityMain.tutorialController?.ShowTip("Morale", new UnityEngine.Vector3(hex.x, hex.y, 0), false);
+				if (UnityMain.tutorialController != null) {
+					UnityMain.tutorialController.ShowTip("Morale", new UnityEngine.Vector3(hex.x, hex.y, 0), false);
+				}
 			}
 	
 			// A 0 always passes and a 9 always fails; otherwise the roll passes when it is below
