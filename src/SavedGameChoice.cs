@@ -17,7 +17,7 @@ public class SavedGameChoice : MonoBehaviour
 	public void SetGame(GameState aState, string dateText)
 	{
 		state = aState;
-		SetLabels(state.Meta.ScenarioName, state.Meta.BattleName, string.Empty, dateText, "Turn " + state.Turn);
+		SetLabels(state.Meta.ScenarioName, state.Meta.BattleName, string.Empty, dateText, "Turn " + state.Turn, System.IO.Path.GetFileNameWithoutExtension(state.Meta.SaveName));
 	}
 
 	/// <summary>
@@ -42,7 +42,7 @@ public class SavedGameChoice : MonoBehaviour
 		return side == 1 ? "USA" : "CSA";
 	}
 
-	private void SetLabels(string scenario, string opponent, string side, string date, string turn)
+	private void SetLabels(string scenario, string opponent, string side, string date, string turn, string saveName = "")
 	{
 		foreach (UILabel label in GetComponentsInChildren<UILabel>(true))
 		{
@@ -53,6 +53,7 @@ public class SavedGameChoice : MonoBehaviour
 				case "Side": label.text = side; break;
 				case "Date": label.text = date; break;
 				case "Turn": label.text = turn; break;
+				case "Name": label.text = saveName; break;
 			}
 		}
 	}

@@ -164,12 +164,13 @@ public class StartAndMenusTests
 		var prefab = Row("Saved Game");
 		prefab.AddComponent<SavedGameChoice>();
 		Add<UILabel>("Scenario", prefab);
+		Add<UILabel>("Name", prefab);
 		var list = List<ChooseLocalGame>("Saves");
 		list.GamePrefab = prefab;
 		Ticks(30, 0.05f);
 		var rows = list.GetComponentsInChildren<SavedGameChoice>();
 		Assert.Single(rows);
-		Assert.Equal("Day 1", rows[0].GetComponentInChildren<UILabel>().text);
+		Assert.Equal(new[] { "Day 1", "menus-open" }, rows[0].GetComponentsInChildren<UILabel>().Select(l => l.text));
 		Assert.False(File.Exists(Path.Combine(zaldatro.Utilities.dataPath, "menus-done.veltatia")));
 		Click(rows[0].GetComponentInChildren<UIButton>().gameObject);
 		list.ResumeGameButtonPressed(null);
