@@ -84,6 +84,15 @@ public class OnlineTests : IDisposable
 		return file;
 	}
 
+	// The player opens game instanceID from its row of the online list: it is downloaded and the board loads.
+	static void OpenFromItsRow(int instanceID)
+	{
+		SavedGameChoice row = Add<SavedGameChoice>("Row");
+		row.SetGame(ListedGame(instanceID), null);
+		row.ConfirmButtonPressed(null);
+		Until(() => Application.loadedLevelName == "Board");
+	}
+
 	// A game of the shipped scenario, set up as the board's UnityMain sets up an online game.
 	static veltatia.Game NewGame()
 	{
@@ -278,10 +287,7 @@ public class OnlineTests : IDisposable
 	{
 		SignIn("bob", 1);
 		int id = server.AddGame("alice", "bob", Map);
-		SavedGameChoice row = Add<SavedGameChoice>("Row");
-		row.SetGame(ListedGame(id), null);
-		row.ConfirmButtonPressed(null);
-		Until(() => Application.loadedLevelName == "Board");
+		OpenFromItsRow(id);
 		GameSetup setup = GameSetup.Instance();
 		Assert.Equal(id.ToString(), setup.MatchID);
 		Assert.Equal("{}", setup.pbemGameFile.Data);
@@ -353,10 +359,7 @@ public class OnlineTests : IDisposable
 	{
 		SignIn("bob", 1);
 		int id = server.AddGame("bob", "alice", Map);
-		SavedGameChoice row = Add<SavedGameChoice>("Row");
-		row.SetGame(ListedGame(id), null);
-		row.ConfirmButtonPressed(null);
-		Until(() => Application.loadedLevelName == "Board");
+		OpenFromItsRow(id);
 		BoardTests.Build(GameSetup.Instance().GameType);
 		Assert.True(BoardTests.TickUntil(() => UnityMain.InputRequested, 3000, false));
 		Scene.Click(UIHook.GetUIHook("GM.1 Resign"));
@@ -392,10 +395,7 @@ public class OnlineTests : IDisposable
 	{
 		SignIn("bob", 1);
 		int id = server.AddGame("bob", "alice", Map, "Tournament", 90);
-		SavedGameChoice row = Add<SavedGameChoice>("Row");
-		row.SetGame(ListedGame(id), null);
-		row.ConfirmButtonPressed(null);
-		Until(() => Application.loadedLevelName == "Board");
+		OpenFromItsRow(id);
 		Assert.InRange(GameSetup.Instance().pbemGameFile.myself.TournamentTimeLeft, 85, 90);
 
 		GameObject go = new GameObject("Clock");
