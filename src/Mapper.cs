@@ -1239,9 +1239,13 @@ public class Mapper : MonoBehaviour {
         // we allow the player to rally this turn on the same hex we came off of this turn
         if (hex == -1 && u.justRallied)
         {
-            // A unit that rallied and has no hex yet takes the first legal rally placement. That
-            // list must not be empty.
-            hex = game.State.Map.GetLegalRallyPlacements(u)[0];
+            // A unit that rallied and has no hex yet takes the first legal rally placement, when
+            // there is one.
+            List<int> rallyHexes = game.State.Map.GetLegalRallyPlacements(u);
+            if (rallyHexes != null)
+            {
+                hex = rallyHexes[0];
+            }
         }
 
         

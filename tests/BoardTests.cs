@@ -324,6 +324,38 @@ public class BoardTests : IDisposable
 	}
 
 	[Fact]
+	public void MoveQueryOfferingARalliedUnitWithNoRallyRoomIsAnswered()
+	{
+		var main = Build("pva");
+		Assert.True(TickUntil(() => Asked(main, QueryType.SelectUnitForMove) && Avail(main, "unitsAvailable").Count > 0, 3000));
+		var state = main.game.State;
+		var unit = state.UnitList(Avail(main, "unitsAvailable"))[0];
+		int formationDistance = Rules.Instance.RallyToFormationDistance, factionDistance = Rules.Instance.RallyToFactionDistance;
+		try
+		{
+			// the unit shatters and rallies where no hex is in rally range: it is still offered, off the map
+			Rules.Instance.RallyToFormationDistance = Rules.Instance.RallyToFactionDistance = 0;
+			state.Map.ShatterFromReplay(unit);
+			main.game.RallyShatteredUnits(unit.Formation);
+			Assert.True(unit.justRallied);
+			Assert.Null(state.Map.GetLegalRallyPlacements(unit));
+			UnityMain.SetInputSelection(null, UnityMain.InputSelectionType.Undo);   // nothing to undo: the query is put again
+			Assert.True(TickUntil(() => !UnityMain.InputRequested, 10));
+			Assert.True(TickUntil(() => Asked(main, QueryType.SelectUnitForMove), 300));
+			Assert.Contains(unit.ID, Avail(main, "unitsAvailable"));
+			// the move ends and the next marker is pulled
+			int unpulled = state.Markers.UnpulledMarkers.Count;
+			UnityMain.SetInputSelection(null, UnityMain.InputSelectionType.Commit);
+			Assert.True(TickUntil(() => state.Markers.UnpulledMarkers.Count < unpulled, 3000));
+		}
+		finally
+		{
+			Rules.Instance.RallyToFormationDistance = formationDistance;
+			Rules.Instance.RallyToFactionDistance = factionDistance;
+		}
+	}
+
+	[Fact]
 	public void SaveDuringPlayThenLeaveTheBoardForTitle()
 	{
 		Add<RootGUIController>("Controllers");
