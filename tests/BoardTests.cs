@@ -331,10 +331,12 @@ public class BoardTests : IDisposable
 		var state = main.game.State;
 		var unit = state.UnitList(Avail(main, "unitsAvailable"))[0];
 		int formationDistance = Rules.Instance.RallyToFormationDistance, factionDistance = Rules.Instance.RallyToFactionDistance;
+		var listener = Game.EventListener;   // per thread: on this one it may still be an earlier test's game
 		try
 		{
 			// the unit shatters and rallies where no hex is in rally range: it is still offered, off the map
 			Rules.Instance.RallyToFormationDistance = Rules.Instance.RallyToFactionDistance = 0;
+			Game.EventListener = main.game;
 			state.Map.ShatterFromReplay(unit);
 			main.game.RallyShatteredUnits(unit.Formation);
 			Assert.True(unit.justRallied);
@@ -352,6 +354,7 @@ public class BoardTests : IDisposable
 		{
 			Rules.Instance.RallyToFormationDistance = formationDistance;
 			Rules.Instance.RallyToFactionDistance = factionDistance;
+			Game.EventListener = listener;
 		}
 	}
 
