@@ -17,9 +17,8 @@ public class ApiUrl
 
     public ApiUrl(string endpoint)
     {
-        // This overload ignores endpoint and leaves the URL empty, so the result holds only the
-        // query parameters.
-        url = string.Empty;
+        // This overload places endpoint directly under the root, with no game name.
+        url = API_ROOT_URL + endpoint;
         hasParams = false;
     }
 
