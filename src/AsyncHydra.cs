@@ -108,7 +108,7 @@ public class AsyncHydra : UIHook {
     /// <summary>
     /// Logs out and logs in again with the old password, so the password is checked before the new
     /// one is set. The login replaces loginCallback and renames the GameObject. On a failed login
-    /// aCallback is never called.
+    /// aCallback reports the error.
     /// </summary>
     public void AccountChangePassword(string anOldPassword, string aNewPassword, Callback aCallback) {
         string username = Client.Instance.MyAccount.Identity.UserName;
@@ -124,6 +124,7 @@ public class AsyncHydra : UIHook {
                 });
             } else {
                 Client.Instance.Logger.Error("Cannot change password" + anError);
+                aCallback(false, anError);
             }
         });
     }

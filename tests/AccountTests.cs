@@ -171,6 +171,11 @@ public class AccountTests
 		Assert.False(ScreenIndex.ContainsScreen("AC.3"));
 		Assert.Equal("Wrong password", Call(cb => h.AccountLogin(u, "old", cb)));
 		Assert.Null(Call(cb => h.AccountLogin(u, "pw2", cb)));
+		c.oldInput.value = "wrong";
+		c.newInput.value = "pw3";
+		c.confirmInput.value = "pw3";
+		c.ChangePassword();
+		Assert.Equal("Wrong password", Message(root));
 	}
 
 	[Fact]
