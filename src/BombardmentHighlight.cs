@@ -48,7 +48,7 @@ public class BombardmentHighlight : MonoBehaviour {
                 return;
             }
 
-            if (hit.collider.gameObject == gameObject) {
+            if (hit.collider.gameObject == gameObject && attacker != null && defender != null) {
                 int expected = ExpectedDemoralization(attacker, defender);
                 defender.ExpectedDemoralizationsFromBombardment += expected;
             }
@@ -73,6 +73,9 @@ public class BombardmentHighlight : MonoBehaviour {
         }
 
         int h0 = UnityMain.mapper.game.State.Map.unitToHex[sel];
+
+        attacker = sel;
+        defender = target;
 
         List<int> unitSelected = (List<int>)UnityMain.mapper.game.State.Phase["unitsSelected"];
         // Draws only while the selected unit is not already the last entry in unitsSelected.
