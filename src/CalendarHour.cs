@@ -117,7 +117,7 @@ public class CalendarHour : MonoBehaviour
             {
                 m.nameLabel.text = m.nameLabel.text + "/" + u.Strength;
 
-                    UILabel[] loc = GetComponentsInChildren<UILabel>();
+                    UILabel[] loc = m.GetComponentsInChildren<UILabel>();
                     foreach (UILabel n in loc) {
                         if (n.gameObject.name == "Entry") {
                             StringBuilder locationList = new StringBuilder();
@@ -158,6 +158,19 @@ public class CalendarHour : MonoBehaviour
                 newm.transform.localScale = new Vector3(1, 1);
 
                 m.nameLabel.text = m.nameLabel.text + "\n" +  u.Strength;
+                foreach (UILabel n in m.GetComponentsInChildren<UILabel>()) {
+                    if (n.gameObject.name == "Entry") {
+                        StringBuilder locationList = new StringBuilder();
+                        foreach (int locations in u.StartingLocations) {
+                            foreach (KeyValuePair<int, string> Locs in state.Scenario.EntryLabels) {
+                                if (locations == Locs.Key) {
+                                    locationList.Append(Locs.Value);
+                                }
+                            }
+                            n.text = locationList.ToString();
+                        }
+                    }
+                }
             }
 
         }
