@@ -63,8 +63,8 @@ public class ChooseLocalSaves : MonoBehaviour
 		Debug.Log("Enabling ChooseLocalSaves");
 		GameSetup gameSetup = GameSetup.Instance();
 		
-		// Unlike ChooseLocalGame, loading is not reset here, so a load cut off by disabling leaves
-		// the list unable to reload.
+		// As in ChooseLocalGame, loading is reset here, since disabling stops any running load.
+		loading = false;
 		dirty = true;
 	}
 	

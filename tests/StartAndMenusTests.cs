@@ -181,6 +181,27 @@ public class StartAndMenusTests
 	}
 
 	[Fact]
+	public void LocalSavesListAgainAfterBeingHiddenWhileLoading()
+	{
+		foreach (var f in Directory.GetFiles(zaldatro.Utilities.dataPath, "*." + Game.FileExtension)) File.Delete(f);
+		Save("saves-a.veltatia", false);
+		Save("saves-b.veltatia", false);
+		UserPrefs.SetString("Game Type", "Single Player");
+		var prefab = Row("Saved Game");
+		prefab.AddComponent<SavedGameChoice>();
+		Add<UILabel>("Scenario", prefab);
+		Add<UILabel>("Name", prefab);
+		var list = List<ChooseLocalSaves>("Saves");
+		list.GamePrefab = prefab;
+		Ticks(1);
+		list.gameObject.SetActive(false);
+		Ticks(2);
+		list.gameObject.SetActive(true);
+		Ticks(30, 0.05f);
+		Assert.Equal(2, list.GetComponentsInChildren<SavedGameChoice>().Length);
+	}
+
+	[Fact]
 	public void LocalSetupSetsFactionOpponentAndAILevel()
 	{
 		foreach (var f in Directory.GetFiles(zaldatro.Utilities.dataPath, "*." + Game.FileExtension)) File.Delete(f);
