@@ -140,6 +140,8 @@ public class ChooseOnlineGame : MonoBehaviour
 		else
 		{
 			Debug.LogError("error loading matches " + errorCode);
+			this.loading = false;
+			newGameBlocked = false;
 		}
 	}
 
@@ -153,6 +155,7 @@ public class ChooseOnlineGame : MonoBehaviour
 		else
 		{
 			Debug.LogError("error loading matches " + errorCode);
+			this.loading = false;
 		}
 	}
 
@@ -167,10 +170,15 @@ public class ChooseOnlineGame : MonoBehaviour
 			{
                 StartCoroutine(this.LoadGames(aMatches));
 			}
+			else
+			{
+				this.loading = false;
+			}
 		}
 		else
 		{
 			Debug.LogError("error loading matches " + errorCode);
+			this.loading = false;
 		}
 	}
 
@@ -316,8 +324,8 @@ public class ChooseOnlineGame : MonoBehaviour
     }
     static int SortGamesByOpponent(PBEMGame c1, PBEMGame c2)
     {
-        string n1 = pbem.CurrentUser == c1.players[0].Name ? c1.players[0].Name : c1.players[1].Name;
-        string n2 = pbem.CurrentUser == c2.players[0].Name ? c2.players[0].Name : c2.players[1].Name;
+        string n1 = pbem.CurrentUser == c1.players[0].Name ? c1.players[1].Name : c1.players[0].Name;
+        string n2 = pbem.CurrentUser == c2.players[0].Name ? c2.players[1].Name : c2.players[0].Name;
         return sortDirection * n1.CompareTo(n2);
     }
     static int SortGamesByDate(PBEMGame c1, PBEMGame c2)
@@ -686,6 +694,8 @@ public class ChooseOnlineGame : MonoBehaviour
 		GameSetup gameSetup = GameSetup.Instance();
 		// Every time the screen opens, the previous match setup is cleared.
 		gameSetup.Clear();
+		// Resets the flag in case a previous load was cut off when the object was disabled.
+		this.loading = false;
 
         if (this.activeTab == "Issue a Challenge")
         {

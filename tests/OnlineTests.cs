@@ -240,6 +240,21 @@ public class OnlineTests : IDisposable
 	}
 
 	[Fact]
+	public void RefusedListsDoNotBlockLaterRefreshes()
+	{
+		ChooseOnlineGame screen = OnlineScreen();
+		said.Clear();
+		screen.AcceptChallengeButtonPressed();
+		Until(() => said.Count == 1);
+		screen.IssueChallengeButtonPressed();
+		Until(() => said.Count == 2);
+		SignIn("bob", 1);
+		server.AddGame("alice", "bob", Map);
+		screen.CurrentGamesButtonPressed();
+		Until(() => Rows(screen).Length == 1);
+	}
+
+	[Fact]
 	public void AcceptedChallengeBecomesAGameInTheCurrentGamesList()
 	{
 		SignIn("bob", 1);
