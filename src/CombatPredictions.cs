@@ -74,6 +74,8 @@ public class CombatPredictions: MonoBehaviour {
 		unitPreviewScript.retreatChance.text = retreatChance.ToString() + " %";
 		if(!previewUnit.predictedShatteredCSA && !previewUnit.predictedShatteredUSA) {
 			unitPreviewScript.isShattered.enabled = false;
+		} else {
+			unitPreviewScript.isShattered.enabled = true;
 		}
 		string factionString = "usa_";
 		if(previewUnit.Formation.Faction == Formation.FactionType.CSA) {
@@ -174,7 +176,7 @@ public class CombatPredictions: MonoBehaviour {
 		// Hover press: the first prediction button under the cursor is pressed and remembered.
 		if(savedButton == null && Camera.main != null) {
 			RaycastHit hit = new RaycastHit();
-			Physics.Raycast(Camera.main.ScreenToWorldPoint(Input.mousePosition), Vector3.forward, out hit, 1000, LayerMask.NameToLayer("PredictionButton"));
+			Physics.Raycast(Camera.main.ScreenToWorldPoint(Input.mousePosition), Vector3.forward, out hit, 1000, 1 << LayerMask.NameToLayer("PredictionButton"));
 			if(hit.collider != null) {
 				PredictionButton b = hit.collider.GetComponent<PredictionButton>();
 				if(b != null) {
@@ -187,7 +189,7 @@ public class CombatPredictions: MonoBehaviour {
 		// button.
 		if(savedButton != null) {
 			RaycastHit hit = new RaycastHit();
-			Physics.Raycast(Camera.main.ScreenToWorldPoint(Input.mousePosition), Vector3.forward, out hit, 1000, LayerMask.NameToLayer("PredictionButton"));
+			Physics.Raycast(Camera.main.ScreenToWorldPoint(Input.mousePosition), Vector3.forward, out hit, 1000, 1 << LayerMask.NameToLayer("PredictionButton"));
 			if(hit.collider != null) {
 				PredictionButton b = hit.collider.GetComponent<PredictionButton>();
 				if(b == null) {
