@@ -411,6 +411,7 @@ public class FormationManager : MonoBehaviour
             {
                 pipsets[i].RemoveOnePip();
                 ApplyFacing();
+                return;
             }
         }
     }
