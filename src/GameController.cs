@@ -517,9 +517,9 @@ public class GameController : ScriptableObject, veltatia.IGameController, veltat
 			}
 			UnityMain.mapper.HighlightBombardableUnits(allTargets);
 			
-			// boardController is used here before the null check below, so a null controller fails
-			// at this line.
-			boardController.SetPhaseTextLabel("Attacker Bombards");
+			// The phase label is set only when a board controller is present.
+			if (boardController != null)
+				boardController.SetPhaseTextLabel("Attacker Bombards");
 			
 			if (boardController != null) {
 				if (IsHumanPlayerActive(state))
@@ -700,8 +700,9 @@ public class GameController : ScriptableObject, veltatia.IGameController, veltat
 			UnityMain.mapper.RemoveBombardHighlights();
 
 			List<Unit> available = state.UnitList(anAvailable);
-			// Like bombardment, boardController is used before its null check.
-			boardController.SetPhaseTextLabel("Attacking Units Eligible for Retreat");
+			// Like bombardment, the phase label is set only when a board controller is present.
+			if (boardController != null)
+				boardController.SetPhaseTextLabel("Attacking Units Eligible for Retreat");
 			if (boardController != null) {
 				if (IsHumanPlayerActive(state))
 				{
@@ -782,7 +783,7 @@ public class GameController : ScriptableObject, veltatia.IGameController, veltat
 			{
 				UnityMain.mapper.formationManager.ApplyFacing();
 			}
-			else
+			else if (boardController != null)
 			{
 				boardController.SetReadoutTitle("It is now your turn.");
 			}
@@ -815,8 +816,11 @@ public class GameController : ScriptableObject, veltatia.IGameController, veltat
 			}
 		}
 
-		boardController.SetReadoutTitle("Executing combat turn");
-		boardController.SetReadoutDetail(string.Empty);
+		if (boardController != null)
+		{
+			boardController.SetReadoutTitle("Executing combat turn");
+			boardController.SetReadoutDetail(string.Empty);
+		}
 	}
 	
 	public void TurnStarted(object sender, TurnStartedEventArgs e)
@@ -1308,7 +1312,7 @@ public class GameController : ScriptableObject, veltatia.IGameController, veltat
 			}
 
 			// Marks the combat as AI-driven when the player does not have the turn.
-			if (!UnityMain.mapper.game.State.IsPlayerTurn())
+			if (!UnityMain.mapper.game.State.IsPlayerTurn() && boardController != null)
 			{
 				boardController.isAICombatTurn = true;
 			}
@@ -1561,7 +1565,7 @@ public class GameController : ScriptableObject, veltatia.IGameController, veltat
 				{
 					demoralized = totalUnit;
 					if (e.Target.actualDemoralizationsApproach.Count > 0)
-						demoralized = e.Target.actualDemoralizationsApproach[0];
+						demoralized = Mathf.Min(demoralized, e.Target.actualDemoralizationsApproach[0]);
 					
 					e.Target.actualDemoralizationsApproach[0] -= demoralized;
 				}
@@ -2051,6 +2055,7 @@ public class GameController : ScriptableObject, veltatia.IGameController, veltat
 
 	public void ReadOut(object sender, ReadOutEventArgs e)
 	{
-		boardController.SetReadoutTitle(e.Msg);
+		if (boardController != null)
+			boardController.SetReadoutTitle(e.Msg);
 	}
 }
