@@ -109,7 +109,10 @@ public class Hexmark : MonoBehaviour
     {
         while (Color.a > 0 && factor < 0)
         {
+            Color savedColor = oldColor;
+            bool losShown = savedColor != Color;
             Color = new Color(Color.r, Color.g, Color.b, Color.a + factor);
+            if (losShown) oldColor = savedColor;
             yield return new WaitForSeconds(.010f);
         }
         if (Color.a <= 0)
