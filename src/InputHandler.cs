@@ -163,7 +163,7 @@ public class InputHandler : MonoBehaviour
         }
         foreach (Camera cam in cameras)
         {
-            cam.orthographicSize = scale;
+            cam.orthographicSize = newSize;
         }
     }
 
