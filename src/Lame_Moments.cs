@@ -41,7 +41,12 @@ public static class StringCompresser {
 
 			memoryStream.Position = 0;
 			using (var gZipStream = new GZipStream(memoryStream, Unity.IO.Compression.CompressionMode.Decompress))  {
-				gZipStream.Read(buffer, 0, buffer.Length);
+				int totalRead = 0;
+				while (totalRead < buffer.Length) {
+					int read = gZipStream.Read(buffer, totalRead, buffer.Length - totalRead);
+					if (read <= 0) break;
+					totalRead += read;
+				}
 			}
 
 			return System.Text.Encoding.UTF8.GetString(buffer);
