@@ -962,7 +962,7 @@ public class Mapper : MonoBehaviour {
             loadedSprite.GetComponent<AttackArrow>().SetAttack(hits);                           
             // A normal attack is stored as final = false so that a later attack can stack onto it.
             // An approach arrow is stored as final = true, which blocks any later stacking.
-            combatArrows.Add(new Tuple(attackerHex, defenderHex, !isApproach), loadedSprite);
+            combatArrows.Add(new Tuple(attackerHex, defenderHex, isApproach), loadedSprite);
         }
     }
 
