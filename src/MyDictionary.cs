@@ -6,6 +6,7 @@ using System.Collections.Generic;
 /// </summary>
 public class MyDictionary <T, O> : MonoBehaviour
 {
+	[SerializeField]
 	private List<DictionaryItem<T,O>> _dictionary = new List<DictionaryItem<T,O>>();
 
 	public MyDictionary( Dictionary<T, O> myDictionary )
@@ -43,9 +44,12 @@ public class MyDictionary <T, O> : MonoBehaviour
 	}
 }
 
+[System.Serializable]
 public class DictionaryItem <T, O>
 {
+	[SerializeField]
 	private T _key;
+	[SerializeField]
 	private O _value;
 
 	public DictionaryItem( T key, O value ) { _key = key; _value = value; }
