@@ -83,8 +83,13 @@ public class MySerializer
 			memoryStream.Position = 0;
 			using (var gZipStream = new GZipStream(memoryStream, CompressionMode.Decompress))
 			{
-				// A single Read is relied on to fill the whole buffer.
-				gZipStream.Read(buffer, 0, buffer.Length);
+				// Reads repeatedly until the whole buffer is filled or the stream ends.
+				int offset = 0;
+				int read;
+				while (offset < buffer.Length && (read = gZipStream.Read(buffer, offset, buffer.Length - offset)) > 0)
+				{
+					offset += read;
+				}
 			}
 			
 			return Encoding.UTF8.GetString(buffer);

@@ -11,13 +11,5 @@ namespace Unity.IO.Compression
 
 		public GZipStream(Stream stream, CompressionMode mode, bool leaveOpen)
 			: base(stream, mode == CompressionMode.Compress ? System.IO.Compression.CompressionMode.Compress : System.IO.Compression.CompressionMode.Decompress, leaveOpen) { }
-
-		// Callers read once and expect the buffer filled: read until count bytes or the end of the data.
-		public override int Read(byte[] buffer, int offset, int count)
-		{
-			int total = 0, n;
-			while (total < count && (n = base.Read(buffer, offset + total, count - total)) > 0) total += n;
-			return total;
-		}
 	}
 }
