@@ -23,11 +23,11 @@ public class NewAccount : MonoBehaviour {
 	{
 		// Runs every frame, so any error label or empty field disables Submit again, even after a
 		// change handler has enabled it.
-		if(!( emailCheck.GetComponent<UILabel>().text.Equals(string.Empty)) || !(userCheck.GetComponent<UILabel>().text.Equals(string.Empty)) )
+		if(!( emailCheck.GetComponent<UILabel>().text.Equals(string.Empty)) || !(userCheck.GetComponent<UILabel>().text.Equals(string.Empty)) || !(passCheck.GetComponent<UILabel>().text.Equals(string.Empty)) )
 		{
 			Submit.isEnabled=false;
 		}
-		else if(emailInput.GetComponent<UIInput>().value.Equals(string.Empty)|| userInput.GetComponent<UIInput>().value.Equals(string.Empty)|| passInput.GetComponent<UIInput>().value.Equals(string.Empty) )
+		else if(emailInput.GetComponent<UIInput>().value.Equals(string.Empty)|| userInput.GetComponent<UIInput>().value.Equals(string.Empty)|| passInput.GetComponent<UIInput>().value.Equals(string.Empty)|| string.IsNullOrEmpty(confirmInput.GetComponent<UIInput>().value) || passInput.GetComponent<UIInput>().value != confirmInput.GetComponent<UIInput>().value )
 		{
 			Submit.isEnabled=false;
 		}
