@@ -191,11 +191,10 @@ public class PBEM
 			SingletonComponent<PBEMSessionData>.Instance.AuthenticationConfirmed();
 		}
 
-        string json = request.response.Text.Split('\n')[1];
-        ArrayList responseArray = JSON.JsonDecode(json) as ArrayList;
-
         try
         {
+            string json = request.response.Text.Split('\n')[1];
+            ArrayList responseArray = JSON.JsonDecode(json) as ArrayList;
             Hashtable responseHash = responseArray[0] as Hashtable;
 
             UserPrefs.SetString("Serial", responseHash["SerialNum"] as string);
