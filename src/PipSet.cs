@@ -94,7 +94,7 @@ public class PipSet : MonoBehaviour {
 
     void Update()
     {
-        if (unit.Commander == "Ames")
+        if (unit != null && unit.Commander == "Ames")
         {
             MyHex = UnityMain.Instance.game.State.Map.Get157();
         }
@@ -314,12 +314,13 @@ public class PipSet : MonoBehaviour {
 			GameObject pip = Instantiate (PipPrefab);
 			pip.transform.parent = transform;
 			Pip p = pip.GetComponent<Pip> ();
-            // New markers get no steering copy or view entry, so pipFlock can receive a missing
-            // component here and pipsFlockView can drop out of step with pips.
+            // New markers get no steering copy or view entry, so pipFlock and pipsFlockView can
+            // be shorter than pips.
             PipFlocking pF = pip.GetComponent<PipFlocking>();
             pip.name = "Pip_" + this.numPips;
 			pips.Add (p);
-            pipFlock.Add(pF);
+            if (pF != null)
+                pipFlock.Add(pF);
             this.numPips++;
 		}
 	}
@@ -472,7 +473,7 @@ public class PipSet : MonoBehaviour {
 				pips [i].SetDemoralized (false);
 			}
 
-            if(pipsFlockView.Count > 0)
+            if(i < pipsFlockView.Count)
             {
                 if (i < num)
                 {
@@ -503,7 +504,7 @@ public class PipSet : MonoBehaviour {
             }
 
 
-            if(pipsFlockView.Count > 0)
+            if(i < pipsFlockView.Count)
             {
                 if (pipsFlockView[i] == null)
                     continue;
@@ -538,7 +539,7 @@ public class PipSet : MonoBehaviour {
 			} else {
 				pips [i].SetDemoralized (false);
 			}
-            if (pipsFlockView.Count > 0)
+            if (i < pipsFlockView.Count)
             {
                 if (i < num)
                 {
@@ -555,7 +556,7 @@ public class PipSet : MonoBehaviour {
 	public void AddApproachFiring()
 	{
 		for (int i = 0; i < numPips; i++) {
-			pips [0].ApproachFires++;
+			pips [i].ApproachFires++;
 		}
 	}
 
@@ -578,7 +579,7 @@ public class PipSet : MonoBehaviour {
 
             // Steering copies are only present after InitializeFlock. Goals are queued rather than
             // replacing the old ones, and SetNewRotation later rewrites the newest goal.
-            if (pipFlock.Count > 0)
+            if (i < pipFlock.Count)
             {
                 pipFlock[i].goal.Add(new Vector3(newPositions[i].Position.x, newPositions[i].Position.y, 0));
                 pipFlock[i].rotGoal.Add(newPositions[i].Rotation);

@@ -359,6 +359,22 @@ public class BoardTests : IDisposable
 	}
 
 	[Fact]
+	public void PipTakenOffByALossAndPutBackByAHitCountIsShownAgain()
+	{
+		var main = Build("pva");
+		Assert.True(TickUntil(() => Asked(main, QueryType.SelectUnitForMove) && Avail(main, "unitsAvailable").Count > 0, 3000));
+		var unit = main.game.State.UnitList(Avail(main, "unitsAvailable"))[0];
+		var pips = UnitInfo.GetUnitWithID(unit.ID).GetComponent<PipSet>();
+		int count = pips.NumPips;
+		var formations = UnityMain.mapper.formationManager;
+		formations.RemoveOnePip(unit.ID);
+		Assert.Equal(count - 1, pips.NumPips);
+		formations.ChangePipsonUnit(unit.ID, count);
+		formations.RefreshPips(unit, unit.ID);
+		Assert.Equal(count, pips.NumPips);
+	}
+
+	[Fact]
 	public void SaveDuringPlayThenLeaveTheBoardForTitle()
 	{
 		Add<RootGUIController>("Controllers");
