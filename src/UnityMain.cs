@@ -647,6 +647,7 @@ public class UnityMain : MonoBehaviour
 			if (inputSelectionQueue.Count == 0 && blocking)
 				waitingOnInput.WaitOne ();
 
+			lock (inputSelectionQueue) {
 			while (inputSelectionQueue.Count > 0) {
 				InputSelection inputSelection = inputSelectionQueue.Dequeue ();
 				if (requiredType == inputSelection.SelectedType || requiredType == InputSelectionType.Any) {
@@ -655,6 +656,7 @@ public class UnityMain : MonoBehaviour
                     inputSelectionQueue.Clear();
 					return inputSelection; 
 				}
+			}
 			}
 			return null;
 		} 
@@ -677,7 +679,9 @@ public class UnityMain : MonoBehaviour
 		}
 
 		InputSelection inputSelection = new InputSelection(selection, selectionType);
-		inputSelectionQueue.Enqueue(inputSelection);
+		lock (inputSelectionQueue) {
+			inputSelectionQueue.Enqueue(inputSelection);
+		}
 		waitingOnInput.Set ();
 		IsSelectionFromNext = selectionFromNext;
 	}
