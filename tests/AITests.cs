@@ -106,6 +106,7 @@ public class AITests
 		Assert.Equal("bad", UCT(node, true));
 		Edge(node, "new", 0, 0f);
 		Assert.Equal("new", UCT(node, false));
+		Assert.Equal("new", UCT(node, true));
 
 		DagNode explore = new DagNode();
 		Edge(explore, "often", 30, 0.5f);

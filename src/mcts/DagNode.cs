@@ -111,8 +111,8 @@ namespace mcts
 		{
 			get
 			{
-				// An unvisited node reports +Infinity. Unless values are flipped, its edge wins
-				// UCT selection over any visited sibling.
+				// An unvisited node reports +Infinity, so its edge wins UCT selection over any
+				// visited sibling.
 				return this.Visits > 0 ? this.TotalValue / this.Visits : float.PositiveInfinity;
 			}
 		}
@@ -205,7 +205,7 @@ namespace mcts
 			foreach (DagEdge edge in this.outEdges)
 			{
 				float neighbourValue = edge.Target.AverageValue;
-				if (flipValues)
+				if (flipValues && edge.Target.Visits > 0)
 					/* Assumes that perfect state reward is 1 */
 					neighbourValue = 1 - neighbourValue;
 				// Worked example: Visits 100, edge.Visits 10, neighbour value 0.6. ln 100 = 4.605,
