@@ -219,7 +219,7 @@ namespace mcts
                      */
                     this.removeFromVisitQueue(newRoot);
                 }
-                if (this.root.Target != null)
+                if (this.root.Target != null && this.root.Target != newRoot)
                 {
                     // The old root becomes eligible for recycling once it is no longer the root.
                     this.addToVisitQueue(this.root.Target);
