@@ -43,8 +43,8 @@ namespace veltatia
 				}
 			}
 			
-			// Escarpments are impassable whatever the hexside type.
-			if (hexgrid.GetHexSlope (step) == Hexgrid.HexsideSlope.Escarpment) {
+			// An escarpment blocks the step unless it is along a road or trail.
+			if (!sides.Contains (type) && hexgrid.GetHexSlope (step) == Hexgrid.HexsideSlope.Escarpment) {
 				return false;
 			}
 			return true;

@@ -47,7 +47,7 @@ namespace veltatia
 				}
 			}
 			
-			if (hexgrid.GetHexSlope (step) == Hexgrid.HexsideSlope.Escarpment) {
+			if (!sides.Contains (type) && hexgrid.GetHexSlope (step) == Hexgrid.HexsideSlope.Escarpment) {
 				return false;
 			}
 			return true;
