@@ -230,6 +230,48 @@ public class RulesTests
 		Assert.Equal(Formation.FactionType.CSA, State.WinnerFaction);
 	}
 
+	// A side's player that answers each query with the next scripted reply, given the offered list, then quits.
+	public class Scripted : DispatchProxy
+	{
+		public Queue<Func<List<int>, (ControllerReply, object)>> Replies = new Queue<Func<List<int>, (ControllerReply, object)>>();
+		protected override object Invoke(MethodInfo method, object[] args)
+		{
+			if (Replies.Count == 0) return ControllerReply.Quit;
+			(ControllerReply reply, object chosen) = Replies.Dequeue()((List<int>)args[1]);
+			args[2] = chosen;
+			return reply;
+		}
+	}
+
+	[Fact]
+	public void NightRallyOfAMovingUnitIsUndoneWithItsSelectionOrItsMove()
+	{
+		IPlayer usa = DispatchProxy.Create<IPlayer, Scripted>(), csa = DispatchProxy.Create<IPlayer, Scripted>();
+		Game g = NewGame("gettysburg.scn", usa, csa);
+		var state = g.State;
+		var pair = state.Units.Where(u => u.Formation.Faction == Formation.FactionType.USA && state.Map.UnitOnMap(u) && !state.Map.HasEnemiesInLOS(u))
+			.GroupBy(u => u.Formation).First(f => f.Count() >= 2).ToList();
+		Unit a = pair[0], b = pair[1];
+		int aHex = a.CurrentHex, bHex = b.CurrentHex;
+		a.Demoralizations = 2;
+		state.Turn = 4;
+		Assert.Equal(HourType.Night, state.TurnType);
+		state.Markers.UnpulledMarkers = new List<Marker> { new Marker(Formation.FactionType.Neutral, a.Formation, false) };
+		var replies = ((Scripted)(object)usa).Replies;
+		// A rallies when selected; backing out at the hex query takes the rally back
+		replies.Enqueue(l => (ControllerReply.Selected, a));
+		replies.Enqueue(l => { Assert.Equal(1, a.Demoralizations); return (ControllerReply.Undo, -1); });
+		replies.Enqueue(l => { Assert.Equal(2, a.Demoralizations); return (ControllerReply.Selected, b); });
+		// B moves, then A rallies and moves; one Undo puts A back unrallied and leaves B's move
+		replies.Enqueue(l => (ControllerReply.Selected, l.First(h => h != bHex)));
+		replies.Enqueue(l => (ControllerReply.Selected, a));
+		replies.Enqueue(l => (ControllerReply.Selected, l.First(h => h != aHex)));
+		replies.Enqueue(l => (ControllerReply.Undo, null));
+		g.RunGame();
+		Assert.Equal((aHex, 2), (a.CurrentHex, a.Demoralizations));
+		Assert.NotEqual(bHex, b.CurrentHex);
+	}
+
 	[Fact]
 	public void UndoOfAMovePutsTheUnitAndTheObjectiveBack()
 	{

@@ -3118,6 +3118,9 @@ namespace veltatia
 						((List<int>) state.Phase["unitsAvailable"]).Add(unitID);
 
 						state.UndoLastAction();
+						// A night rally recorded when the unit was selected goes back with its move.
+						if (state.UndoableActionExists() && state.Actions.LastOne() is RallyAction && state.Actions.LastOne().UnitID == unitID)
+							state.UndoLastAction();
                     }
 				}
 				else if (reply == ControllerReply.Selected)
@@ -3148,12 +3151,14 @@ namespace veltatia
 						}
 
 						var rallyHex = -1;
+						RallyAction nightRally = null;
 
                         if (this.state.TurnType == HourType.Night && selectedUnit.Demoralizations >= 2 && !selectedUnit.justRallied
 							&& !this.state.Map.HasEnemiesInLOS(selectedUnit))
 						{
-							var rallyAction = new RallyAction (selectedUnit, selectedUnit.PipsToRally ());
-							selectedUnit.DoRallyAction (rallyAction);
+							nightRally = new RallyAction (selectedUnit, selectedUnit.PipsToRally ());
+							this.RecordAction(nightRally);
+							this.DoAction(nightRally);
 						}
 					
 					if (endSpaces.Count > 0)
@@ -3182,12 +3187,16 @@ namespace veltatia
 						}
 						if (reply == ControllerReply.Undo)
 						{
+							if (nightRally != null)
+								state.UndoLastAction();
 							continue;
 						}
 						else
 						{
 							if (reply == ControllerReply.Different)
 							{
+								if (nightRally != null)
+									state.UndoLastAction();
 					            if(state.IsPlayerTurn())
 					                continue;
 
@@ -3271,8 +3280,8 @@ namespace veltatia
                
 
 					((List<int>)state.Phase["unitsAvailable"]).Remove(selectedUnit.ID);
-					// A unit with no move recorded has nothing for Undo to take back.
-					if (endSpaces.Count > 0)
+					// A unit with no move or night rally recorded has nothing for Undo to take back.
+					if (endSpaces.Count > 0 || nightRally != null)
 						((List<int>)state.Phase["unitsSelected"]).Add(selectedUnit.ID);
 
 					state.Phase["rallySpace"] = -1;
