@@ -128,6 +128,8 @@ namespace veltatia
 					Hexgrid.Hexside currentSide = new Hexgrid.Hexside(currentHex, hex);
 					
 					float stepCost = GetStepCost(currentSide);
+					if(stepCost == float.MaxValue)
+						continue;
 
 					float tentGCost = gScores[currentHex] + stepCost;
 					// Steps pushing past maxCost are skipped entirely, so such hexes get no g
@@ -159,13 +161,13 @@ namespace veltatia
         }
 
 		/// <summary>
-		/// A stored g score is returned without a further search; the open and closed sets persist
+		/// A stored g score of a hex outside the open set is returned without a further search; the open and closed sets persist
 		/// between calls, so a later search continues where the last stopped.
 		/// </summary>
 		public float GetCostToHex(int aGoalHex)
 		{
 			float cost = 0;
-			if(gScores.TryGetValue(aGoalHex, out cost))
+			if(!openSet.Contains(aGoalHex) && gScores.TryGetValue(aGoalHex, out cost))
 				return cost;
 			
 			//open set was generated and checked earlier, so skip that step
@@ -176,8 +178,8 @@ namespace veltatia
 		public Hexgrid.Path GetPathToHex(int aGoalHex)
 		{
 			float cost = GetCostToHex(aGoalHex);
-			// Unreachable goals return 999, so this returns null only when maxCost is below that.
-			if (cost > maxCost)
+			// Unreachable goals return 999 and have no predecessor, so either marks them as null.
+			if (cost > maxCost || (aGoalHex != startingHex && !cameFrom.ContainsKey(aGoalHex)))
 				return null;			
 			
 			List<int> reverseHexes = new List<int>();
