@@ -1581,11 +1581,10 @@ namespace veltatia
 
             int iterCount = 0;
 
-            // Returns null when the unit has no starting locations, even if a start hex was
-            // already found on the map.
+            // Without starting locations, the hexes found so far are returned as they are.
             if (unit.StartingLocations == null || unit.StartingLocations.Count == 0)
             {
-                return null;
+                return startHexList;
             }
 
             int startH = unit.StartingLocations[0];
