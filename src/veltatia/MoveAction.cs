@@ -73,7 +73,14 @@ namespace veltatia
 					return false;
 				}
 				if (ApproachFires != a.ApproachFires) {
-					return false;
+					if (ApproachFires == null || a.ApproachFires == null || ApproachFires.Count != a.ApproachFires.Count) {
+						return false;
+					}
+					for (int i = 0; i < ApproachFires.Count; i++) {
+						if (!object.Equals (ApproachFires [i], a.ApproachFires [i])) {
+							return false;
+						}
+					}
 				}
 				return true;
 			} else

@@ -40,8 +40,6 @@ namespace veltatia
 				if (Path != a.Path) {
 					return false;
 				}
-				if (ApproachFires != a.ApproachFires)
-					return false;
 				return true;
 			} else
 				return false;
