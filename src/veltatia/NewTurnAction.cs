@@ -32,8 +32,8 @@ namespace veltatia
 			if (anApproachFires == null) {
 				approachFires = null;
 			} else {
-				// The list is copied twice; the stored list is independent of the caller's, so
-				// EqualsAction's reference check fails against any other action's list.
+				// The list is copied twice; the stored list is independent of the caller's, and
+				// EqualsAction compares its contents in order.
 				List<Map.ApproachFire> copyList = new List<Map.ApproachFire> (anApproachFires.ToList ());
 				approachFires = new List<Map.ApproachFire> (copyList);
 			}
@@ -76,8 +76,8 @@ namespace veltatia
 		}
 		
 		/// <summary>
-		/// Initiative and newDay are not compared; non-null approach fire lists match only when
-		/// they are the same instance, so copies made in the constructor never match.
+		/// Initiative and newDay are not compared; non-null approach fire lists match when
+		/// they hold equal elements in the same order.
 		/// </summary>
 		public override bool EqualsAction (Action otherAction)
 		{
@@ -90,7 +90,7 @@ namespace veltatia
 					return false;
 				if (ApproachFires != null && a.ApproachFires == null)
 					return false;
-				if (ApproachFires != a.ApproachFires)
+				if (ApproachFires != null && !ApproachFires.SequenceEqual (a.ApproachFires))
 					return false;
 				
 				return true;
