@@ -137,8 +137,10 @@ namespace veltatia
 				}
 				else if(value is List<Map.Engagement>)
 				{
-					// Only updates an existing entry; a key with no engagement list already stored
-					// throws.
+					// Updates an existing entry, or adds a new wrapper when the key is not stored yet.
+					if(!storedEngagementLists.ContainsKey(key)){
+						storedEngagementLists.Add(key, new SerializableObject(false));
+					}
 					storedEngagementLists[key].myEngagements = (List<Map.Engagement>)value;
 				}
 				else if (value is Dialog)
