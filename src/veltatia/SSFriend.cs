@@ -85,8 +85,10 @@ namespace veltatia
                             aCallback(true, null, null);
                         }
                     });
+                    return;
                 }
             }
+            aCallback(false, "Friend not found", null);
         }
 
         /// <summary>
