@@ -130,7 +130,7 @@ namespace veltatia
 					return;
 					}
 
-				// When there is no data, aCallback is never invoked, so the caller gets no reply.
+				// When there is no data, aCallback reports a failure to the caller.
 				if( aMatch.Data.Map != null )
 					{
 					string		battle		= aMatch.Data["battle"] as string;
@@ -140,7 +140,10 @@ namespace veltatia
 					aCallback( true, aRequest.ErrorMessage, match );
 					}
 				else
+					{
 					Debug.Log( aMatch.Name + " has no data!" );
+					aCallback( false, aMatch.Name + " has no data!", null );
+					}
 			});
 		}
 
