@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace veltatia
 {
@@ -9,9 +10,10 @@ namespace veltatia
 		[FullSerializer.fsProperty]
 		List<Map.ApproachFire> approachFires; //the automatic approach fires which can happen before moving into a hex
 		/// <summary>
-		/// Not marked with fsProperty, unlike approachFires, so it is not included in
-		/// FullSerializer output and its value is whatever a deserialized object starts with.
+		/// Marked with fsProperty, like approachFires, so it is included in
+		/// FullSerializer output and restored when the object is deserialized.
 		/// </summary>
+		[FullSerializer.fsProperty]
 		int hex;
 		
 		public ShatterAction ()
@@ -64,7 +66,7 @@ namespace veltatia
 				if (Hex != a.Hex) {
 					return false;
 				}
-				if (ApproachFires != a.ApproachFires) {
+				if (ApproachFires != a.ApproachFires && (ApproachFires == null || a.ApproachFires == null || !ApproachFires.SequenceEqual (a.ApproachFires))) {
 					return false;
 				}
 				return true;
