@@ -333,9 +333,8 @@ namespace veltatia
 			this.commander							= other.commander;
 			this.formation							= other.formation;
 			this.strength							= other.strength;
-			// This reads the property, so the copy may receive the AI-adjusted value rather than
-			// the raw field.
-			this.startingStrength					= other.StartingStrength;
+			// This copies the raw field, so the AI adjustment is applied only by the getter.
+			this.startingStrength					= other.startingStrength;
 			this.fearsArtillery						= other.fearsArtillery;
 			this.hits								= other.hits;
 			this.demoralizations					= other.demoralizations;
