@@ -284,13 +284,13 @@ public class FormationManager : MonoBehaviour
     {
         int result = 0;
         HexData zoc;
-        Vector2 lvscore = mapper.PixelForHex(hex.hexID, this.mapper.game.State.Map.Hexgrid);
+        Vector2 hexPixel = mapper.PixelForHex(hex.hexID, this.mapper.game.State.Map.Hexgrid);
         for (int z = 0; z < 6; z++)
         {
             // -1 marks a neighbor off the map.
             if (hex.neighborHexID[z] == -1) { continue; }
             ZOCs.TryGetValue(hex.neighborHexID[z], out zoc);
-            Vector2 lv = mapper.PixelForHex(zoc.hexID, this.mapper.game.State.Map.Hexgrid) - lvscore;
+            Vector2 lv = mapper.PixelForHex(zoc.hexID, this.mapper.game.State.Map.Hexgrid) - hexPixel;
             Vector2 fv = this.csaSide;
             // Any owner other than USA, Neutral included, uses the CSA front.
             if (hex.owner == Formation.FactionType.USA) { fv = this.usaSide; }

@@ -1621,15 +1621,15 @@ public class GameController : ScriptableObject, veltatia.IGameController, veltat
 	/// </summary>
 	public static string PrintName(Unit u)
 	{
-		string palin = string.Empty;
+		string coloredName = string.Empty;
 		if (u == null)
 			return "NULL";
 		if (u.Formation.Faction == Formation.FactionType.USA)
-			palin += "[0000ff]";//"<color=blue>";
+			coloredName += "[0000ff]";//"<color=blue>";
 		else
-			palin += "[-][ff0000]";//"<color=red>";
-		palin += u.Commander + "[-][000000]";//"</color>";
-		return palin;
+			coloredName += "[-][ff0000]";//"<color=red>";
+		coloredName += u.Commander + "[-][000000]";//"</color>";
+		return coloredName;
 	}
 
 	static bool checkCombatTip;

@@ -15,13 +15,13 @@ public class GameStart : VictoryConditions
 
     internal override void InitWithGameState()
     {
-        var vpCsa = state.EvaluateVictoryPoints(Formation.FactionType.CSA);
-        var vpUsa = state.EvaluateVictoryPoints(Formation.FactionType.USA);
-        // Each objective the USA holds adds 10 to the CSA total shown; e.g. 2 held objectives add
+        var vpUsa = state.EvaluateVictoryPoints(Formation.FactionType.CSA);
+        var vpCsa = state.EvaluateVictoryPoints(Formation.FactionType.USA);
+        // Each objective the USA holds adds 10 to the USA total shown; e.g. 2 held objectives add
         // 20.
-        vpCsa += state.Map.GetHeldObjectives(Formation.FactionType.USA).Count*10;
+        vpUsa += state.Map.GetHeldObjectives(Formation.FactionType.USA).Count*10;
 
-        var haldCsa = state.Map.GetHeldObjectives(Formation.FactionType.CSA).Count;
+        var heldCsa = state.Map.GetHeldObjectives(Formation.FactionType.CSA).Count;
         // countCsa is computed but never shown.
         var countCsa = 0;
         foreach (Map.Objective obj in state.Map.Objectives)
@@ -55,13 +55,12 @@ public class GameStart : VictoryConditions
             }
             else if (t.gameObject.name == "CSAVictory")
             {
-                t.text = "CSA Victory: conquer 2 objective hexes. Currently holds " + haldCsa + " objectives.";
+                t.text = "CSA Victory: conquer 2 objective hexes. Currently holds " + heldCsa + " objectives.";
             }
             else if (t.gameObject.name == "USAVictory")
             {
-                // The CSA total is printed under the USA label and the USA total under the CSA
-                // label.
-                t.text = "USA Victory: have more VPs than CSA. Currently " + vpCsa + " USA vs " + vpUsa + " CSA.";
+                // Each side's total is counted from the other side's losses, as in VictoryPointsText.
+                t.text = "USA Victory: have more VPs than CSA. Currently " + vpUsa + " USA vs " + vpCsa + " CSA.";
             }
         }
         victoryConditionsTitle.text = "Turn " + victoryCheck.Turn + " Victory Conditions";

@@ -41,7 +41,7 @@ public class HumanPlayer : IPlayer
 			} else {
 				UnityMain.RequestInputSelection (UnityMain.InputSelectionType.Unit);
 				UnityMain.InputSelection sel = UnityMain.GetInputSelection ();
-				bool icu = true;
+				bool notFound = true;
 				switch (sel.SelectedType) {
 					case UnityMain.InputSelectionType.Unit:
 						try {
@@ -51,12 +51,12 @@ public class HumanPlayer : IPlayer
 								if (u.ID == ID) {
 									selected = u;
 									answer = ControllerReply.Selected;
-									icu = false;
+									notFound = false;
 									break;
 								}
 							}
 							
-							if (icu) {
+							if (notFound) {
 								Debug.Log ("Clicked on invalid unit");
 							}
 						} catch (Exception ex) {

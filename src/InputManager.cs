@@ -144,33 +144,33 @@ public class InputManager : MonoBehaviour
 
     public float GetHorizontal()
     {
-        float wth = 0;
+        float direction = 0;
 
         if(Input.GetKey(KeyCode.D) && !Input.GetKey(KeyCode.A))
         {
-            wth = 1;
+            direction = 1;
         }
         else if(Input.GetKey(KeyCode.A) && !Input.GetKey(KeyCode.D))
         {
-            wth = -1;
+            direction = -1;
         }
 
-        return wth;
+        return direction;
     }
 
     public float GetVertical()
     {
-        float wth = 0;
+        float direction = 0;
         
         if(Input.GetKey(KeyCode.W) && !Input.GetKey(KeyCode.S))
         {
-            wth = 1;
+            direction = 1;
         }
         else if(Input.GetKey(KeyCode.S) && !Input.GetKey(KeyCode.W))
         {
-            wth = -1;
+            direction = -1;
         }
 
-        return wth;
+        return direction;
     }
 }

@@ -166,18 +166,18 @@ public class UnityMain : MonoBehaviour
     }	
     private void PostListGames(int errorCode, List<PBEMGame> aMatches)
     {
-        bool hitterd = false;
+        bool found = false;
         foreach (PBEMGame ssm in aMatches)
         {
 	        if (Convert.ToString(ssm.InstanceID) == this.gameSetup.MatchID && ssm.TurnPlayer == pbem.CurrentUser)
             {
-                hitterd = true;
+                found = true;
 				if (ssm.TurnPlayer == pbem.CurrentUser) {
 					pbem.DownloadGame(ssm, this.PostDownloadGame);
 				}
 		   }
         }
-	    if (!hitterd)
+	    if (!found)
 	    {
 			StartedDownload = false;
 	    }
@@ -251,14 +251,14 @@ public class UnityMain : MonoBehaviour
 		string streamerText = null;
 		string streamerText2 = null;
 		try {
-            var pathh = Application.dataPath + "/../CombatModifier.txt";
-            var fëlë = new System.IO.StreamReader(pathh);
-            streamerText = fëlë.ReadToEnd();
+            var path = Application.dataPath + "/../CombatModifier.txt";
+            var reader = new System.IO.StreamReader(path);
+            streamerText = reader.ReadToEnd();
             veltatia.Game.DamagesModifier = float.Parse(streamerText);
 
-            pathh = Application.dataPath + "/../ApproachModifier.txt";
-            fëlë = new System.IO.StreamReader(pathh);
-            streamerText = fëlë.ReadToEnd();
+            path = Application.dataPath + "/../ApproachModifier.txt";
+            reader = new System.IO.StreamReader(path);
+            streamerText = reader.ReadToEnd();
             veltatia.Game.ApproachDamageModifier = float.Parse(streamerText);
 
         } catch (Exception e){

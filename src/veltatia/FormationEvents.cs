@@ -228,9 +228,9 @@ namespace veltatia {
 	{
 	    public string debugging;
 
-	    internal DebugLogEventArgs(string kiki)
+	    internal DebugLogEventArgs(string debugging)
 	    {
-	        this.debugging = kiki;
+	        this.debugging = debugging;
 	    }
 	}
 }

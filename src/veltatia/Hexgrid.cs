@@ -2331,61 +2331,61 @@ namespace veltatia
             // only when there were no spine pairs.
             if (spineSpaces.Count > 0)
             {
-                List<int> newDaLOS = new List<int>();
-                newDaLOS.Add(hex1);
+                List<int> reducedLOS = new List<int>();
+                reducedLOS.Add(hex1);
                 // From each pair the lower hex is taken. Equal heights take the first member, and
                 // an off-board member leaves the other one.
                 if (spineSpaces[0] == -1)
                 {
-                    newDaLOS.Add(spineSpaces[1]);
+                    reducedLOS.Add(spineSpaces[1]);
                 }
                 else if (spineSpaces[1] == -1)
                 {
-                    newDaLOS.Add(spineSpaces[0]);
+                    reducedLOS.Add(spineSpaces[0]);
                 }
                 else if (GetHexElevation(spineSpaces[0]) == GetHexElevation(spineSpaces[1]))
                 {
-                    newDaLOS.Add(spineSpaces[0]);
+                    reducedLOS.Add(spineSpaces[0]);
                 }
                 else if (GetHexElevation(spineSpaces[0]) < GetHexElevation(spineSpaces[1]))
                 {
-                    newDaLOS.Add(spineSpaces[0]);
+                    reducedLOS.Add(spineSpaces[0]);
                 }
                 else if (GetHexElevation(spineSpaces[0]) > GetHexElevation(spineSpaces[1]))
                 {
-                    newDaLOS.Add(spineSpaces[1]);
+                    reducedLOS.Add(spineSpaces[1]);
                 }
                 if (spineSpaces.Count > 2)
                 {
                     // pathToUse[1] is the landed hex between the two spine pairs. Four-entry spine
                     // cases always add two landed hexes after hex1, so index 1 exists.
-                    newDaLOS.Add(pathToUse[1]);
+                    reducedLOS.Add(pathToUse[1]);
                     if (spineSpaces[2] == -1)
                     {
-                        newDaLOS.Add(spineSpaces[3]);
+                        reducedLOS.Add(spineSpaces[3]);
                     }
                     else if (spineSpaces[3] == -1)
                     {
-                        newDaLOS.Add(spineSpaces[2]);
+                        reducedLOS.Add(spineSpaces[2]);
                     }
                     else if (GetHexElevation(spineSpaces[2]) == GetHexElevation(spineSpaces[3]))
                     {
-                        newDaLOS.Add(spineSpaces[2]);
+                        reducedLOS.Add(spineSpaces[2]);
                     }
                     else if (GetHexElevation(spineSpaces[2]) < GetHexElevation(spineSpaces[3]))
                     {
-                        newDaLOS.Add(spineSpaces[2]);
+                        reducedLOS.Add(spineSpaces[2]);
                     }
                     else if (GetHexElevation(spineSpaces[2]) > GetHexElevation(spineSpaces[3]))
                     {
-                        newDaLOS.Add(spineSpaces[3]);
+                        reducedLOS.Add(spineSpaces[3]);
                     }
                 }
-                newDaLOS.Add(hex2);
+                reducedLOS.Add(hex2);
 
-                for (int i = 0; i < newDaLOS.Count; i++)
+                for (int i = 0; i < reducedLOS.Count; i++)
                 {
-                    int currHexElev = GetHexElevation(newDaLOS[i]);
+                    int currHexElev = GetHexElevation(reducedLOS[i]);
                     if (currHexElev < prevHexElev)
                     {
                         netDir--;
@@ -2405,39 +2405,39 @@ namespace veltatia
                 {
                     foreach (int idx in elevChanges)
                     {
-                        if (netDir == 0 && GetHexElevation(newDaLOS[idx]) > initialElev)
+                        if (netDir == 0 && GetHexElevation(reducedLOS[idx]) > initialElev)
                         {
                             return false;
                         }
-                        else if (idx >= 2 && netDir < 0 && newDaLOS.Count > 3)
+                        else if (idx >= 2 && netDir < 0 && reducedLOS.Count > 3)
                         {
                             return false;
                         }
-                        else if (idx > 2 && netDir > 0 && newDaLOS.Count <= 3)
+                        else if (idx > 2 && netDir > 0 && reducedLOS.Count <= 3)
                         {
                             return false;
                         }
-                        else if (idx == 2 && netDir > 0 && newDaLOS.Count < 4)
+                        else if (idx == 2 && netDir > 0 && reducedLOS.Count < 4)
                         {
                             return false;
                         }
-                        else if (idx == 2 && netDir < 0 && newDaLOS.Count == 3)
+                        else if (idx == 2 && netDir < 0 && reducedLOS.Count == 3)
                         {
                             return false;
                         }
-                        else if (idx == 3 && netDir < 0 && newDaLOS.Count == 4)
+                        else if (idx == 3 && netDir < 0 && reducedLOS.Count == 4)
                         {
                             return false;
                         }
-                        else if (idx == 1 && netDir < 0 && newDaLOS.Count == 3)
+                        else if (idx == 1 && netDir < 0 && reducedLOS.Count == 3)
                         {
                             return false;
                         }
-                        else if (idx == 1 && netDir > 0 && newDaLOS.Count > 4)
+                        else if (idx == 1 && netDir > 0 && reducedLOS.Count > 4)
                         {
                             return false;
                         }
-                        else if (idx == 0 && netDir > 0 && newDaLOS.Count > 2)
+                        else if (idx == 0 && netDir > 0 && reducedLOS.Count > 2)
                         {
                             return false;
                         }

@@ -2531,13 +2531,13 @@ namespace veltatia
 
             // Every path hex after the start that lies in enemy ZOC costs one hit. Two such hexes
             // give ZOCLoss = 2.
-            foreach (int hiestMan in retreatPath)
+            foreach (int pathHex in retreatPath)
             {
-                if (FactionExertsZOC(unit.Formation.EnemyFaction, hiestMan) && hiestMan != startHex)
+                if (FactionExertsZOC(unit.Formation.EnemyFaction, pathHex) && pathHex != startHex)
                 {
                     if (UnityMain.tutorialController != null)
                     {
-                        UnityMain.tutorialController.ShowZOCRetreatLossesTip(hiestMan);
+                        UnityMain.tutorialController.ShowZOCRetreatLossesTip(pathHex);
                     }
                     ZOCLoss++;
                 }

@@ -190,8 +190,7 @@ namespace veltatia
             // Copies by serializing and then deserializing, so only fsProperty fields are carried
             // over; the fsIgnore instance number is not.
             string s = GameStateXML.SerializeObject(this, "veltatia.Scenario");
-            Scenario sca = (Scenario)GameStateXML.DeserializeObject(s, "veltatia.Scenario");
-            return sca;
+            return (Scenario)GameStateXML.DeserializeObject(s, "veltatia.Scenario");
         }
 
         /// <summary>
