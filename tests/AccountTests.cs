@@ -1,4 +1,4 @@
-// Hydra accounts, recovery, account changes, friends and matches (issue 12), through AsyncHydra and the screens that use it, on the Hydra stand-in.
+// Hydra accounts, recovery, account changes, friends and matches, through AsyncHydra and the screens that use it, on the Hydra stand-in.
 using System;
 using System.Collections.Generic;
 using System.Linq;
