@@ -326,7 +326,7 @@ public class FormationManager : MonoBehaviour
     /// </summary>
     public void ApplyFacingWhileMoving(int unitID, Unit u)
     {
-        PipSet p = (PipSet)getUnitForID(unitID, u);
+        PipSet p = getUnitForID(unitID, u);
         Vector2 nextPos = mapper.PixelForHex(p.CurrentLoc, this.mapper.game.State.Map.Hexgrid);
         Vector2 lv = mapper.PixelForHex(p.lastLoc, this.mapper.game.State.Map.Hexgrid) - nextPos;
         Vector2 pv = new Vector2( nextPos.x, nextPos.y );

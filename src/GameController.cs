@@ -574,7 +574,7 @@ public class GameController : ScriptableObject, veltatia.IGameController, veltat
 					if (available.Count > 0) {
 						// Assumes the phase's selected unit is a Unit whenever targets are
 						// available.
-						Unit unit = state.PhaseSelectedUnit() as Unit;
+						Unit unit = state.PhaseSelectedUnit();
 						boardController.SetActiveFaction(state.ActiveFaction);
 						boardController.SetReadoutDetail("Selected " + unit.Commander + " - Choose a target hex");
 					} else {

@@ -933,7 +933,7 @@ namespace veltatia
             int shots = 0;
             int chance = UnityMain.mapper.game.State.Map.DetermineChanceToHit(bombarder, target, AttackType.Bombardment);
             int dist = Rules.Instance.GetBombardmentModifier(distance, chance);
-            int bombarderChanceToHit = (int) chance + dist;
+            int bombarderChanceToHit = chance + dist;
 			
             int demoralized = Mathf.RoundToInt(bombarder.Strength*(float) (bombarderChanceToHit + 1)/10);
             if (demoralized > target.Strength)
@@ -2606,8 +2606,8 @@ namespace veltatia
                             RecordActions(actions);
                             arrSObj.myAdvances.RemoveAll(x => !x.IsPossible(state.Map));
 
-                            ((List<int>) state.Phase["unitsAvailable"]).Remove(((Unit) selectedUnit).ID);
-                            ((List<int>) state.Phase["unitsSelected"]).Add(((Unit) selectedUnit).ID);
+                            ((List<int>) state.Phase["unitsAvailable"]).Remove(selectedUnit.ID);
+                            ((List<int>) state.Phase["unitsSelected"]).Add(selectedUnit.ID);
                         }
                     }
                     else
@@ -2933,10 +2933,10 @@ namespace veltatia
 			state.Phase["engagement"] = engage;
 			var orgAdvances = GetAdvanceOpportunities(engage, attacker);
 
-            this.state.Map.SetHostileHexes((List<Map.Attack>) engage);
+            this.state.Map.SetHostileHexes(engage);
 			ChangeCombatStage(CombatStageType.PerformAttacks);
 
-            var distributedAttacks = this.DistributeAttacks((List<Map.Attack>) engage, dice, false);
+            var distributedAttacks = this.DistributeAttacks(engage, dice, false);
            
             SerializableDictionari<Unit, int> result = this.PerformAttacks(distributedAttacks, false, dice, false, false, round);
 
@@ -3011,7 +3011,7 @@ namespace veltatia
 		{
             List<Map.Advance> orgAdvances = GetAdvanceOpportunities(engage, attacker);
 
-            var distributedAttacks = this.DistributeAttacks((List<Map.Attack>)engage, dice, false);
+            var distributedAttacks = this.DistributeAttacks(engage, dice, false);
 
             SerializableDictionari<Unit, int> result = this.PerformAttacks(distributedAttacks, false, dice, true, false);
 

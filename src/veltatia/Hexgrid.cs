@@ -1104,7 +1104,7 @@ namespace veltatia
             {
                 // since there is overlap between the even col and the odd col,  
                 // we check that a result should be found here, before going on
-                if (position.Y < 0.5f || position.Y > (float)height + 0.5f)
+                if (position.Y < 0.5f || position.Y > height + 0.5f)
                 {
                     return -1;
                 }

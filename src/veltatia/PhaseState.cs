@@ -221,7 +221,7 @@ namespace veltatia
 			SerializableDictionari<String, List<T>> d = new SerializableDictionari<String, List<T>>();
 			foreach (KeyValuePair<String, List<T>> pair in dict)
 			{
-				d.Add(pair.Key, new List<T>((List<T>)pair.Value));
+				d.Add(pair.Key, new List<T>(pair.Value));
 			}
 			return d;
 		}
@@ -232,7 +232,7 @@ namespace veltatia
 			SerializableDictionari<String, SerializableObject> d = new SerializableDictionari<String, SerializableObject>();
 			foreach (KeyValuePair<String, SerializableObject> pair in dict)
 			{
-				d.Add(pair.Key, (SerializableObject)pair.Value);
+				d.Add(pair.Key, pair.Value);
 			}
 			return d;
 		}
@@ -243,7 +243,7 @@ namespace veltatia
 			SerializableDictionari<String, Dialog> d = new SerializableDictionari<String, Dialog>();
 			foreach (KeyValuePair<String, Dialog> pair in dict)
 			{
-				d.Add(pair.Key, (Dialog)pair.Value);
+				d.Add(pair.Key, pair.Value);
 			}
 			return d;
 		}
