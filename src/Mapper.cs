@@ -468,8 +468,8 @@ public class Mapper : MonoBehaviour {
 		point = WorldPointToMapPoint(point);
 		// Columns sit 0.75 of a hex width apart because flat hexes interlock, so x is divided by
 		// that spacing. Rows are divided by the full hex height.
-		position.X = (float)point.x / ( mapConfig.HexPixelSize.x * 0.75f );
-		position.Y = (float)point.y / ( mapConfig.HexPixelSize.y);
+		position.X = point.x / ( mapConfig.HexPixelSize.x * HorizontalOffset );
+		position.Y = point.y / ( mapConfig.HexPixelSize.y);
 
         int hexIndex = -1;
         try
@@ -497,7 +497,7 @@ public class Mapper : MonoBehaviour {
 		// Each value is truncated to whole pixels, and half a hex is then added so the point falls
 		// on the hex centre rather than its corner. An invalid hex returns Vector2.zero without
 		// any mapping.
-		point.x = (int)( mapConfig.HexPixelSize.x * position.X * 0.75f );
+		point.x = (int)( mapConfig.HexPixelSize.x * position.X * HorizontalOffset );
 		point.y = (int)( mapConfig.HexPixelSize.y * position.Y );
 
 		point.x += (int)( mapConfig.HexPixelSize.x * 0.5f );
