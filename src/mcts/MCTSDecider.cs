@@ -59,8 +59,7 @@ namespace mcts
 					}
 				}
 				// With no visits at any root this is 0 / 0, which gives NaN.
-				float average = totalValue / totalVisits;
-				return average;
+				return totalValue / totalVisits;
 			}
 		}
 

@@ -75,8 +75,7 @@ namespace veltatia
 			string setName = new StackTrace ().GetFrame (1).GetMethod ().Name; //we assume here that the caller's function name is used to generate a dice set
 			Random random = CreateOrGetDice (setName);
 			// Modulo gives 0 to 9.
-			int value = random.Next () % 10;
-			return value;
+			return random.Next () % 10;
 		}
 		
 		internal virtual T SelectRandom<T> (List<T> list)

@@ -195,8 +195,7 @@ namespace veltatia
 			reverseHexes.Reverse();
 			reverseHexes.Add(aGoalHex);
 			
-			Hexgrid.Path path = new Hexgrid.Path(reverseHexes);
-			return path;
+			return new Hexgrid.Path(reverseHexes);
 		}
 		
 		public virtual List<int> GetReachableHexes()
