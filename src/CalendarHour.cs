@@ -116,26 +116,6 @@ public class CalendarHour : MonoBehaviour
             if (formations.TryGetValue(u.Formation, out m))
             {
                 m.nameLabel.text = m.nameLabel.text + "/" + u.Strength;
-
-                    UILabel[] loc = m.GetComponentsInChildren<UILabel>();
-                    foreach (UILabel n in loc) {
-                        if (n.gameObject.name == "Entry") {
-                            StringBuilder locationList = new StringBuilder();
-                                   // Joins the entry labels of each starting location with no
-                                   // separator. The Entry label ends up holding the joined string
-                                   // for every location.
-                                   foreach (int locations in u.StartingLocations) {
-                                    foreach (System.Collections.Generic.KeyValuePair<int, string> Locs in state.Scenario.EntryLabels) {
-                                        if (locations == Locs.Key) {
-                                            string AddLocs = Locs.Value;
-                                            locationList.Append(AddLocs.ToString());                       
-                                        }
-                                    }
-                                    n.text=locationList.ToString();                                             
-                                }                                
-                        }
-                    }       
-
             }
             else
             {
@@ -158,20 +138,27 @@ public class CalendarHour : MonoBehaviour
                 newm.transform.localScale = new Vector3(1, 1);
 
                 m.nameLabel.text = m.nameLabel.text + "\n" +  u.Strength;
-                foreach (UILabel n in m.GetComponentsInChildren<UILabel>()) {
-                    if (n.gameObject.name == "Entry") {
-                        StringBuilder locationList = new StringBuilder();
-                        foreach (int locations in u.StartingLocations) {
-                            foreach (KeyValuePair<int, string> Locs in state.Scenario.EntryLabels) {
+            }
+
+            // The marker's Entry label shows this unit's entry locations, for a new marker and an existing one alike.
+            UILabel[] loc = m.GetComponentsInChildren<UILabel>();
+            foreach (UILabel n in loc) {
+                if (n.gameObject.name == "Entry") {
+                    StringBuilder locationList = new StringBuilder();
+                           // Joins the entry labels of each starting location with no
+                           // separator. The Entry label ends up holding the joined string
+                           // for every location.
+                           foreach (int locations in u.StartingLocations) {
+                            foreach (System.Collections.Generic.KeyValuePair<int, string> Locs in state.Scenario.EntryLabels) {
                                 if (locations == Locs.Key) {
-                                    locationList.Append(Locs.Value);
+                                    string AddLocs = Locs.Value;
+                                    locationList.Append(AddLocs.ToString());                       
                                 }
                             }
-                            n.text = locationList.ToString();
-                        }
-                    }
+                            n.text=locationList.ToString();                                             
+                        }                                
                 }
-            }
+            }       
 
         }
 
