@@ -517,11 +517,8 @@ public class GameController : ScriptableObject, veltatia.IGameController, veltat
 			}
 			UnityMain.mapper.HighlightBombardableUnits(allTargets);
 			
-			// The phase label is set only when a board controller is present.
-			if (boardController != null)
-				boardController.SetPhaseTextLabel("Attacker Bombards");
-			
 			if (boardController != null) {
+				boardController.SetPhaseTextLabel("Attacker Bombards");
 				if (IsHumanPlayerActive(state))
 				{
 					boardController.HideDialogs();
@@ -700,10 +697,8 @@ public class GameController : ScriptableObject, veltatia.IGameController, veltat
 			UnityMain.mapper.RemoveBombardHighlights();
 
 			List<Unit> available = state.UnitList(anAvailable);
-			// Like bombardment, the phase label is set only when a board controller is present.
-			if (boardController != null)
-				boardController.SetPhaseTextLabel("Attacking Units Eligible for Retreat");
 			if (boardController != null) {
+				boardController.SetPhaseTextLabel("Attacking Units Eligible for Retreat");
 				if (IsHumanPlayerActive(state))
 				{
 					boardController.SetActiveFaction(state.ActiveFaction);
