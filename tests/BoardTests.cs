@@ -258,6 +258,13 @@ public class BoardTests : IDisposable
 	}
 
 	static System.Collections.Generic.List<int> Avail(UnityMain main, string key) { return (System.Collections.Generic.List<int>)main.game.State.Phase[key]; }
+	// a board against the AI, at the human's first move query: the game and the first unit offered
+	static (UnityMain main, Unit unit) AtFirstMoveQuery()
+	{
+		var main = Build("pva");
+		Assert.True(TickUntil(() => Asked(main, QueryType.SelectUnitForMove) && Avail(main, "unitsAvailable").Count > 0, 3000));
+		return (main, main.game.State.UnitList(Avail(main, "unitsAvailable"))[0]);
+	}
 	// the game thread waits for the human's answer to this query (not for a Continue)
 	static bool Asked(UnityMain main, QueryType query)
 	{
@@ -296,9 +303,7 @@ public class BoardTests : IDisposable
 	[Fact]
 	public void HumanMoveIsMadeOnTheMapUndoneAndTheAiPlaysItsSide()
 	{
-		var main = Build("pva");
-		Assert.True(TickUntil(() => Asked(main, QueryType.SelectUnitForMove) && Avail(main, "unitsAvailable").Count > 0, 3000));
-		var unit = main.game.State.UnitList(Avail(main, "unitsAvailable"))[0];
+		var (main, unit) = AtFirstMoveQuery();
 		int from = unit.CurrentHex;
 		UnityMain.SetInputSelection(unit.ID, UnityMain.InputSelectionType.Unit);
 		Assert.True(TickUntil(() => Asked(main, QueryType.SelectHexForMove), 300));
@@ -326,10 +331,8 @@ public class BoardTests : IDisposable
 	[Fact]
 	public void MoveQueryOfferingARalliedUnitWithNoRallyRoomIsAnswered()
 	{
-		var main = Build("pva");
-		Assert.True(TickUntil(() => Asked(main, QueryType.SelectUnitForMove) && Avail(main, "unitsAvailable").Count > 0, 3000));
+		var (main, unit) = AtFirstMoveQuery();
 		var state = main.game.State;
-		var unit = state.UnitList(Avail(main, "unitsAvailable"))[0];
 		int formationDistance = Rules.Instance.RallyToFormationDistance, factionDistance = Rules.Instance.RallyToFactionDistance;
 		var listener = Game.EventListener;   // per thread: on this one it may still be an earlier test's game
 		try
@@ -361,9 +364,7 @@ public class BoardTests : IDisposable
 	[Fact]
 	public void PipTakenOffByALossAndPutBackByAHitCountIsShownAgain()
 	{
-		var main = Build("pva");
-		Assert.True(TickUntil(() => Asked(main, QueryType.SelectUnitForMove) && Avail(main, "unitsAvailable").Count > 0, 3000));
-		var unit = main.game.State.UnitList(Avail(main, "unitsAvailable"))[0];
+		var (main, unit) = AtFirstMoveQuery();
 		var pips = UnitInfo.GetUnitWithID(unit.ID).GetComponent<PipSet>();
 		int count = pips.NumPips;
 		var formations = UnityMain.mapper.formationManager;

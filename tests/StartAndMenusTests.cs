@@ -25,6 +25,15 @@ public class StartAndMenusTests
 		Add<UIButton>("Button", row);
 		return row;
 	}
+	// a saved game's row: its choice, scenario and name labels
+	static GameObject SavedGameRow()
+	{
+		var row = Row("Saved Game");
+		row.AddComponent<SavedGameChoice>();
+		Add<UILabel>("Scenario", row);
+		Add<UILabel>("Name", row);
+		return row;
+	}
 	static T List<T>(string name) where T : Component
 	{
 		var go = Obj(name);
@@ -161,10 +170,7 @@ public class StartAndMenusTests
 		Save("menus-done.veltatia", true);
 		GameSetup.Instance().Clear();
 		UserPrefs.SetString("Game Type", "Single Player");
-		var prefab = Row("Saved Game");
-		prefab.AddComponent<SavedGameChoice>();
-		Add<UILabel>("Scenario", prefab);
-		Add<UILabel>("Name", prefab);
+		var prefab = SavedGameRow();
 		var list = List<ChooseLocalGame>("Saves");
 		list.GamePrefab = prefab;
 		Ticks(30, 0.05f);
@@ -187,10 +193,7 @@ public class StartAndMenusTests
 		Save("saves-a.veltatia", false);
 		Save("saves-b.veltatia", false);
 		UserPrefs.SetString("Game Type", "Single Player");
-		var prefab = Row("Saved Game");
-		prefab.AddComponent<SavedGameChoice>();
-		Add<UILabel>("Scenario", prefab);
-		Add<UILabel>("Name", prefab);
+		var prefab = SavedGameRow();
 		var list = List<ChooseLocalSaves>("Saves");
 		list.GamePrefab = prefab;
 		Ticks(1);
