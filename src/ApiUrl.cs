@@ -8,7 +8,7 @@ public class ApiUrl
     /// Shared, mutable root, set by the environment variable PBEM_API_ROOT_URL when present. Changing it
     /// affects only URLs built after the change. The ping and ServerMessages URLs take their host from it.
     /// </summary>
-    public static string API_ROOT_URL = Environment.GetEnvironmentVariable("PBEM_API_ROOT_URL") ?? "http://www.game-server.example/PBEM2/";
+    public static string API_ROOT_URL = Environment.GetEnvironmentVariable("PBEM_API_ROOT_URL") ?? "https://www.game-server.example/PBEM2/";
     public const string GAME_ID = "gttt_pc";
     public static string Host { get { return new Uri(API_ROOT_URL).GetLeftPart(UriPartial.Authority); } }
 

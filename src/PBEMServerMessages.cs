@@ -8,8 +8,8 @@ public class PBEMServerMessages
     private ApiUrlBuilder urlBuilder;
 	private string gameFolder = "drive_on_moscow_war_in_the_snow_ios";
 
-	private string apiRootUrlLive = "http://www.pbem-server.example/ServerMessages/";
-	private string apiRootUrlTest = "http://www.pbem-server.example/ServerMessages_test/";
+	private string apiRootUrlLive = "https://www.pbem-server.example/ServerMessages/";
+	private string apiRootUrlTest = "https://www.pbem-server.example/ServerMessages_test/";
 
 	public PBEMServerMessages()
 	{
@@ -83,9 +83,10 @@ public class PBEMServerMessages
         
 
         string statusLine = text.Split('\n')[0].Trim();
-        int errorCode = 15;
+        int errorCode;
 
-        int.TryParse(statusLine, out errorCode);
+        if (!int.TryParse(statusLine, out errorCode))
+            errorCode = 15;
         
         return errorCode;
     }
