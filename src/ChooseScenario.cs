@@ -81,10 +81,6 @@ public class ChooseScenario : MonoBehaviour
 			return;
 		}
 
-        // adding an hack here
-		gameSetup.BattleFile = "gettysburg.btl";
-		gameSetup.BattleName = "Gettysburg";
-		gameSetup.ConfigFile = "gettysburg.cfg";
 		this.battleMeta = new BattleMeta(gameSetup.BattleFile);
 
         foreach (UILabel uiLabel_L in this.GetComponentsInChildren<UILabel>())
