@@ -216,9 +216,7 @@ public class CombatView : MonoBehaviour {
 
         if (resetCombatArrows) {
             resetCombatArrows = false;
-            // This calls the static method, which sets the flag again, so the flag is true on
-            // every frame after the first request.
-            ResetCombatArrows();
+            UnityMain.mapper.ResetCombatArrows();
         }
 	}
 
