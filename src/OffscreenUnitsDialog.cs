@@ -100,7 +100,8 @@ public class OffscreenUnitsDialog : MonoBehaviour
 			// Existing entries are kept and their ids removed, so only new units are instantiated
 			// below.
 			if ( info == null || ids.Contains( info.UnitID ) ) {
-				ids.Remove( info.UnitID );
+				if ( info != null )
+					ids.Remove( info.UnitID );
 			}
 			else {
 				NGUITools.Destroy( info.gameObject );
