@@ -78,11 +78,9 @@ public class Pip : MonoBehaviour
 
     public void SetDemoralized(bool d, bool isTemporary = false)
     {
-        // Compares against the stored flag, so after a temporary change the real state is
-        // unchanged and a repeat call with the same value is a no-op. Restoring from a temporary
-        // true therefore needs an explicit false, which is only honoured if the stored flag is
-        // currently true.
-        if (d == demoralized) return;
+        // A call that matches the stored flag is a no-op unless a temporary change left the
+        // other look showing.
+        if (d == demoralized && (demoralizedBodyRenderer == null || demoralizedBodyRenderer.enabled == d)) return;
 
         if (demoralizedBodyRenderer == null)
             Debug.LogError("demoralizedBodyRenderer");
@@ -359,8 +357,8 @@ public class Pip : MonoBehaviour
         else if (unit is CavalryUnit)
         {
             bodyRenderer.sprite = Resources.Load<Sprite>("Cavalry-Body");
-            demoralizedBodyRenderer.sprite = Resources.Load<Sprite>("Cavalary-Body-demoralized");
-            demoralizedHeadRenderer.sprite = Resources.Load<Sprite>("Cavalary-Head-demoralized");
+            demoralizedBodyRenderer.sprite = Resources.Load<Sprite>("Cavalry-Body-demoralized");
+            demoralizedHeadRenderer.sprite = Resources.Load<Sprite>("Cavalry-Head-demoralized");
             headboardRenderer.sprite = Resources.Load<Sprite>("Cavalry-Head");
             CP_demoralizedRenderer.sprite = Resources.Load<Sprite>("Cavalry-Preview-Demoralized");
             badgeType = "Badge_C_";
