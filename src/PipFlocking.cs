@@ -79,8 +79,8 @@ public class PipFlocking : MonoBehaviour
         Vector3 result;
         result = curSpd + desiredvel;
 
-        // Only the direction of the result is used below; the travel distance per frame is
-        // currentSpeed*speed and does not depend on deltaTime.
+        // Only the direction of the result is used below; the travel distance per second is
+        // currentSpeed*speed.
         result = Vector3.ClampMagnitude(result, speed);
 
         Debug.DrawRay(transform.position, result, Color.white);
@@ -88,7 +88,7 @@ public class PipFlocking : MonoBehaviour
         // Keeps only the z rotation, because FromToRotation can tilt about x or y when the result
         // points straight down.
         transform.rotation = Quaternion.Euler(0, 0, transform.rotation.eulerAngles.z);
-        Vector3 destination = transform.position + transform.up * currentSpeed * speed;
+        Vector3 destination = transform.position + transform.up * currentSpeed * speed * Time.deltaTime;
         // Keeps z fixed at 0.5 so the marker stays at a constant depth.
         destination.z = .5f;
         transform.position = destination;

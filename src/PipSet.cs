@@ -139,8 +139,8 @@ public class PipSet : MonoBehaviour {
         GameObject RelVel = new GameObject(unit.Commander + "." + unit.Formation +  " Steering");
         RelVel.transform.parent = transform.parent;
 
-        float steeringSpeedMax = 15f;
-        // Equal bounds, so every copy gets a speed of exactly 15.
+        float steeringSpeedMax = 900f;
+        // Equal bounds, so every copy gets a speed of exactly 900 a second (15 a frame at 60 frames a second).
         float steeringSpeedMin = steeringSpeedMax;
         for (int i = 0; i < numPips; i++)
         {
