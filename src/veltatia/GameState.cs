@@ -169,6 +169,8 @@ namespace veltatia {
 			// The same Dice object is shared between the copy and the original.
 			dice = other.dice; // Random is read-only - no need for alt constructor
 			Turn = other.turn;
+			day = other.day;
+			strengthPointsExited = other.strengthPointsExited == null ? null : new SerializableDictionari<Formation.FactionType, int>(other.strengthPointsExited);
 			victory = other.victory;
 			winnerFaction = other.winnerFaction;
 
