@@ -902,8 +902,8 @@ namespace veltatia
 
         /// <summary>
         /// Counts steps from hex1 to hex2 by walking one hex at a time, moving diagonally while
-        /// both column and row differ, then straight. Results are cached in a static table shared
-        /// by all grids, with the lower index as the key.
+        /// both column and row differ, then straight. Results are cached in this grid's own table,
+        /// with the lower index as the key.
         /// </summary>
         public int DistanceBetweenHexes(int hex1, int hex2)
         {
@@ -1373,7 +1373,7 @@ namespace veltatia
                 else if (xDist == -3 && yDist == -3)
                 {
                     landedSpaces.Add(HexIndexFromLocation(new Location(firstHexCol - 1, firstHexRow - 1)));
-                    landedSpaces.Add(HexIndexFromLocation(new Location(firstHexCol - 2, firstHexRow - 2)));
+                    landedSpaces.Add(HexIndexFromLocation(new Location(firstHexCol - 1, firstHexRow - 2)));
                     landedSpaces.Add(HexIndexFromLocation(new Location(firstHexCol - 2, firstHexRow - 2)));
                     landedSpaces.Add(HexIndexFromLocation(new Location(firstHexCol - 3, firstHexRow - 3)));
                 }
@@ -2222,6 +2222,7 @@ namespace veltatia
                     }
                     else if (HexBlocksLOS(maybeBlocking1) && HexBlocksLOS(maybeBlocking2))
                     { 
+                        return false;
                     }
                 }
             }
@@ -2826,7 +2827,7 @@ namespace veltatia
         private SerializableDictionari<Hexside, HexsideSlope> hexSlopes;
 
         // we need this set of members for caching results of certain functions.
-        private static SerializableDictionari<int, SerializableDictionari<int, int>> hexDistanceMemoization = new SerializableDictionari<int, SerializableDictionari<int, int>>();
+        private SerializableDictionari<int, SerializableDictionari<int, int>> hexDistanceMemoization = new SerializableDictionari<int, SerializableDictionari<int, int>>();
         /// <summary>
         /// Keyed by centre hex and then by range. The stored sets are handed out to callers as they
         /// are.
