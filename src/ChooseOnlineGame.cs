@@ -135,7 +135,8 @@ public class ChooseOnlineGame : MonoBehaviour
         MultiplayerEvents.RequestCallback(errorCode);
 		if (errorCode == (int)PBEMError.NoError)
 		{
-			StartCoroutine(this.LoadMyChallenges(aMatches));
+			if (this.activeTab == "Issue a Challenge")
+				StartCoroutine(this.LoadMyChallenges(aMatches));
 		}
 		else
 		{
@@ -150,7 +151,8 @@ public class ChooseOnlineGame : MonoBehaviour
         MultiplayerEvents.RequestCallback(errorCode);
 		if (errorCode == (int)PBEMError.NoError)
 		{
-			StartCoroutine(this.LoadOtherChallenges(aMatches));
+			if (this.activeTab == "Accept a Challenge")
+				StartCoroutine(this.LoadOtherChallenges(aMatches));
 		}
 		else
 		{
@@ -168,7 +170,8 @@ public class ChooseOnlineGame : MonoBehaviour
 			// the screen was hidden is dropped.
 			if (this.gameObject != null && this.gameObject.activeSelf == true)
 			{
-                StartCoroutine(this.LoadGames(aMatches));
+				if (this.activeTab == "Current Games")
+					StartCoroutine(this.LoadGames(aMatches));
 			}
 			else
 			{
@@ -629,8 +632,10 @@ public class ChooseOnlineGame : MonoBehaviour
     {
         this.DeleteGames();
 
-        if (!loading)
+        // A list still loading for another tab is dropped, and this tab's list is asked for.
+        if (!loading || this.activeTab != "Current Games")
         {
+            StopAllCoroutines();
             Loading.text = "No matches available.";
             loading = true;
 
@@ -645,8 +650,10 @@ public class ChooseOnlineGame : MonoBehaviour
         // second rebuild.
         this.DeleteGames();
 
-        if (!loading)
+        // A list still loading for another tab is dropped, and this tab's list is asked for.
+        if (!loading || this.activeTab != "Issue a Challenge")
         {
+            StopAllCoroutines();
             Loading.text = "No matches available.";
             loading = true;
 
@@ -661,8 +668,10 @@ public class ChooseOnlineGame : MonoBehaviour
     {
         this.DeleteGames();
 
-        if (!loading)
+        // A list still loading for another tab is dropped, and this tab's list is asked for.
+        if (!loading || this.activeTab != "Accept a Challenge")
         {
+            StopAllCoroutines();
             Loading.text = "No matches available.";
             loading = true;
 

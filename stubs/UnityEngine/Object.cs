@@ -213,6 +213,7 @@ namespace UnityEngine
 		{
 			return StartCoroutine((IEnumerator)Call(Method(GetType(), methodName, 0), new object[0]));
 		}
+		public void StopAllCoroutines() { foreach (var c in PlayerLoop.coroutines) if (c.owner == this) c.done = true; }
 		public void Invoke(string methodName, float time) { PlayerLoop.invokes.Add((Time.time + time, this, methodName)); }
 	}
 
