@@ -283,6 +283,20 @@ public class BoardTests : IDisposable
 		Assert.Equal(main.game.State.WinnerFaction + " Victory", eg.GetComponentsInChildren<TMPro.TextMeshPro>().First(t => t.name == "Winner").text);
 	}
 
+	// a reset request clears the combat arrows shown on the map
+	[Fact]
+	public void CombatArrowResetRequestRemovesTheMapsArrows()
+	{
+		var (main, unit) = AtFirstMoveQuery();
+		var grid = main.game.State.Map.Hexgrid;
+		int from = main.game.State.Map.UnitLocation(unit), to = Enumerable.Range(0, 6).Select(i => grid.HexNeighbor(from, i)).First(h => h >= 0);
+		UnityMain.mapper.ShowCombatArrow(unit.Formation.Faction, from, to, 2, false);
+		Assert.Single(UnityEngine.Object.FindObjectsOfType<AttackArrow>());
+		CombatView.ResetCombatArrows();
+		PlayerLoop.Tick();
+		Assert.Empty(UnityEngine.Object.FindObjectsOfType<AttackArrow>());
+	}
+
 	[Fact]
 	public void HistoryButtonsShowTheirShippedPages()
 	{
@@ -328,6 +342,25 @@ public class BoardTests : IDisposable
 		}, 3000));
 	}
 
+	// a marker steering toward a far goal from rest covers about the same ground in a second at 30 and at 120 frames a second
+	[Fact]
+	public void MarkerSteeringCoversTheSameGroundInASecondAtAnyFrameRate()
+	{
+		AtFirstMoveQuery();
+		var flock = UnityEngine.Object.FindObjectsOfType<PipFlocking>().First();
+		float Travel(int fps)
+		{
+			var start = new Vector3(0, 0, .5f);
+			flock.transform.position = start;
+			flock.goal = new System.Collections.Generic.List<Vector3> { new Vector3(10000, 0, 0) };
+			flock.rotGoal = new System.Collections.Generic.List<Quaternion> { Quaternion.identity };
+			Set(flock, "currentSpeed", 0f);
+			for (int i = 0; i < fps; i++) PlayerLoop.Tick(1f / fps);
+			return Vector3.Distance(start, flock.transform.position);
+		}
+		Assert.InRange(Travel(120) / Travel(30), 0.9f, 1.1f);
+	}
+
 	[Fact]
 	public void MoveQueryOfferingARalliedUnitWithNoRallyRoomIsAnswered()
 	{
@@ -361,6 +394,20 @@ public class BoardTests : IDisposable
 		}
 	}
 
+	// a pip given the demoralized look for a moment shows its normal look again when set back
+	[Fact]
+	public void PipGivenATemporaryDemoralizedLookShowsItsNormalLookWhenSetBack()
+	{
+		var (main, unit) = AtFirstMoveQuery();
+		var pip = UnitInfo.GetUnitWithID(unit.ID).GetComponentsInChildren<Pip>().First(p => !p.demoralized);
+		var body = pip.transform.FindChild("body").GetComponent<SpriteRenderer>();
+		pip.SetDemoralized(true, true);
+		Assert.False(body.enabled);
+		pip.SetDemoralized(false);
+		Assert.True(body.enabled);
+		Assert.False(pip.transform.FindChild("demoralizedBody").GetComponent<SpriteRenderer>().enabled);
+	}
+
 	[Fact]
 	public void PipTakenOffByALossAndPutBackByAHitCountIsShownAgain()
 	{
@@ -373,6 +420,25 @@ public class BoardTests : IDisposable
 		formations.ChangePipsonUnit(unit.ID, count);
 		formations.RefreshPips(unit, unit.ID);
 		Assert.Equal(count, pips.NumPips);
+	}
+
+	// a reinforcement grid entry without a UnitInfo is kept, and units added to the list still get entries
+	[Fact]
+	public void ReinforcementGridKeepsAnEntryWithoutUnitInfoAndListsNewUnits()
+	{
+		var (main, unit) = AtFirstMoveQuery();
+		var units = main.game.State.Map.UnitsInPlay.Where(u => u.Formation.Faction == unit.Formation.Faction).Take(2).ToList();
+		ScreenIndex.ReplaceScreen("RE.0");
+		var dialog = UIHook.GetUIHook("RE.0").GetComponent<OffscreenUnitsDialog>();
+		dialog.SetUnitList(units.Take(1).ToList());
+		PlayerLoop.Tick();
+		var grid = dialog.GetComponentInChildren<UIGrid>().transform;
+		var spacer = Obj("Spacer", grid.gameObject);
+		dialog.SetUnitList(units);
+		PlayerLoop.Tick();
+		var ids = Enumerable.Range(0, grid.childCount).Select(i => grid.GetChild(i).GetComponent<UnitInfo>()).Where(info => info != null).Select(info => info.UnitID);
+		Assert.Equal(units.Select(u => u.ID).OrderBy(id => id), ids.OrderBy(id => id));
+		Assert.Same(grid, spacer.transform.parent);
 	}
 
 	[Fact]

@@ -281,6 +281,21 @@ public class OnlineTests : IDisposable
 		Assert.Equal(Map, game.mapName);
 	}
 
+	// Switching to Accept a Challenge while Current Games still loads shows the challenges, not the games.
+	[Fact]
+	public void SwitchingTabsWhileAListLoadsShowsTheNewTabsList()
+	{
+		SignIn("bob", 1);
+		server.AddGame("carol", "bob", Map);
+		server.AddChallenge("alice", 1, Map);
+		ChooseOnlineGame screen = OnlineScreen();
+		screen.CurrentGamesButtonPressed();
+		screen.AcceptChallengeButtonPressed();
+		Until(() => Rows(screen).Length > 0);
+		Frames(3);
+		Assert.Equal(new[] { "alice" }, Rows(screen).Select(Opponent));
+	}
+
 	[Fact]
 	public void CancelledChallengeLeavesMyChallenges()
 	{
@@ -443,5 +458,16 @@ public class OnlineTests : IDisposable
 		go.SetActive(true);
 		Until(() => panel.activeSelf);
 		Assert.Equal("\nWelcome\nThe server is up.\n\n", text.text);
+	}
+
+	// An HTML page instead of a status line from the messages server (the stand-in's answer to a host name it does not serve) is an error.
+	[Fact]
+	public void HtmlPageFromTheMessagesServerIsAnError()
+	{
+		ApiUrl.API_ROOT_URL = "http://localhost:" + server.Port + "/PBEM2/";
+		int code = -2;
+		new PBEMServerMessages().MessagesListMain(string.Empty, (c, messages) => code = c);
+		Until(() => code != -2);
+		Assert.NotEqual(0, code);
 	}
 }

@@ -288,4 +288,34 @@ public class RulesTests
 		Assert.Null(Map.UnitAtHex(376));
 		Assert.Equal(Formation.FactionType.USA, Map.Objectives.First(o => o.Hex == 376).Owner);
 	}
+
+	[Fact]
+	public void LineOfSightAlongASpineIsBlockedOnlyWhenBothSpineHexesBlock()
+	{
+		// From odd column 3, row 5, two right three up runs between 43 and 54: one blocking side is seen past, two are not.
+		var grid = new Hexgrid(10, 10);
+		grid.SetHexType(43, Hexgrid.HexType.Woods);
+		Assert.True(grid.HasLOS(53, 25));
+		grid.SetHexType(54, Hexgrid.HexType.Town);
+		Assert.False(grid.HasLOS(53, 25));
+	}
+
+	[Fact]
+	public void EachGridMeasuresDistancesWithItsOwnWidth()
+	{
+		// Hex 30 is one row below hex 0 on the 30-wide map, but three rows below on a 10-wide grid.
+		Assert.Equal(1, Grid.DistanceBetweenHexes(0, 30));
+		Assert.Equal(3, new Hexgrid(10, 10).DistanceBetweenHexes(0, 30));
+	}
+
+	[Fact]
+	public void ACopyOfTheGameStateKeepsTheDayAndTheExitedStrength()
+	{
+		// A copy carries on the same day with the same strength points already off the map.
+		game.StartTurn();
+		game.DoAction(new ExitAction(U("Meredith")));
+		GameState copy = State.DeepCopy();
+		Assert.Equal(1, copy.Day);
+		Assert.Equal(U("Meredith").Strength, copy.StrengthPointsExited(Formation.FactionType.USA));
+	}
 }
